@@ -1,0 +1,28 @@
+using Analytics.IBP;
+using Analytics.IBP.BuildReport;
+using Analytics.IBP.PlayerDag;
+using Analytics.IBP.TundraLog;
+
+namespace Analytics.IBP
+{
+    public class DefaultBuildPipelineDataProvider : BaseBuildPipelineDataProvider
+    {
+        private readonly BuildReportData _buildReport;
+        private readonly PlayerDagData _playDag;
+        private readonly TundraLogData _tundraLog;
+
+        public DefaultBuildPipelineDataProvider(BuildReportData buildReport, PlayerDagData playDag,
+            TundraLogData tundraLog)
+        {
+            _buildReport = buildReport;
+            _playDag = playDag;
+            _tundraLog = tundraLog;
+        }
+        
+        protected override BuildReportData BuildReport => _buildReport;
+
+        protected override PlayerDagData PlayerDag => _playDag;
+
+        protected override TundraLogData TundraLog => _tundraLog;
+    }
+}

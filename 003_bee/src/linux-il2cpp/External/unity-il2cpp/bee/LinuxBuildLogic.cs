@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Bee.Core;
+using Bee.NativeProgramSupport;
+using Bee.NativeProgramSupport.Building;
+using Bee.Toolchain.GNU;
+using Bee.Toolchain.Linux;
+using Bee.Tools;
+using NiceIO;
+using Unity.IL2CPP.Api;
+using Unity.IL2CPP.Building;
+using Unity.IL2CPP.CommandLineOptions;
+
+namespace Unity.IL2CPP.Bee.BuildLogic.Linux
+{
+    public class LinuxClangSystemSdkWithCustomToolchainPath : LinuxClangSdk
+    {
+        private NPath m_SysRoot;
+        private NPath m_StaticLinkerPath;
+
+        public LinuxClangSystemSdkWithCustomToolchainPath(Architecture arch, NPath toolchain, NPath sysRoot, NPath staticLinkerPath,  Version osVersion, Version clangVersion) :
+            base(arch, toolchain, osVersion, clangVersion, false, "", "", null, null, false)
+        {
+            m_SysRoot = sysRoot;
+            m_StaticLinkerPath = staticLinkerPath;
+        }
+        
+        public override NPath SysRoot => m_SysRoot;
+        public override NPath StaticLinkerPath => m_StaticLinkerPath;
+    }
+    
+    public class LinuxBuildLogic : ClangBasedPlatformBuildLogic
+    {
+        public override Platform Platform => new LinuxPlatform();
+
+        public override void ConfigureGeneratedCodeProgram(NativeProgram generatedCodeProgram)
+        {
+            // no special configuration necessary
+        }
+
+        public override WarningAndPolicy[] WarningPoliciesFor(CompilationRequestConfiguration config)
+        {
+            return new List<string> {
+                "extern-initializer",
+                "deprecated-declarations"
+            }.Select(s => new WarningAndPolicy(s, WarningPolicy.Silent)).Concat(base.WarningPoliciesFor(config)).ToArray();
+        }
+
+        public override ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath, NPath sysRootPath, bool targetIsSimulator = false)
+        {
+            if (architecture != Architecture.x64)
+                throw new ArgumentException(architecture.ToString(), nameof(architecture));
+            
+            toolChainPath = toolChainPath ?? "/usr";
+            
+            NPath clang = $"{toolChainPath}/bin/clang{HostPlatform.Exe}";
+            if (!clang.FileExists())
+                throw new ToolchainNotFoundException($"Could not find a clang compiler at {clang}");
+
+            NPath ar = $"{toolChainPath}/bin/llvm-ar{HostPlatform.Exe}";
+            if (!ar.FileExists())
+            {
+                ar = $"{toolChainPath}/bin/llvm-ar-6.0{HostPlatform.Exe}";
+                if (!ar.FileExists())
+                {
+                    ar = $"{toolChainPath}/bin/ar{HostPlatform.Exe}";
+                    if (!ar.FileExists())
+                        throw new ToolchainNotFoundException(
+                            $"Could not find a static linker at {toolChainPath}/bin/llvm-ar{HostPlatform.Exe}");
+                }
+            }
+
+            var sdk = new LinuxClangSystemSdkWithCustomToolchainPath(architecture, toolChainPath, sysRootPath, ar, new Version(), new Version());
+            return new LinuxClangToolchain(sdk);
+        }
+
+        public override ToolChain PinnedToolchainFor(Architecture architecture, NPath il2cpp_deps)
+        {
+            NPath stevedorPackageRoot = $"{il2cpp_deps}/toolchain-llvm-centos";
+            NPath sysrootStevedorPackageRoot = $"{il2cpp_deps}/sysroot-gcc-glibc-x64";
+            var sdk = new LinuxClangStevedoreSdk(architecture, stevedorPackageRoot, new Version(7, 7, 1908), new Version(9, 0, 1), "x86_64-glibc2.17-linux-gnu", "",
+                sysrootStevedorPackageRoot.Combine("usr"), stevedorPackageRoot.Combine("bin"), sysrootStevedorPackageRoot, true);
+            return new LinuxClangToolchain(sdk);
+        }
+
+        public LinuxBuildLogic(EnvironmentData environmentData) : base(environmentData)
+        {
+        }
+        
+        protected override NPath SymbolFileForUsymFrom(BuiltNativeProgram builtNativeProgram) => builtNativeProgram.Path;
+    }
+}

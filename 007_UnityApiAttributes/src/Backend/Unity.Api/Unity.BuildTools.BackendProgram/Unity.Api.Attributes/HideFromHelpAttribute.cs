@@ -1,0 +1,7 @@
+using System;
+
+namespace Unity.Api.Attributes
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public class HideFromHelpAttribute : Attribute {}
+}

@@ -1,0 +1,15 @@
+namespace NiceIO
+{
+    public enum DeleteMode
+    {
+        Normal,
+        Soft
+    }
+
+    public enum SlashMode
+    {
+        Native,
+        Forward,
+        Backward
+    }
+}

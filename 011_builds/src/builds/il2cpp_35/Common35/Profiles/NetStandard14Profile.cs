@@ -1,0 +1,10 @@
+using NiceIO;
+using System;
+
+namespace Unity.IL2CPP.Common.Profiles
+{
+    public class NetStandard14Profile : NetStandard1xProfile
+    {
+        public override Version Version { get { return new Version(1, 4); } }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlreTro.Api
+{
+    public enum DotnetRuntime
+    {
+        Undefined,
+        Il2Cpp,
+        Mono,
+    }
+}

@@ -1,0 +1,11 @@
+namespace AlreTro.Api
+{
+    public enum EngineStrippingFlags
+    {
+        EnableAnalytics,
+        EnablePerformanceReporting,
+        EnableUnityConnect,
+        EnableCrashReporting,
+        EnableVR
+    }
+}

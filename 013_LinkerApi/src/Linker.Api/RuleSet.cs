@@ -1,0 +1,10 @@
+namespace AlreTro.Api
+{
+    public enum RuleSet
+    {
+        Minimal,
+        Conservative,
+        Aggressive,
+        Experimental
+    }
+}

@@ -1,0 +1,12 @@
+namespace AlreTro.Api
+{
+    public enum UnityRootResolutionStrategy
+    {
+        Undefined,
+        AllNonEngineAndNonClassLibraries,
+        UltraConservative,
+        LessConservative,
+        RootMonoBehaviours,
+        TypesInScenes,
+    }
+}

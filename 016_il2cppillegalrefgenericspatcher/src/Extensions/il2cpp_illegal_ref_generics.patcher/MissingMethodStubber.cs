@@ -1,0 +1,670 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using Unity.Cecil.Awesome;
+using Unity.Cecil.Awesome.Comparers;
+
+namespace Unity.IL2CPP.Common;
+
+public class MissingMethodStubber
+{
+	public delegate string MissingMethodExceptionMessageFor(MethodReference method);
+
+	private class PropertyInfo
+	{
+		private readonly string _name;
+
+		private readonly TypeDefinition _declaringType;
+
+		public string Name => _name;
+
+		public TypeDefinition DeclaringType => _declaringType;
+
+		public MethodDefinition Get { get; set; }
+
+		public MethodDefinition Set { get; set; }
+
+		public string Key => GetKey(DeclaringType, Name);
+
+		public PropertyInfo(string name, TypeDefinition declaringType)
+		{
+			_name = name;
+			_declaringType = declaringType;
+			Get = (Set = null);
+		}
+
+		public static string GetKey(TypeReference type, string name)
+		{
+			return $"{type.Module.Name}.{type.FullName}.{name}";
+		}
+	}
+
+	private Dictionary<string, PropertyInfo> _properties;
+
+	private IEnumerable<AssemblyDefinition> _assemblies;
+
+	private readonly Dictionary<TypeReference, TypeDefinition> _createdTypesSet = new Dictionary<TypeReference, TypeDefinition>(TypeReferenceEqualityComparer.Instance);
+
+	private readonly Dictionary<ModuleDefinition, MethodDefinition> _throwStubMethod = new Dictionary<ModuleDefinition, MethodDefinition>();
+
+	public MissingMethodStubber()
+	{
+		_properties = new Dictionary<string, PropertyInfo>();
+	}
+
+	private TypeDefinition GetType<T>(ModuleDefinition module, T typeName, Func<TypeDefinition, T, bool> match)
+	{
+		foreach (TypeDefinition type in module.Types)
+		{
+			if (match(type, typeName))
+			{
+				return type;
+			}
+			TypeDefinition nestedMatch = GetType(type, typeName, match);
+			if (nestedMatch != null)
+			{
+				return nestedMatch;
+			}
+		}
+		return null;
+	}
+
+	private AssemblyDefinition GetAssembly(string assemblyName)
+	{
+		return GetAssembly(assemblyName, _assemblies);
+	}
+
+	private static AssemblyDefinition GetAssembly(string assemblyName, IEnumerable<AssemblyDefinition> assemblies)
+	{
+		foreach (AssemblyDefinition assembly in assemblies)
+		{
+			if (((AssemblyNameReference)assembly.Name).Name == assemblyName)
+			{
+				return assembly;
+			}
+		}
+		return null;
+	}
+
+	private bool TypeNameMatches(TypeDefinition type, string typeName)
+	{
+		return ((MemberReference)type).FullName.Contains(typeName);
+	}
+
+	private bool TypesMatches(TypeDefinition type, TypeReference typeName)
+	{
+		TypeReference b = (typeName.IsGenericInstance ? typeName.GetElementType() : typeName);
+		return TypeReferenceEqualityComparer.AreEqual(type, b, TypeComparisonMode.SignatureOnlyLoose);
+	}
+
+	private TypeDefinition GetType<T>(TypeDefinition parentType, T typeName, Func<TypeDefinition, T, bool> match)
+	{
+		if (!parentType.HasNestedTypes)
+		{
+			return null;
+		}
+		foreach (TypeDefinition nestedType in parentType.NestedTypes)
+		{
+			if (match(nestedType, typeName))
+			{
+				return nestedType;
+			}
+			TypeDefinition type = GetType(nestedType, typeName, match);
+			if (type != null)
+			{
+				return type;
+			}
+		}
+		return null;
+	}
+
+	private TypeDefinition GetTypeByName(string assemblyName, string typeName)
+	{
+		AssemblyDefinition assembly = GetAssembly(assemblyName);
+		if (assembly == null)
+		{
+			return null;
+		}
+		foreach (ModuleDefinition module in assembly.Modules)
+		{
+			TypeDefinition type = GetType(module, typeName, TypeNameMatches);
+			if (type != null)
+			{
+				return type;
+			}
+		}
+		return null;
+	}
+
+	private MethodDefinition GetMethod(TypeDefinition type, string methodName, string[] parameterTypes)
+	{
+		foreach (MethodDefinition method in type.Methods)
+		{
+			if (!(((MemberReference)method).Name != methodName) && ((MethodReference)method).Parameters.Count == parameterTypes.Length)
+			{
+				int i = 0;
+				bool matches = true;
+				foreach (ParameterDefinition parameter in ((MethodReference)method).Parameters)
+				{
+					if (((MemberReference)((ParameterReference)parameter).ParameterType).Name != parameterTypes[i++])
+					{
+						matches = false;
+						break;
+					}
+				}
+				if (matches)
+				{
+					return method;
+				}
+			}
+		}
+		return null;
+	}
+
+	private ModuleDefinition GetTypeModule(TypeReference type)
+	{
+		return GetTypeModule(type, _assemblies);
+	}
+
+	public static ModuleDefinition GetTypeModule(TypeReference type, IEnumerable<AssemblyDefinition> assemblies)
+	{
+		if (type.Scope.MetadataScopeType == MetadataScopeType.AssemblyNameReference)
+		{
+			AssemblyNameReference assemblyNameReference = (AssemblyNameReference)(object)type.Scope;
+			AssemblyDefinition assembly = GetAssembly(assemblyNameReference.Name, assemblies);
+			if (assembly == null)
+			{
+				throw new AssemblyResolutionException(new AssemblyNameReference(assemblyNameReference.Name, assemblyNameReference.Version));
+			}
+			return assembly.MainModule;
+		}
+		return ((MemberReference)type).Module;
+	}
+
+	private TypeDefinition CreateType(TypeReference type)
+	{
+		TypeDefinition typeDefinition = type.Resolve();
+		if (typeDefinition != null)
+		{
+			return typeDefinition;
+		}
+		TypeAttributes typeAttributes = TypeAttributes.Public;
+		ModuleDefinition typeModule = GetTypeModule(type);
+		TypeDefinition newType;
+		if (!type.IsValueType)
+		{
+			typeAttributes |= TypeAttributes.Class;
+			TypeDefinition objectType = ((MemberReference)type).ResolveCoreLibrary().MainModule.GetType("System.Object");
+			newType = new TypeDefinition(type.Namespace, ((MemberReference)type).Name, typeAttributes, typeModule.ImportReference((TypeReference)objectType));
+		}
+		else
+		{
+			typeAttributes |= TypeAttributes.SequentialLayout | TypeAttributes.Sealed;
+			TypeDefinition valueType = GetTypeByName("mscorlib", "System.ValueType");
+			newType = new TypeDefinition(type.Namespace, ((MemberReference)type).Name, typeAttributes, typeModule.ImportReference((TypeReference)valueType))
+			{
+				PackingSize = 0,
+				ClassSize = 1
+			};
+		}
+		foreach (GenericParameter genericParameter in type.GenericParameters)
+		{
+			((TypeReference)newType).GenericParameters.Add(genericParameter);
+		}
+		if (((MemberReference)type).DeclaringType != null)
+		{
+			TypeDefinition declaringType = ((MemberReference)type).DeclaringType.Resolve();
+			if (declaringType == null)
+			{
+				declaringType = CreateType(((MemberReference)type).DeclaringType);
+			}
+			newType.IsNestedPublic = true;
+			declaringType.NestedTypes.Add(newType);
+			_createdTypesSet.Add((TypeReference)newType, newType);
+		}
+		else
+		{
+			typeModule.Types.Add(newType);
+			_createdTypesSet.Add((TypeReference)newType, newType);
+		}
+		return newType;
+	}
+
+	public void AddMethodStubs(IEnumerable<AssemblyDefinition> assemblyDefinitions, IEnumerable<TypeReference> typesToAdd, IEnumerable<MethodReference> methodsToAdd, string exceptionTypeName, MissingMethodExceptionMessageFor exceptionMessageFunc, bool generateMethodsForInterfaceImplementations = true)
+	{
+		_assemblies = assemblyDefinitions;
+		foreach (TypeReference typeToAdd in typesToAdd)
+		{
+			CreateType(typeToAdd);
+		}
+		foreach (MethodReference missingMethod in methodsToAdd)
+		{
+			if (MissingMethodHasAlreadyBeenAdded(missingMethod))
+			{
+				continue;
+			}
+			ModuleDefinition moduleDefinition = GetTypeModule(((MemberReference)missingMethod).DeclaringType);
+			TypeDefinition type = GetType(moduleDefinition, ((MemberReference)missingMethod).DeclaringType, TypesMatches);
+			if (type == null)
+			{
+				TypeDefinition typeDefinition = ((MemberReference)missingMethod).DeclaringType.Resolve();
+				if (typeDefinition == null)
+				{
+					throw new ResolutionException((MemberReference)(object)((MemberReference)missingMethod).DeclaringType);
+				}
+				moduleDefinition = GetTypeModule(typeDefinition);
+				type = GetType(moduleDefinition, typeDefinition, TypesMatches);
+			}
+			if (type == null)
+			{
+				throw new ResolutionException((MemberReference)(object)((MemberReference)missingMethod).DeclaringType);
+			}
+			MethodDefinition method = SetupNewMethod(type, missingMethod, moduleDefinition);
+			if (type.IsInterface)
+			{
+				if (generateMethodsForInterfaceImplementations)
+				{
+					method.Attributes |= MethodAttributes.Abstract | MethodAttributes.Virtual | MethodAttributes.HideBySig | MethodAttributes.NewSlot;
+					GenerateInterfaceImplementations(method, exceptionTypeName, exceptionMessageFunc);
+				}
+			}
+			else if (type.IsAbstract && !type.IsSealed)
+			{
+				if (!((MemberReference)missingMethod).IsDefinition)
+				{
+					method.Attributes |= MethodAttributes.Virtual;
+				}
+				if (!((MemberReference)missingMethod).IsDefinition || !missingMethod.Resolve().IsAbstract)
+				{
+					AddThrowStubToMethod(method, missingMethod, moduleDefinition, exceptionTypeName, exceptionMessageFunc);
+				}
+			}
+			else if (!IsPInvokeMethod(missingMethod))
+			{
+				AddThrowStubToMethod(method, missingMethod, moduleDefinition, exceptionTypeName, exceptionMessageFunc);
+			}
+		}
+		foreach (PropertyInfo prop in _properties.Values)
+		{
+			TypeReference propertyType = null;
+			if (prop.Get != null)
+			{
+				propertyType = ((MethodReference)prop.Get).ReturnType;
+			}
+			else if (prop.Set != null)
+			{
+				propertyType = ((MethodReference)prop.Set).Parameters[0].ParameterType;
+			}
+			PropertyAttributes attributes = PropertyAttributes.None;
+			System.Collections.Generic.IEnumerable<PropertyDefinition> source = prop.DeclaringType.Properties.Where((PropertyDefinition p) => ((MemberReference)p).Name == prop.Name);
+			PropertyDefinition propertyDefinition = ((source.Count() == 1) ? source.First() : null);
+			if (propertyDefinition == null)
+			{
+				propertyDefinition = new PropertyDefinition(prop.Name, attributes, propertyType);
+				propertyDefinition.GetMethod = prop.Get;
+				propertyDefinition.SetMethod = prop.Set;
+				prop.DeclaringType.Properties.Add(propertyDefinition);
+				continue;
+			}
+			if (propertyDefinition.GetMethod == null && prop.Get != null)
+			{
+				propertyDefinition.GetMethod = prop.Get;
+			}
+			if (propertyDefinition.SetMethod == null && prop.Set != null)
+			{
+				propertyDefinition.SetMethod = prop.Set;
+			}
+		}
+	}
+
+	private static bool MissingMethodHasAlreadyBeenAdded(MethodReference method)
+	{
+		return method.Resolve() != null;
+	}
+
+	private bool IsCustomAttributeConstructor(MethodReference method)
+	{
+		if (((MemberReference)method).DeclaringType != null && ((MemberReference)method).DeclaringType.IsAttribute())
+		{
+			return ((MemberReference)method).Name == ".ctor";
+		}
+		return false;
+	}
+
+	private bool IsPInvokeMethod(MethodReference method)
+	{
+		if (((MemberReference)method).IsDefinition && method.Resolve().IsPInvokeImpl)
+		{
+			return true;
+		}
+		return false;
+	}
+
+	private MethodDefinition SetupNewMethod(TypeDefinition type, MethodReference methodToClone, ModuleDefinition module, bool ignoreMethodToCloneAttributes = false)
+	{
+		MethodAttributes methodAttributes = MethodAttributes.Public;
+		MethodDefinition resolvedMethod = methodToClone.Resolve();
+		if (((MemberReference)methodToClone).IsDefinition && !ignoreMethodToCloneAttributes)
+		{
+			methodAttributes = resolvedMethod.Attributes;
+		}
+		if (!methodToClone.HasThis)
+		{
+			methodAttributes |= MethodAttributes.Static;
+		}
+		string propertyName = null;
+		bool isGetter = false;
+		string eventNameForExplicitInterfaceImplementation = null;
+		string eventName = null;
+		bool isAddMethod = false;
+		bool isRemoveMethod = false;
+		string methodName = MethodNameWithoutExplicitInterfaceName(methodToClone);
+		if (((MemberReference)methodToClone).Name == ".ctor")
+		{
+			methodAttributes |= MethodAttributes.SpecialName | MethodAttributes.RTSpecialName;
+		}
+		else if (((MemberReference)methodToClone).Name.StartsWith("get_"))
+		{
+			methodAttributes |= MethodAttributes.SpecialName;
+			propertyName = ((MemberReference)methodToClone).Name.Substring(4);
+			isGetter = true;
+		}
+		else if (((MemberReference)methodToClone).Name.StartsWith("set_"))
+		{
+			methodAttributes |= MethodAttributes.SpecialName;
+			propertyName = ((MemberReference)methodToClone).Name.Substring(4);
+		}
+		else if (methodName.StartsWith("add_"))
+		{
+			methodAttributes &= ~MethodAttributes.Static;
+			methodAttributes |= MethodAttributes.HideBySig | MethodAttributes.SpecialName;
+			eventName = AddEventNameFor(methodToClone);
+			if (((MemberReference)methodToClone).DeclaringType.Resolve().IsInterface)
+			{
+				eventNameForExplicitInterfaceImplementation = ((MemberReference)((MemberReference)methodToClone).DeclaringType).FullName + "." + eventName;
+			}
+			isAddMethod = true;
+		}
+		else if (methodName.StartsWith("remove_"))
+		{
+			methodAttributes &= ~MethodAttributes.Static;
+			methodAttributes |= MethodAttributes.HideBySig | MethodAttributes.SpecialName;
+			eventName = RemoveEventNameFor(methodToClone);
+			if (((MemberReference)methodToClone).DeclaringType.Resolve().IsInterface)
+			{
+				eventNameForExplicitInterfaceImplementation = ((MemberReference)((MemberReference)methodToClone).DeclaringType).FullName + "." + eventName;
+			}
+			isRemoveMethod = true;
+		}
+		MethodDefinition newMethod = (((MemberReference)methodToClone).IsDefinition && !ignoreMethodToCloneAttributes) ? resolvedMethod : CreateNewMethodDefinition(methodToClone, type, module, methodAttributes);
+		if (isAddMethod)
+		{
+			if (!type.Events.Any((EventDefinition e) => ((MemberReference)e).Name == eventName))
+			{
+				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, methodToClone.ReturnType));
+			}
+			EventDefinition addEvent = type.Events.SingleOrDefault((EventDefinition e) => ((MemberReference)e).Name == eventNameForExplicitInterfaceImplementation);
+			if (addEvent == null)
+			{
+				addEvent = type.Events.Single((EventDefinition e) => ((MemberReference)e).Name == eventName);
+			}
+			addEvent.AddMethod = newMethod;
+		}
+		if (isRemoveMethod)
+		{
+			if (!type.Events.Any((EventDefinition e) => ((MemberReference)e).Name == eventName))
+			{
+				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, methodToClone.ReturnType));
+			}
+			EventDefinition removeEvent = type.Events.SingleOrDefault((EventDefinition e) => ((MemberReference)e).Name == eventNameForExplicitInterfaceImplementation);
+			if (removeEvent == null)
+			{
+				removeEvent = type.Events.Single((EventDefinition e) => ((MemberReference)e).Name == eventName);
+			}
+			removeEvent.RemoveMethod = newMethod;
+		}
+		if (propertyName != null)
+		{
+			string key = PropertyInfo.GetKey(type, propertyName);
+			PropertyInfo propertyInfo;
+			if (_properties.ContainsKey(key))
+			{
+				propertyInfo = _properties[key];
+			}
+			else
+			{
+				propertyInfo = new PropertyInfo(propertyName, type);
+				_properties.Add(key, propertyInfo);
+			}
+			if (isGetter)
+			{
+				propertyInfo.Get = newMethod;
+			}
+			else
+			{
+				propertyInfo.Set = newMethod;
+			}
+		}
+		return newMethod;
+	}
+
+	private MethodDefinition CreateNewMethodDefinition(MethodReference methodToClone, TypeDefinition typeToStub, ModuleDefinition module, MethodAttributes attrs)
+	{
+		MethodDefinition methodDefinition = new MethodDefinition(((MemberReference)methodToClone).Name, attrs, methodToClone.ReturnType);
+		foreach (GenericParameter genericParameter in methodToClone.GenericParameters)
+		{
+			((MethodReference)methodDefinition).GenericParameters.Add(new GenericParameter((IGenericParameterProvider)methodDefinition));
+		}
+		typeToStub.Methods.Add(methodDefinition);
+		foreach (ParameterDefinition parameter in methodToClone.Parameters)
+		{
+			((MethodReference)methodDefinition).Parameters.Add(new ParameterDefinition(((ParameterReference)parameter).Name, parameter.Attributes, ImportTypeReferenceFor(((ParameterReference)parameter).ParameterType, module, (IGenericParameterProvider)(object)methodDefinition)));
+		}
+		TypeReference returnType = ImportTypeReferenceFor(methodToClone.ReturnType, module, (IGenericParameterProvider)(object)methodDefinition);
+		((MethodReference)methodDefinition).ReturnType = returnType;
+		return methodDefinition;
+	}
+
+	public static MarshalInfo MarshalInfoFor(NativeType marshalInfoNativeType)
+	{
+		return marshalInfoNativeType switch
+		{
+			NativeType.Array => new ArrayMarshalInfo(), 
+			NativeType.SafeArray => new SafeArrayMarshalInfo(), 
+			NativeType.FixedArray => new FixedArrayMarshalInfo(), 
+			NativeType.FixedSysString => new FixedSysStringMarshalInfo(), 
+			NativeType.CustomMarshaler => new CustomMarshalInfo(), 
+			_ => new MarshalInfo(marshalInfoNativeType), 
+		};
+	}
+
+	public static bool IsInterfaceImplementation(MethodReference interfaceMethod, MethodReference candidate)
+	{
+		if (interfaceMethod.Name != candidate.Name && ((MemberReference)interfaceMethod.DeclaringType).FullName.Replace('/', '.') + "." + interfaceMethod.Name != candidate.Name)
+		{
+			return false;
+		}
+		return MethodSignatureComparer.AreEqual(interfaceMethod, candidate, TypeComparisonMode.Exact);
+	}
+
+	private void GenerateInterfaceImplementations(MethodDefinition newInterfaceMethod, string exceptionTypeName, MissingMethodExceptionMessageFor exceptionMessageFunc)
+	{
+		System.Collections.Generic.IEnumerable<TypeDefinition> allTypes = _assemblies.SelectMany((AssemblyDefinition asm) => asm.MainModule.AllDefinedTypes());
+		foreach (TypeDefinition candidateType in allTypes)
+		{
+			if (candidateType.Interfaces.Any((InterfaceImplementation itf) => TypeReferenceEqualityComparer.AreEqual(itf.InterfaceType, newInterfaceMethod.DeclaringType, TypeComparisonMode.Exact)) && candidateType.Methods.FirstOrDefault((MethodDefinition m) => IsInterfaceImplementation(newInterfaceMethod, m)) == null)
+			{
+				MethodDefinition newDef = SetupNewMethod(candidateType, newInterfaceMethod, ((MemberReference)candidateType).Module, ignoreMethodToCloneAttributes: true);
+				AddThrowStubToMethod(newDef, newInterfaceMethod, ((MemberReference)candidateType).Module, exceptionTypeName, exceptionMessageFunc);
+				newDef.Attributes = newDef.Attributes | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot;
+			}
+		}
+	}
+
+	private void AddThrowStubToMethod(MethodDefinition newDef, MethodReference methodToClone, ModuleDefinition module, string exceptionTypeName, MissingMethodExceptionMessageFor exceptionMessageFunc)
+	{
+		if (IsCustomAttributeConstructor(newDef))
+		{
+			EmitReturnStatementOnly(newDef);
+		}
+		else if (exceptionMessageFunc == null)
+		{
+			CallSingleModuleSpecificThrowMethod(newDef, module, exceptionTypeName);
+		}
+		else
+		{
+			EmitMethodSpecificThrowIntoMethod(newDef, methodToClone, module, exceptionTypeName, exceptionMessageFunc);
+		}
+	}
+
+	private void EmitMethodSpecificThrowIntoMethod(MethodDefinition newDef, MethodReference methodToClone, ModuleDefinition module, string exceptionTypeName, MissingMethodExceptionMessageFor exceptionMessageFunc)
+	{
+		ILProcessor iLProcessor = newDef.Body.GetILProcessor();
+		TypeDefinition exceptionType = GetTypeByName("mscorlib", exceptionTypeName);
+		if (exceptionType == null)
+		{
+			throw new Exception("Unable to resolve " + exceptionTypeName + " in mscorlib.dll");
+		}
+		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[1] { "String" });
+		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Ldstr, exceptionMessageFunc(methodToClone)));
+		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference((MethodReference)(object)method)));
+		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Throw));
+	}
+
+	private void CallSingleModuleSpecificThrowMethod(MethodDefinition newDef, ModuleDefinition module, string exceptionTypeName)
+	{
+		if (!_throwStubMethod.TryGetValue(module, out var value))
+		{
+			value = EmitThrowStubMethod(module, exceptionTypeName);
+			_throwStubMethod[module] = value;
+		}
+		ILProcessor iLProcessor = newDef.Body.GetILProcessor();
+		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Call, (MethodReference)(object)value));
+		EmitReturnStatement(newDef, iLProcessor);
+	}
+
+	private static void EmitReturnStatementOnly(MethodDefinition newDef)
+	{
+		ILProcessor processor = newDef.Body.GetILProcessor();
+		EmitReturnStatement(newDef, processor);
+	}
+
+	private static void EmitReturnStatement(MethodDefinition newDef, ILProcessor processor)
+	{
+		if (((MethodReference)newDef).ReturnType.MetadataType != MetadataType.Void)
+		{
+			if (CecilExtensions.IsValueType(((MethodReference)newDef).ReturnType) || ((MethodReference)newDef).ReturnType.IsGenericParameter)
+			{
+				newDef.Body.Variables.Add(new VariableDefinition(((MethodReference)newDef).ReturnType));
+				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldloca_S, newDef.Body.Variables[0]));
+				newDef.Body.Instructions.Add(processor.Create(OpCodes.Initobj, ((MethodReference)newDef).ReturnType));
+				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldloc_0));
+			}
+			else if (((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Array || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.ByReference || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Object || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Pointer || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.String || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Class)
+			{
+				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldnull));
+			}
+			else
+			{
+				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldc_I4_0));
+			}
+		}
+		newDef.Body.Instructions.Add(processor.Create(OpCodes.Ret));
+	}
+
+	private MethodDefinition EmitThrowStubMethod(ModuleDefinition module, string exceptionTypeName)
+	{
+		TypeDefinition objectType = GetTypeByName("mscorlib", "System.Object");
+		TypeDefinition typeDefinition = new TypeDefinition("Unity", "ThrowStub", TypeAttributes.Sealed, module.ImportReference((TypeReference)objectType));
+		MethodDefinition methodDefinition = new MethodDefinition("ThrowNotSupportedException", MethodAttributes.Public | MethodAttributes.Static, GetTypeByName("mscorlib", "System.Void"));
+		ILProcessor iLProcessor = methodDefinition.Body.GetILProcessor();
+		TypeDefinition exceptionType = GetTypeByName("mscorlib", exceptionTypeName);
+		if (exceptionType == null)
+		{
+			throw new Exception("Unable to resolve " + exceptionTypeName + " in mscorlib.dll");
+		}
+		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[0]);
+		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference((MethodReference)(object)method)));
+		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Throw));
+		typeDefinition.Methods.Add(methodDefinition);
+		module.Types.Add(typeDefinition);
+		return methodDefinition;
+	}
+
+	private TypeReference ImportTypeReferenceFor(TypeReference oldTypeReference, ModuleDefinition module)
+	{
+		return ImportTypeReferenceFor(oldTypeReference, module, null);
+	}
+
+	private TypeReference ImportTypeReferenceFor(TypeReference oldTypeReference, ModuleDefinition module, IGenericParameterProvider context)
+	{
+		if (_createdTypesSet.ContainsKey(oldTypeReference))
+		{
+			return _createdTypesSet[oldTypeReference];
+		}
+		if (oldTypeReference is TypeSpecification)
+		{
+			if (!oldTypeReference.GetElementType().IsGenericParameter)
+			{
+				TypeDefinition typeDefinition = oldTypeReference.Resolve();
+				if (((MemberReference)typeDefinition).Module == module)
+				{
+					return typeDefinition;
+				}
+				return module.ImportReference(oldTypeReference, context);
+			}
+			return oldTypeReference;
+		}
+		if (!oldTypeReference.IsGenericParameter)
+		{
+			TypeDefinition resolvedType = oldTypeReference.Resolve();
+			if (((MemberReference)resolvedType).Module == module)
+			{
+				return resolvedType;
+			}
+			return module.ImportReference(oldTypeReference, context);
+		}
+		return oldTypeReference;
+	}
+
+	private static string MethodNameWithoutExplicitInterfaceName(MethodReference method)
+	{
+		if (((MemberReference)method).IsDefinition && method.Resolve().HasOverrides)
+		{
+			return ((MemberReference)method).Name.Substring(((MemberReference)method).Name.LastIndexOf(".") + 1);
+		}
+		return ((MemberReference)method).Name;
+	}
+
+	private static string AddEventNameFor(MethodReference method)
+	{
+		return EventNameFor(method, "add_".Length);
+	}
+
+	private static string RemoveEventNameFor(MethodReference method)
+	{
+		return EventNameFor(method, "remove_".Length);
+	}
+
+	private static string EventNameFor(MethodReference method, int eventPrefixLength)
+	{
+		if (((MemberReference)method).IsDefinition)
+		{
+			MethodDefinition methodDefinition = method.Resolve();
+			if (methodDefinition.HasOverrides)
+			{
+				string name = MethodNameWithoutExplicitInterfaceName(method);
+				foreach (MethodReference @override in methodDefinition.Overrides)
+				{
+					if (((MemberReference)@override).Name == name)
+					{
+						return ((MemberReference)((MemberReference)@override).DeclaringType).FullName + "." + name.Substring(eventPrefixLength);
+					}
+				}
+			}
+		}
+		return ((MemberReference)method).Name.Substring(eventPrefixLength);
+	}
+}

@@ -1,0 +1,10 @@
+namespace AlreTro.Steps
+{
+    public class BuildDependencyGraphForNativeStep : BaseUnityStep
+    {
+        protected override void Process()
+        {
+            Context.DependencyGraph?.BuildGraphForUnityNative();
+        }
+    }
+}

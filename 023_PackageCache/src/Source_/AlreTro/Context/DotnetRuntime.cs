@@ -1,0 +1,9 @@
+namespace AlreTro
+{
+    public enum DotnetRuntime
+    {
+        Undefined,
+        Il2Cpp,
+        Mono,
+    }
+}

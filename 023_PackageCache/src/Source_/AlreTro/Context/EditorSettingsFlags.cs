@@ -1,0 +1,12 @@
+using System;
+
+namespace AlreTro
+{
+    [Flags]
+    public enum EditorSettingsFlags
+    {
+        None = 0,
+        AllowDebugging  = 1 << 1,
+        Development     = 1 << 2
+    }
+}

@@ -1,0 +1,19 @@
+namespace AlreTro
+{
+    public enum Feature
+    {
+        All,
+        EmptyNonReturningMethodRemoval,
+        EmptyScopeRemoval,
+        UnreachableBranchRemoval,
+        PlatformFixing,
+        ArchitectureFixing,
+        Inlining,
+        InlineGetters,
+        InlineSetters,
+        ConstantCompareReduction,
+        CleanupStrandedUnusedStores,
+        CleanupEmptyBranches,
+        CleanupUnusedLocals
+    }
+}

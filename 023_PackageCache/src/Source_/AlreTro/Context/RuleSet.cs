@@ -1,0 +1,9 @@
+namespace AlreTro
+{
+    public enum RuleSet
+    {
+        Conservative,
+        Aggressive,
+        Experimental
+    }
+}

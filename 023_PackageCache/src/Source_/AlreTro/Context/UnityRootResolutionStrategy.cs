@@ -1,0 +1,10 @@
+namespace AlreTro
+{
+    public enum UnityRootResolutionStrategy
+    {
+        UltraConservative,
+        LessConservative,
+        RootMonoBehaviours,
+        TypesInScenes
+    }
+}
