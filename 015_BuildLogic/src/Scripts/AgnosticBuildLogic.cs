@@ -13,79 +13,6 @@ using Bee.Tools;
 
 namespace Unity.IL2CPP.Bee.BuildLogic
 {
-    static class ObjectsAsAPI
-    {
-        public static IEnumerable<NPath> ExtractInputFilesFromAttributesIn(params object[] optionsGraphRoots)
-        {
-            foreach (var optionsGraph in optionsGraphRoots.Where(o => o != null))
-            {
-                foreach (var (field, fieldType, value, containingObject) in OptionObjectsGraph.GetValuesFromGraph(optionsGraph))
-                {
-                    var attribute = field.GetCustomAttribute<IsPathAttribute>();
-                    if (attribute == null || value == null)
-                        continue;
-
-                    switch (attribute.Kind)
-                    {
-                        case PathKind.Input:
-                            foreach (var path in ExtractPathsFromValue(value, field))
-                                yield return path;
-                            break;
-                        case PathKind.InputDirectory:
-                            foreach (var path in ExtractPathsFromValue(value, field))
-                            foreach (var psf in path.Files(false))
-                                yield return psf;
-                            break;
-                    }
-                }
-            }
-        }
-
-        static IEnumerable<NPath> ExtractPathsFromValue(object value, MemberInfo field)
-        {
-            switch (value)
-            {
-                case IEnumerable<string> multi:
-                    foreach (var element in multi)
-                        yield return element;
-                    yield break;
-                case string single:
-                    yield return single;
-                    yield break;
-                default:
-                    throw new InvalidOperationException($"Unexpected type {value.GetType()} on field {field.Name}");
-            }
-        }
-
-
-        public static (NPath[] input, NPath[] output) ExtractTargetsFromAttributesIn(params object[] optionsGraphRoots)
-        {
-            var inputs = new List<NPath>();
-            var outputs = new List<NPath>();
-            foreach (var optionsGraph in optionsGraphRoots)
-            {
-                foreach (var (field, fieldType, value, containingObject) in OptionObjectsGraph.GetValuesFromGraph(optionsGraph))
-                {
-                    var attribute = field.GetCustomAttribute<IsPathAttribute>();
-                    if (attribute == null || value == null)
-                        continue;
-
-                    switch (attribute.Kind)
-                    {
-                        case PathKind.InputOutputFile:
-                            inputs.Add(ExtractPathsFromValue(value, field));
-                            break;
-                        case PathKind.OutputFile:
-                            outputs.Add(ExtractPathsFromValue(value, field));
-                            break;
-                    }
-                }
-            }
-
-            return (inputs.ToArray(), outputs.ToArray());
-        }
-    }
-
     public abstract class PlatformBuildLogic
     {
         public abstract Platform Platform { get; }
@@ -94,7 +21,20 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         public abstract void ConfigureReusableNativePrograms(ReusableNativePrograms reusableNativePrograms);
         public abstract WarningAndPolicy[] WarningPoliciesFor(CompilationRequestConfiguration config);
 
-        public abstract ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath, NPath sysRootPath = null);
+        public virtual ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath, NPath sysRootPath = null, bool targetIsSimulator = false) =>
+            throw new ToolchainNotFoundException($"{GetType().Name} has no toolchain for {architecture}");
+
+        public virtual ToolChain PinnedToolchainFor(Architecture architecture, NPath il2cpp_deps) =>
+            throw new ToolchainNotFoundException($"{GetType().Name} has no pinned toolchain for {architecture}");
+
+        public static PlatformBuildLogic GetPlatformBuildLogic(string platformName, EnvironmentData environmentData)
+        {
+            switch (platformName)
+            {
+                case "Linux": return new Linux.LinuxBuildLogic(environmentData);
+                default: throw new ArgumentException("Unknown platform: " + platformName);
+            }
+        }
 
         protected EnvironmentData EnvironmentData { get; }
 
@@ -122,8 +62,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
 
         protected virtual NPath GetBaseLibLibraryFolderForConfig(NativeProgramConfiguration config)
         {
-            return BaseLibConfigForProgramConfig(config) + "_" + config.ToolChain.LegacyPlatformIdentifier;
+            return BaseLibConfigForProgramConfig(config) + "_" + Il2CppBaselibPlatformNameFor((CompilationRequestConfiguration)config);
         }
+
+        protected virtual string Il2CppBaselibPlatformNameFor(CompilationRequestConfiguration config) => config.ToolChain.LegacyPlatformIdentifier;
 
         protected virtual PrecompiledLibrary[] GetBaseLibLibrariesForBaselibDirPath(NPath baseLibDir, NativeProgramConfiguration configuration)
         {
@@ -139,6 +81,11 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         }
 
         public Func<CompilationRequestConfiguration, bool> ForMyPlatform { get; }
+        public Func<CompilationRequestConfiguration, bool> ForTestPackageOnMyPlatform => npc => ForMyPlatform(npc) && npc.CompilationSettings.BuildPackageForTesting;
+
+        public virtual ILibrary BoehmGCLibraryFor(CompilationRequestConfiguration config) => null;
+        public virtual NPath PlatformDistributionDirectoryFor(CompilationRequestConfiguration config) => null;
+        public virtual AppPackage ConfigureAppPackage(AppPackage appPackage, BuildLogic.ConversionResultNativeProgram conv) => appPackage;
 
         // here be convenience accessors
 
@@ -159,8 +106,26 @@ namespace Unity.IL2CPP.Bee.BuildLogic
 
         public virtual BuiltNativeProgram PostProcessBuiltNativeProgram(BuiltNativeProgram builtNativeProgram, ConversionRequest conv, CompilationRequestConfiguration config)
         {
-            return builtNativeProgram;
+            if (!config.SettingsForConversionAndCompilation.GenerateUsymFile)
+                return builtNativeProgram;
+
+            // the usym file goes into OutputDirectoryForUsym, which UsymtoolHelper takes from the executable's path
+            var executablePath = OutputDirectoryForUsym(builtNativeProgram, conv, config).Combine(builtNativeProgram.Path.FileName);
+            var generateUsymFile = new UsymtoolHelper(EnvironmentData, config.SettingsForConversionAndCompilation, executablePath, SymbolFileForUsymFrom(builtNativeProgram), conv.Generatedcppdir);
+            Backend.Current.AddAction(
+                "GenerateUsymfile",
+                generateUsymFile.Outputs,
+                generateUsymFile.Inputs,
+                CommandQuoting.ShellQuote(generateUsymFile.Path),
+                generateUsymFile.Args);
+
+            return builtNativeProgram.WithDeployables(new[] { new DeployableFile(generateUsymFile.UsymfilePath) });
         }
+
+        protected virtual NPath SymbolFileForUsymFrom(BuiltNativeProgram builtNativeProgram) =>
+            throw new NotSupportedException($"{GetType().Name} can not generate a usym file");
+
+        protected virtual NPath OutputDirectoryForUsym(BuiltNativeProgram builtNativeProgram, ConversionRequest conv, CompilationRequestConfiguration config) => builtNativeProgram.Path.Parent;
 
         public virtual int DebuggerFixedPort => 56000;
     }

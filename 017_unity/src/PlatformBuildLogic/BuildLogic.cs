@@ -32,7 +32,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         NPath TinyLibIl2CppDirectory => $"{Il2CppDistributionDirectory}/{EnvironmentData.TinyLibIl2CppDirectory}";
         NPath BdwgcDirectory => $"{Il2CppDistributionDirectory}/{EnvironmentData.BdwgcDirectory}";
 
-        public BuildLogic(EnvironmentData environmentData, PlatformBuildLogic[] platformBuildLogics)
+        public BuildLogic(EnvironmentData environmentData, params PlatformBuildLogic[] platformBuildLogics)
         {
             EnvironmentData = environmentData;
             PlatformBuildLogics = platformBuildLogics;
@@ -516,6 +516,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             var conversionResult = SetupConversion(conversionRequest, settingsForConversionAndCompilation, additionalArgs);
             return NativeProgramsForConversionResults(conversionResult, programname);
         }
+
+        public ConversionResultNativeProgram NativeProgramsForConversionResults(ConversionResult conversionResult, CompilationRequest compilationRequest, Func<string> programName) => NativeProgramsForConversionResults(conversionResult, programName());
 
         public ConversionResultNativeProgram NativeProgramsForConversionResults(ConversionResult conversionResult, string programname)
         {

@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Bee.NativeProgramSupport;
 
 namespace NiceIO
 {
-    public class NPath : IEquatable<NPath>
+    public class NPath : IEquatable<NPath>, ILibrary
     {
         readonly string _path;
 
@@ -92,6 +93,8 @@ namespace NiceIO
 
         public NPath MakeAbsolute(NPath basePath) => IsRelative ? basePath.Combine(_path) : this;
 
+        public NPath RelativeTo(NPath basePath) => new NPath(Path.GetRelativePath(basePath.OnDisk, OnDisk));
+
         public bool HasExtension(params string[] extensions) =>
             extensions.Any(e => string.Equals(Extension, e.TrimStart('.'), StringComparison.OrdinalIgnoreCase));
 
@@ -166,5 +169,7 @@ namespace NiceIO
         public static NPath ToNPath(this string path) => path == null ? null : new NPath(path);
 
         public static string AggregateWithNewLine(this IEnumerable<NPath> paths) => string.Join(Environment.NewLine, paths);
+
+        public static string AggregateWithSpace(this IEnumerable<string> values) => string.Join(" ", values);
     }
 }

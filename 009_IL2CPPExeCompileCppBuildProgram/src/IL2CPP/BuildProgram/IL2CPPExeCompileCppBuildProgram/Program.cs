@@ -3,7 +3,6 @@ using System.Linq;
 using Bee.Core;
 using Bee.Core.Stevedore;
 using Bee.NativeProgramSupport;
-using Bee.Stevedore.Program;
 using Bee.Toolchain.Emscripten;
 using NiceIO;
 using Unity.IL2CPP.Api;
@@ -37,7 +36,7 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
                 var compilationRequest = inputData.CompilationRequest;
                 var conversionRequest = inputData.ConversionRequest;
 
-                var platformBuildLogic = string.IsNullOrEmpty(compilationRequest.Platform) || inputData.Mode == Data.Mode.SimpleConvert
+                var platformBuildLogic = string.IsNullOrEmpty(compilationRequest.Platform) || inputData.Mode == Data.Mode.ConvertAndCompileThroughOldBuildcode
                     ? (PlatformBuildLogic)new PlatformAgnosticBuildLogic(inputData.EnvironmentData)
                     : PlatformBuildLogic.GetPlatformBuildLogic(compilationRequest.Platform, inputData.EnvironmentData);
 
@@ -49,20 +48,20 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
 
                 switch (inputData.Mode)
                 {
-                    case Data.Mode.ConvertOnly:
-                    case Data.Mode.ConvertAndCompile:
+                    case Data.Mode.OnlyConvert:
+                    case Data.Mode.ConvertAndCompileThroughNativeProgram:
                         conversionResult = buildLogic.SetupConversion(conversionRequest, inputData.SettingsForConversionAndCompilation, null);
                         Backend.Current.AddAliasDependency(FinalProgramAlias, conversionResult.GeneratedCpp.Files.First());
-                        if (inputData.Mode == Data.Mode.ConvertOnly)
+                        if (inputData.Mode == Data.Mode.OnlyConvert)
                             return;
 
                         conversionResultNativeProgram = buildLogic.NativeProgramsForConversionResults(conversionResult, compilationRequest, programName: () => new NPath(compilationRequest.Outputpath).FileNameWithoutExtension);
                         break;
-                    case Data.Mode.SimpleConvert:
+                    case Data.Mode.ConvertAndCompileThroughOldBuildcode:
                         var simpleConversionResultNativeProgram = buildLogic.SetupConversionAndOldCompilation(conversionRequest, compilationRequest, inputData.SettingsForConversionAndCompilation);
                         Backend.Current.AddAliasDependency(FinalProgramAlias, simpleConversionResultNativeProgram);
                         return;
-                    case Data.Mode.CompileOnly:
+                    case Data.Mode.OnlyCompileThroughNativeProgram:
                         using (TinyProfiler.Section("SetupConversion"))
                         {
                             conversionResult = ConversionResult.ConversionResultReadFromDisk(conversionRequest.Generatedcppdir, inputData.SettingsForConversionAndCompilation.DataFolder, conversionRequest.SymbolsFolder);

@@ -9,8 +9,6 @@ using Bee.Toolchain.Linux;
 using Bee.Tools;
 using NiceIO;
 using Unity.IL2CPP.Api;
-using Unity.IL2CPP.Building;
-using Unity.IL2CPP.CommandLineOptions;
 
 namespace Unity.IL2CPP.Bee.BuildLogic.Linux
 {
@@ -37,6 +35,34 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Linux
         public override void ConfigureGeneratedCodeProgram(NativeProgram generatedCodeProgram)
         {
             // no special configuration necessary
+        }
+
+        public override void ApplySettingsValidForAllPrograms(NativeProgram program)
+        {
+            base.ApplySettingsValidForAllPrograms(program);
+            program.CompilerSettings().Add(
+                ForMyPlatform,
+                c => c.WithCppLanguageVersion(CppLanguageVersion.Cpp14).WithDefines("_GNU_SOURCE", "LINUX", "__STDC_FORMAT_MACROS")
+            );
+
+            program.DynamicLinkerSettings().Add(
+                ForMyPlatform,
+                l => l.WithCustomFlags_workaround("-Wl,--export-dynamic")
+            );
+
+            program.DynamicLinkerSettingsForLinux().Add(
+                ForMyPlatform,
+                l => l.WithSplitOutStrippedSymbols(false).WithPutDebugSymbolsNextToExecutable(false)
+            );
+        }
+
+        public override void ConfigureReusableNativePrograms(ReusableNativePrograms reusableNativePrograms)
+        {
+            foreach (var reusableProgram in new[] { reusableNativePrograms.BigLibIL2CPP, reusableNativePrograms.TinyLibIL2CPP})
+            {
+                reusableProgram.Libraries.Add(ForMyPlatform, new SystemLibrary("dl"));
+                reusableProgram.Libraries.Add(ForMyPlatform, new SystemLibrary("pthread"));
+            }
         }
 
         public override WarningAndPolicy[] WarningPoliciesFor(CompilationRequestConfiguration config)

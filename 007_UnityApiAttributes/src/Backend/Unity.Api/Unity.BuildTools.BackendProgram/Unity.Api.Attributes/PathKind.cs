@@ -20,6 +20,10 @@ namespace Unity.Api.Attributes
         OutputFile,
         OutputDirectory,
         NeitherInputNorOutput,
-        ExplicitlyHandledInBuildCode
+        ExplicitlyHandledInBuildCode,
+        File = InputFile,
+        Directory = DirectoryWithInputFiles,
+        Output = OutputFile,
+        ExtraOutputFile = OutputDirectory
     }
 }

@@ -3,7 +3,6 @@ using Bee.Core;
 using Bee.NativeProgramSupport;
 using Bee.Tools;
 using Bee.Toolchain.GNU;
-using Bee.Toolchain.VisualStudio;
 using Bee.Core.Stevedore;
 using Unity.IL2CPP.Api;
 

@@ -3,7 +3,6 @@ using Bee.NativeProgramSupport;
 using Bee.NativeProgramSupport.Building;
 using Bee.Tools;
 using Bee.Toolchain.GNU;
-using Bee.Toolchain.VisualStudio;
 
 namespace Unity.IL2CPP.Bee.BuildLogic;
 

@@ -1,0 +1,1 @@
+#include "il2cpp-config.h"
