@@ -11,6 +11,9 @@ namespace Bee.Core
     {
         readonly List<(Func<TConfig, bool> Condition, Func<TConfig, IEnumerable<TValue>> Values)> _entries = new List<(Func<TConfig, bool>, Func<TConfig, IEnumerable<TValue>>)>();
 
+        // the values given as such (not produced from a configuration), whatever their condition
+        readonly List<TValue> _values = new List<TValue>();
+
         public void Add(params TValue[] values) => Add(_ => true, values);
 
         public void Add(IEnumerable<TValue> values) => Add(_ => true, values);
@@ -20,6 +23,7 @@ namespace Bee.Core
         public void Add(Func<TConfig, bool> condition, IEnumerable<TValue> values)
         {
             var list = values.ToArray();
+            _values.AddRange(list);
             _entries.Add((condition, _ => list));
         }
 
@@ -32,6 +36,14 @@ namespace Bee.Core
         public void Add(Func<TConfig, bool> condition, Func<TConfig, IEnumerable<TValue>> valuesProducer) => _entries.Add((condition, valuesProducer));
 
         public IEnumerable<TValue> For(TConfig config) => _entries.Where(e => e.Condition(config)).SelectMany(e => e.Values(config)).ToArray();
+
+        public IEnumerable<TValue> ForAny() => _values.ToArray();
+
+        public void CopyTo(CollectionWithConditions<TValue, TConfig> other)
+        {
+            other._entries.AddRange(_entries);
+            other._values.AddRange(_values);
+        }
 
         IEnumerator IEnumerable.GetEnumerator() => _entries.GetEnumerator();
     }

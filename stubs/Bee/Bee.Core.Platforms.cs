@@ -4,6 +4,8 @@ namespace Bee.Core
 {
     public abstract record Platform
     {
+        public static Platform Windows { get; } = new WindowsPlatform();
+
         public abstract string Name { get; }
     }
 
@@ -35,6 +37,8 @@ namespace Bee.Core
         public static Architecture Arm64 { get; } = new Arm64Architecture();
 
         public abstract string Name { get; }
+
+        public string DisplayName => Name;
 
         public bool IsArm64 => this is Arm64Architecture;
 

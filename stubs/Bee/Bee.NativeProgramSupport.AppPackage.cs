@@ -38,11 +38,13 @@ namespace Bee.NativeProgramSupport
 
         public CollectionWithConditions<IDeployable, AppPackageConfiguration> DataFiles { get; } = new CollectionWithConditions<IDeployable, AppPackageConfiguration>();
 
+        public CollectionWithConditions<IDeployable, AppPackageConfiguration> RawFiles { get; } = new CollectionWithConditions<IDeployable, AppPackageConfiguration>();
+
         public BuiltAppPackage Setup(NPath directory, AppPackageConfiguration config)
         {
             var packageDirectory = config.Format.DirectoryFor(directory, Name.For(config));
             var files = NativeEntryPoint.For(config).FilesToDeploy
-                .Concat(DataFiles.For(config).SelectMany(d => d.FilesToDeploy))
+                .Concat(DataFiles.For(config).Concat(RawFiles.For(config)).SelectMany(d => d.FilesToDeploy))
                 .GroupBy(f => f.Destination)
                 .Select(g => CopyTool.Instance().Setup(packageDirectory.Combine(g.Key), g.First().File));
             return new BuiltAppPackage(files.ToArray());

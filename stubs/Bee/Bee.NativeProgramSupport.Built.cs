@@ -17,10 +17,28 @@ namespace Bee.NativeProgramSupport
     public class DeployableFile : IDeployable
     {
         readonly NPath _path;
+        readonly NPath _relativeDeployPath;
 
-        public DeployableFile(NPath path) => _path = path;
+        public DeployableFile(NPath path, NPath relativeDeployPath = null)
+        {
+            _path = path;
+            _relativeDeployPath = relativeDeployPath ?? _path.FileName;
+        }
 
-        public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy => new[] { (_path, (NPath)_path.FileName) };
+        public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy => new[] { (_path, _relativeDeployPath) };
+    }
+
+    public class DeployablesCollection<T> : IEnumerable<T> where T : IDeployable
+    {
+        readonly List<T> _items = new List<T>();
+
+        public void Add(T item) => _items.Add(item);
+
+        public void Add(IEnumerable<T> items) => _items.AddRange(items);
+
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public record LibraryDependencies
@@ -47,7 +65,7 @@ namespace Bee.NativeProgramSupport
 
         public BuiltNativeProgram WithDeployables(IDeployable[] deployables) => this with { Deployables = Deployables.Concat(deployables).ToArray() };
 
-        public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy =>
+        public virtual IEnumerable<(NPath File, NPath Destination)> FilesToDeploy =>
             Deployables.Concat(LibraryDependencies.Deployables).Prepend(Symbols).Where(d => d != null)
                 .SelectMany(d => d.FilesToDeploy)
                 .Prepend((Path, (NPath)Path.FileName));

@@ -12,6 +12,8 @@ namespace Bee.NativeProgramSupport
 
         public Architecture Architecture { get; }
 
+        public virtual Version Version => null;
+
         public abstract Platform Platform { get; }
 
         public abstract NPath Path { get; }

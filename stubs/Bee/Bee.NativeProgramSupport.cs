@@ -25,7 +25,7 @@ namespace Bee.NativeProgramSupport
             ToolChain = toolChain;
         }
 
-        public CodeGen CodeGen { get; }
+        public CodeGen CodeGen { get; private set; }
 
         public CodeGen Config => CodeGen;
 
@@ -34,6 +34,14 @@ namespace Bee.NativeProgramSupport
         public Platform Platform => ToolChain.Platform;
 
         public string Identifier => $"{ToolChain.LegacyPlatformIdentifier}_{CodeGen}".ToLowerInvariant();
+
+        // the same configuration (of the same kind) with another code generation
+        public NativeProgramConfiguration WithCodeGen(CodeGen codeGen)
+        {
+            var configuration = (NativeProgramConfiguration)MemberwiseClone();
+            configuration.CodeGen = codeGen;
+            return configuration;
+        }
     }
 
     public abstract class ArtifactLocationPolicy
@@ -52,7 +60,8 @@ namespace Bee.NativeProgramSupport
     public enum NativeProgramLibraryBuildMode
     {
         Static,
-        Dynamic
+        Dynamic,
+        DynamicOnly
     }
 
     public class NativeProgramAsLibrary : ILibrary
@@ -62,6 +71,9 @@ namespace Bee.NativeProgramSupport
         public NativeProgram Program { get; }
 
         public NativeProgramLibraryBuildMode BuildMode { get; set; }
+
+        // the configuration the library is built in, from the one of the program that links it
+        public Func<NativeProgramConfiguration, NativeProgramConfiguration> ConfigurationCustomizationCallback { get; set; }
     }
 
     public class NativeProgram
@@ -86,6 +98,7 @@ namespace Bee.NativeProgramSupport
         public ValueWithConditions<bool, NativeProgramConfiguration> RTTI { get; } = new ValueWithConditions<bool, NativeProgramConfiguration>();
         public ValueWithConditions<bool, NativeProgramConfiguration> SupportLeafInputCaching { get; } = new ValueWithConditions<bool, NativeProgramConfiguration>();
         public ValueWithConditions<string, NativeProgramConfiguration> OutputName { get; } = new ValueWithConditions<string, NativeProgramConfiguration>();
+        public PerFilePchs PerFilePchs { get; } = new PerFilePchs();
 
         // compiler and linker settings customizations of all kinds, in the order they were added
         internal List<(Type SettingsType, Func<NativeProgramConfiguration, bool> Condition, Func<NativeProgramConfiguration, object, object> Customize)> Customizations { get; } =
@@ -118,10 +131,12 @@ namespace Bee.NativeProgramSupport
                 .SelectMany(s => s.DirectoryExists() ? s.Files(CompilableExtensions, recurse: true) : new[] { s })
                 .Where(s => s.HasExtension(CompilableExtensions))
                 .Distinct();
+            var pchs = PerFilePchs.Entries.For(config).ToArray();
             var objects = sources.Select(source =>
             {
                 var objectFile = Backend.Current.ArtifactsPath.Combine(policy.ForObjectFile(source, toolChain.ObjectFileExtension));
-                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), compiler.CommandLineFor(source, objectFile).ToArray());
+                var pch = pchs.LastOrDefault(p => p.Sources.Contains(source)).Header;
+                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), (compiler with { Pch = pch }).CommandLineFor(source, objectFile).ToArray());
                 return objectFile;
             }).ToArray();
 
@@ -155,7 +170,8 @@ namespace Bee.NativeProgramSupport
             {
                 case NativeProgramAsLibrary programAsLibrary:
                     var format = programAsLibrary.BuildMode == NativeProgramLibraryBuildMode.Static ? config.ToolChain.StaticLibraryFormat : config.ToolChain.DynamicLibraryFormat;
-                    return (PrecompiledLibrary)programAsLibrary.Program.SetupSpecificConfiguration(config, format, null);
+                    var libraryConfig = programAsLibrary.ConfigurationCustomizationCallback?.Invoke(config) ?? config;
+                    return (PrecompiledLibrary)programAsLibrary.Program.SetupSpecificConfiguration(libraryConfig, format, null);
                 case NPath path:
                     return new StaticLibrary(path);
                 default:
@@ -175,8 +191,20 @@ namespace Bee.NativeProgramSupport
 
         internal SettingsCustomizations(NativeProgram program) => _program = program;
 
+        public SettingsCustomizations<TSettings> Customize => this;
+
+        public void Add(Func<TSettings, TSettings> customizer) => Add(_ => true, (_, settings) => customizer(settings));
+
         public void Add(Func<NativeProgramConfiguration, bool> condition, Func<NativeProgramConfiguration, TSettings, TSettings> customizer) =>
             _program.Customizations.Add((typeof(TSettings), condition, (config, settings) => customizer(config, (TSettings)settings)));
+    }
+
+    // precompiled headers, each forced into the sources it is given for
+    public class PerFilePchs
+    {
+        internal CollectionWithConditions<(NPath Header, NPath[] Sources), NativeProgramConfiguration> Entries { get; } = new CollectionWithConditions<(NPath, NPath[]), NativeProgramConfiguration>();
+
+        public void Add(Func<NativeProgramConfiguration, bool> condition, NPath header, params NPath[] sources) => Entries.Add(condition, (header, sources));
     }
 
     public class FreezableList<T> : IEnumerable<T>

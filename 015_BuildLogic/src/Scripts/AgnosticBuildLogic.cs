@@ -32,6 +32,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             switch (platformName)
             {
                 case "Linux": return new Linux.LinuxBuildLogic(environmentData);
+                case "WindowsDesktop": return new WindowsDesktop.WindowsDesktopBuildLogic(environmentData);
+                case "UniversalWindows": return new UniversalWindows.UWPBuildLogic(environmentData);
                 default: throw new ArgumentException("Unknown platform: " + platformName);
             }
         }

@@ -6,8 +6,6 @@ using Bee.NativeProgramSupport;
 using Bee.NativeProgramSupport.Building;
 using Bee.Toolchain.VisualStudio;
 using NiceIO;
-using Unity.BuildSystem.NativeProgramSupport;
-using Unity.BuildTools;
 
 namespace Unity.IL2CPP.Bee.BuildLogic
 {
@@ -15,9 +13,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic
     {
         NativeProgramAsLibrary LackeyLibrary { get; }
 
-        protected static bool IsWindowsExecutable(NativeProgramConfiguration npc) => npc.CompilationSettings.OutputFileExtension == npc.ToolChain.ExecutableFormat.Extension;
-        protected static bool IsWindowsDll(NativeProgramConfiguration npc) => npc.CompilationSettings.OutputFileExtension == npc.ToolChain.DynamicLibraryFormat.Extension;
-        protected static bool GenerateUSymFile(NativeProgramConfiguration npc) => npc.SettingsForConversionAndCompilation.GenerateUsymFile;
+        protected static bool IsWindowsExecutable(NativeProgramConfiguration npc) => ((CompilationRequestConfiguration)npc).CompilationSettings.OutputFileExtension == npc.ToolChain.ExecutableFormat.Extension;
+        protected static bool IsWindowsDll(NativeProgramConfiguration npc) => ((CompilationRequestConfiguration)npc).CompilationSettings.OutputFileExtension == npc.ToolChain.DynamicLibraryFormat.Extension;
+        protected static bool GenerateUSymFile(NativeProgramConfiguration npc) => ((CompilationRequestConfiguration)npc).SettingsForConversionAndCompilation.GenerateUsymFile;
 
 
         protected MsvcBasedPlatformBuildLogic(Unity.IL2CPP.Api.EnvironmentData environmentData) : base(environmentData)
@@ -98,10 +96,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 c => ForMyPlatform(c),
                 s => s.WithWarningPolicies(s.WarningPolicies.Concat(new[]
                 {
-                    new WarningAndPolicy("4244", WarningPolicy.Silence),
-                    new WarningAndPolicy("4267", WarningPolicy.Silence),
-                    new WarningAndPolicy("4047", WarningPolicy.Silence),
-                    new WarningAndPolicy("4197", WarningPolicy.Silence),
+                    new WarningAndPolicy("4244", WarningPolicy.Silent),
+                    new WarningAndPolicy("4267", WarningPolicy.Silent),
+                    new WarningAndPolicy("4047", WarningPolicy.Silent),
+                    new WarningAndPolicy("4197", WarningPolicy.Silent),
                 }).ToArray()));
 
 
@@ -161,7 +159,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 "4200", // nonstandard extension used : zero-sized array in struct/union
                 "4834", // discarding return value of function with 'nodiscard' attribute
                 "4722", // destructor never returns, potential memory leak
-            }.Select(s => new WarningAndPolicy(s, WarningPolicy.Silence)).ToArray();
+            }.Select(s => new WarningAndPolicy(s, WarningPolicy.Silent)).ToArray();
 				
         protected override PrecompiledLibrary[] GetBaseLibLibrariesForBaselibDirPath(NPath baseLibDir, NativeProgramConfiguration config)
         {

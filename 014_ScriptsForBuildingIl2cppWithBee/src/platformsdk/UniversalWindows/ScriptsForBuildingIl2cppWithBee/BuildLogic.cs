@@ -87,14 +87,14 @@ namespace Unity.IL2CPP.Bee.BuildLogic.UniversalWindows
                 generatedCodeProgram.IncludeDirectories.Add(ForMyPlatform, IsWindowsExecutable, Il2cppPlatformDirectory);
         }
 
-        protected override AppPackage ConfigureAppPackage(AppPackage appPackage, ConversionResultNativeProgram conv)
+        public override AppPackage ConfigureAppPackage(AppPackage appPackage, BuildLogic.ConversionResultNativeProgram conv)
         {
             appPackage = base.ConfigureAppPackage(appPackage, conv);
 
             if (Il2cppPlatformDirectory.DirectoryExists())
             {
                 appPackage.RawFiles.Add(
-                    c => ForMyPlatform(c) && IsWindowsExecutable(c.NativeProgramConfiguration),
+                    c => ForMyPlatform(c.CompilationRequestConfiguration) && IsWindowsExecutable(c.NativeProgramConfiguration),
                     c =>
                     {
                         var uwpSettings = new UWPAppXManifestSettings("IL2CPP.WinRT.Tests")

@@ -1,0 +1,1 @@
+// stands in for the WinRT support headers of the UWP test programs
