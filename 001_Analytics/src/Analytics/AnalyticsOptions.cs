@@ -1,3 +1,4 @@
+using Unity.Api.Attributes;
 using Unity.Options;
 
 namespace Analytics

@@ -1,4 +1,6 @@
+using Analytics.Api.Output;
 using NiceIO;
+using Unity.TinyProfiling;
 
 namespace Analytics
 {
@@ -10,14 +12,21 @@ namespace Analytics
             var files = IBP.DefaultBuildPipelineFileProvider.CreateFromProjectDirectory(projectDirectory);
 
             Run(new DriverContext(options, files, projectDirectory));
+            if (options.ProfilerReport)
+                TinyProfiler.WriteTo(options.ProfilerOutputFile ?? AnalyticsOptions.DefaultProfileOutputFileName);
         }
 
         public static void Run(DriverContext context)
         {
             
-            var data = context.Files.CreateDataProvider(context);
-            var output = Aggregator.Aggregate(context, data);
-            Writer.Write(output, context.Options.OutputPath);
+            IBP.IBuildPipelineDataProvider data;
+            using (TinyProfiler.Section("Load files"))
+                data = context.Files.CreateDataProvider(context);
+            AnalyticsOutput output;
+            using (TinyProfiler.Section("Aggregate"))
+                output = Aggregator.Aggregate(context, data);
+            using (TinyProfiler.Section("Write"))
+                Writer.Write(output, context.Options.OutputPath);
         }
     }
 

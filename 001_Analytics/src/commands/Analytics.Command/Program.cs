@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Analytics;
+using Unity.Api.Attributes;
 using Unity.Options;
 
 class Program

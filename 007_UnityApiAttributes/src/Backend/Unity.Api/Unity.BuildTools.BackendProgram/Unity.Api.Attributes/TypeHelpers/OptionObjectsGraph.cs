@@ -81,7 +81,7 @@ namespace Unity.Api.Attributes
             return type.CustomAttributes.Any(c => c.AttributeType == typeof(ContainsOptionsAttribute));
         }
 
-        private static string OptionNameFor(string memberName)
+        internal static string OptionNameFor(string memberName)
         {
             var builder = new StringBuilder(memberName.Length);
             foreach (var c in memberName)

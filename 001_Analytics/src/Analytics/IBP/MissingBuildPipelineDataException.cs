@@ -1,0 +1,11 @@
+using System;
+
+namespace Analytics.IBP
+{
+    public class MissingBuildPipelineDataException : Exception
+    {
+        public MissingBuildPipelineDataException(string message) : base(message)
+        {
+        }
+    }
+}

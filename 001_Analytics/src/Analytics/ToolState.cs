@@ -1,0 +1,9 @@
+namespace Analytics
+{
+    public enum ToolState
+    {
+        NotUsed,
+        UsedButNotRan,
+        Ran
+    }
+}
