@@ -10,6 +10,8 @@ namespace Bee.Core
     public class CollectionWithConditions<TValue, TConfig> : IEnumerable
     {
         readonly List<(Func<TConfig, bool> Condition, Func<TConfig, IEnumerable<TValue>> Values)> _entries = new List<(Func<TConfig, bool>, Func<TConfig, IEnumerable<TValue>>)>();
+        // the values added as they are, without a producer: known for any configuration
+        readonly List<TValue> _fixedValues = new List<TValue>();
 
         public void Add(params TValue[] values) => Add(_ => true, values);
 
@@ -21,6 +23,7 @@ namespace Bee.Core
         {
             var list = values.ToArray();
             _entries.Add((condition, _ => list));
+            _fixedValues.AddRange(list);
         }
 
         public void Add(Func<TConfig, TValue> valueProducer) => Add(_ => true, valueProducer);
@@ -32,6 +35,14 @@ namespace Bee.Core
         public void Add(Func<TConfig, bool> condition, Func<TConfig, IEnumerable<TValue>> valuesProducer) => _entries.Add((condition, valuesProducer));
 
         public IEnumerable<TValue> For(TConfig config) => _entries.Where(e => e.Condition(config)).SelectMany(e => e.Values(config)).ToArray();
+
+        public IEnumerable<TValue> ForAny() => _fixedValues.Distinct().ToArray();
+
+        public void CopyTo(CollectionWithConditions<TValue, TConfig> other)
+        {
+            other._entries.AddRange(_entries);
+            other._fixedValues.AddRange(_fixedValues);
+        }
 
         IEnumerator IEnumerable.GetEnumerator() => _entries.GetEnumerator();
     }

@@ -5,6 +5,8 @@ namespace Bee.Core
     public abstract record Platform
     {
         public abstract string Name { get; }
+
+        public static Platform Mac { get; } = new MacOSXPlatform();
     }
 
     public record MacOSXPlatform : Platform
@@ -36,7 +38,11 @@ namespace Bee.Core
 
         public abstract string Name { get; }
 
+        public string DisplayName => Name;
+
         public bool IsArm64 => this is Arm64Architecture;
+
+        public bool IsX64 => this is x64Architecture;
 
         public override string ToString() => Name;
     }

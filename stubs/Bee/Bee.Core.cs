@@ -54,7 +54,8 @@ namespace Bee.Core
 
     public enum CachingMode
     {
-        Default
+        Default,
+        MakeNonRepositoryDirectoryContentHaveTimestampBasedDigest
     }
 
     public class Backend
@@ -119,6 +120,10 @@ namespace Bee.Core
                 (targetDirectories ?? Array.Empty<NPath>()).Select(d => d.ToString()).ToArray()));
         }
 
+        // an action that writes the given text into the file
+        internal void AddWriteTextAction(NPath file, string contents) =>
+            _nodes.Add(new Node($"WriteText {file}", "WriteText", "", Array.Empty<string>(), new[] { file.ToString() }, Array.Empty<string>(), contents));
+
         internal void WriteGraph(NPath file)
         {
             var graph = new
@@ -132,7 +137,8 @@ namespace Bee.Core
             File.WriteAllText(file.MakeAbsolute(), JsonSerializer.Serialize(graph, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         }
 
-        record Node(string Annotation, string ActionName, string CommandLine, string[] Inputs, string[] Outputs, string[] TargetDirectories);
+        record Node(string Annotation, string ActionName, string CommandLine, string[] Inputs, string[] Outputs, string[] TargetDirectories,
+            [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string WriteTextFilePayload = null);
     }
 
     public static class HostPlatform

@@ -64,6 +64,9 @@ namespace Bee.NativeProgramSupport
         public static T WithDefines<T>(this T settings, params string[] defines) where T : CLikeCompilerSettings =>
             (T)((CLikeCompilerSettings)settings with { Defines = settings.Defines.Concat(defines).ToArray() });
 
+        public static T WithIncludeDirectories<T>(this T settings, params NPath[] includeDirectories) where T : CLikeCompilerSettings =>
+            (T)((CLikeCompilerSettings)settings with { IncludeDirectories = settings.IncludeDirectories.Concat(includeDirectories).ToArray() });
+
         public static T WithWarningPolicies<T>(this T settings, WarningAndPolicy[] warningPolicies) where T : CLikeCompilerSettings =>
             (T)((CLikeCompilerSettings)settings with { WarningPolicies = warningPolicies });
 

@@ -20,6 +20,8 @@ namespace Bee.NativeProgramSupport
 
         public virtual NPath SysRoot => null;
 
+        public virtual bool TargetsSimulator => false;
+
         public abstract NPath CppCompilerPath { get; }
 
         public abstract NPath StaticLinkerPath { get; }

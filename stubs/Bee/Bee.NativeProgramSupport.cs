@@ -86,6 +86,7 @@ namespace Bee.NativeProgramSupport
         public ValueWithConditions<bool, NativeProgramConfiguration> RTTI { get; } = new ValueWithConditions<bool, NativeProgramConfiguration>();
         public ValueWithConditions<bool, NativeProgramConfiguration> SupportLeafInputCaching { get; } = new ValueWithConditions<bool, NativeProgramConfiguration>();
         public ValueWithConditions<string, NativeProgramConfiguration> OutputName { get; } = new ValueWithConditions<string, NativeProgramConfiguration>();
+        public PerFilePchs PerFilePchs { get; } = new PerFilePchs();
 
         // compiler and linker settings customizations of all kinds, in the order they were added
         internal List<(Type SettingsType, Func<NativeProgramConfiguration, bool> Condition, Func<NativeProgramConfiguration, object, object> Customize)> Customizations { get; } =
@@ -121,7 +122,7 @@ namespace Bee.NativeProgramSupport
             var objects = sources.Select(source =>
             {
                 var objectFile = Backend.Current.ArtifactsPath.Combine(policy.ForObjectFile(source, toolChain.ObjectFileExtension));
-                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), compiler.CommandLineFor(source, objectFile).ToArray());
+                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), compiler.CommandLineFor(source, objectFile).Concat(PerFilePchs.FlagsFor(config, source)).ToArray());
                 return objectFile;
             }).ToArray();
 
@@ -163,20 +164,44 @@ namespace Bee.NativeProgramSupport
             }
         }
 
-        T Customized<T>(T settings, NativeProgramConfiguration config) =>
-            (T)Customizations
-                .Where(c => c.SettingsType.IsInstanceOfType(settings) && c.Condition(config))
-                .Aggregate((object)settings, (current, c) => c.Customize(config, current));
+        T Customized<T>(T settings, NativeProgramConfiguration config) => new SettingsCustomizations<T>(Customizations).For(settings, config);
     }
 
     public class SettingsCustomizations<TSettings>
     {
-        readonly NativeProgram _program;
+        readonly List<(Type SettingsType, Func<NativeProgramConfiguration, bool> Condition, Func<NativeProgramConfiguration, object, object> Customize)> _customizations;
 
-        internal SettingsCustomizations(NativeProgram program) => _program = program;
+        internal SettingsCustomizations(NativeProgram program) : this(program.Customizations)
+        {
+        }
+
+        internal SettingsCustomizations() => _customizations = new();
+
+        internal SettingsCustomizations(List<(Type, Func<NativeProgramConfiguration, bool>, Func<NativeProgramConfiguration, object, object>)> customizations) => _customizations = customizations;
 
         public void Add(Func<NativeProgramConfiguration, bool> condition, Func<NativeProgramConfiguration, TSettings, TSettings> customizer) =>
-            _program.Customizations.Add((typeof(TSettings), condition, (config, settings) => customizer(config, (TSettings)settings)));
+            _customizations.Add((typeof(TSettings), condition, (config, settings) => customizer(config, (TSettings)settings)));
+
+        // the settings after every customization of their kind whose condition holds, in the order they were added
+        internal TSettings For(TSettings settings, NativeProgramConfiguration config) =>
+            (TSettings)_customizations
+                .Where(c => c.SettingsType.IsInstanceOfType(settings) && c.Condition(config))
+                .Aggregate((object)settings, (current, c) => c.Customize(config, current));
+    }
+
+    // precompiled headers, each for the sources it is given: a source compiles with the last one whose conditions hold
+    public class PerFilePchs
+    {
+        readonly List<(Func<NativeProgramConfiguration, bool> Condition, NPath Pch, NPath[] Sources)> _entries = new List<(Func<NativeProgramConfiguration, bool>, NPath, NPath[])>();
+
+        public void Add<TConfig>(Func<TConfig, bool> condition1, Func<TConfig, bool> condition2, NPath pch, params NPath[] sources) where TConfig : NativeProgramConfiguration =>
+            _entries.Add((c => c is TConfig config && condition1(config) && condition2(config), pch, sources));
+
+        internal IEnumerable<string> FlagsFor(NativeProgramConfiguration config, NPath source)
+        {
+            var pch = _entries.LastOrDefault(e => e.Sources.Contains(source) && e.Condition(config)).Pch;
+            return pch == null ? Array.Empty<string>() : new[] { "-include", pch.InQuotes() };
+        }
     }
 
     public class FreezableList<T> : IEnumerable<T>

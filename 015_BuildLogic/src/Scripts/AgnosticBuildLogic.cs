@@ -32,6 +32,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             switch (platformName)
             {
                 case "Linux": return new Linux.LinuxBuildLogic(environmentData);
+                case "MacOSX": return new MacOSX.MacOSXBuildLogic(environmentData);
+                case "iOS": return new iOS.iOSBuildLogic(environmentData);
+                case "tvOS": return new iOS.AppleTVBuildLogic(environmentData);
+                case "VisionOS": return new VisionOS.VisionOSBuildLogic(environmentData);
                 default: throw new ArgumentException("Unknown platform: " + platformName);
             }
         }

@@ -11,7 +11,12 @@ namespace Unity.IL2CPP.Api
         Debug,
         Release,
         ForceOptimize,
-        FastDev
+        FastDev,
+        ASan,
+        UBSan,
+        TSan,
+        Sanitised,
+        SanitisedNonDevelopment
     }
 
     [ContainsOptions]

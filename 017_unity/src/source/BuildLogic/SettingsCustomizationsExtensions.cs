@@ -21,5 +21,15 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         {
             self.Add(npc => condition((CompilationRequestConfiguration)npc), (npc, settings) => customizer((CompilationRequestConfiguration)npc, settings));
         }
+
+        public static void Add<TSettings>(this SettingsCustomizations<TSettings> self, Func<CompilationRequestConfiguration, bool> condition1, Func<CompilationRequestConfiguration, bool> condition2, Func<TSettings, TSettings> customizer)
+        {
+            self.Add(c => condition1(c) && condition2(c), customizer);
+        }
+
+        public static void Add<TSettings>(this SettingsCustomizations<TSettings> self, Func<CompilationRequestConfiguration, bool> condition1, Func<CompilationRequestConfiguration, bool> condition2, Func<CompilationRequestConfiguration, TSettings, TSettings> customizer)
+        {
+            self.Add(c => condition1(c) && condition2(c), customizer);
+        }
     }
 }

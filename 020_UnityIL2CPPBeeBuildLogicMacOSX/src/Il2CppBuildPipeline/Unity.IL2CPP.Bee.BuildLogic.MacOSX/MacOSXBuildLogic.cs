@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Bee.CSharpSupport;
 using Bee.Core;
 using Bee.NativeProgramSupport;
 using Bee.Toolchain.LLVM;
@@ -11,7 +10,6 @@ using Bee.Toolchain.Xcode;
 using NiceIO;
 using Unity.IL2CPP.Api;
 using Unity.IL2CPP.Bee.BuildLogic;
-using Unity.IL2CPP.Building;
 
 namespace Unity.IL2CPP.Bee.BuildLogic.MacOSX
 {
@@ -50,17 +48,17 @@ public class MacOSXBuildLogic : ClangBasedPlatformBuildLogic
     {
         base.ApplySettingsValidForAllPrograms(program);
 
-        program.CompilerSettingsForClang().Customize(ForMyPlatform, IsSanitizerEnabled, (config, compiler) =>
+        program.CompilerSettingsForClang().Add(ForMyPlatform, IsSanitizerEnabled, (config, compiler) =>
         {
             compiler = compiler.WithSanitizerAbortOnFirstError(true);
             switch (config.CompilationSettings.Configuration)
             {
-                case BuildConfiguration.UBSan:
-                    return compiler.WithSanitizers(Sanitizer.Undefined);
+                case BuildConfiguration.TSan:
+                    return compiler.WithSanitizers(Sanitizer.Thread);
                 case BuildConfiguration.ASan:
                     return compiler.WithSanitizers(Sanitizer.Address).WithDefines("IL2CPP_SANITIZE_ADDRESS=1");
-                case BuildConfiguration.TSan:
-                    return compiler.WithSanitizers(Sanitizer.Thread).WithCustomFlags("-fno-sanitize=function",
+                case BuildConfiguration.UBSan:
+                    return compiler.WithSanitizers(Sanitizer.Undefined).WithCustomFlags("-fno-sanitize=function",
                         "-fno-sanitize=vptr",
                         "-fno-sanitize=float-cast-overflow",
                         "-fno-sanitize=null",
@@ -71,7 +69,7 @@ public class MacOSXBuildLogic : ClangBasedPlatformBuildLogic
         });
         
         
-        program.CompilerSettings().Customize(ForMyPlatform, c => c.SettingsForConversionAndCompilation.GoogleBenchmark, c => c.WithIncludeDirectories(GoogleBenchmarkDirectory + "/include"));
+        program.CompilerSettings().Add(ForMyPlatform, c => c.SettingsForConversionAndCompilation.GoogleBenchmark, c => c.WithIncludeDirectories(GoogleBenchmarkDirectory + "/include"));
     }
 
     public override void ConfigureGeneratedCodeProgram(NativeProgram generatedCodeProgram)
@@ -156,7 +154,7 @@ public class MacOSXBuildLogic : ClangBasedPlatformBuildLogic
             throw new ToolchainNotFoundException(errors.ToString());
         }
         
-        var sdkIdentifier = XcodePlatformSdk.Identifier.macOS;
+        var sdkIdentifier = XcodePlatformSdk.Identifier.MacOSX;
         var sdkLocator = XcodePlatformSdk.LocatorFor(sdkIdentifier);
         var sdk = sdkLocator.ScanForSystemInstalledSdks(xcodeInstall).FirstOrDefault(s => s.Version >= platformSdkMinVersion);
 
@@ -191,7 +189,7 @@ public class MacOSXBuildLogic : ClangBasedPlatformBuildLogic
     public override ToolChain PinnedToolchainFor(Architecture architecture, NPath il2cpp_deps)
     {
         return new MacIl2CppToolchain(new MacSdk(XcodeInstallationLocator.SystemInstallationFromPath($"{il2cpp_deps}/ios-tvos-toolchain/Xcode.app"),
-            XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.macOS).SystemInstallationFromPath($"{il2cpp_deps}/mac-toolchain-11_1/MacOSX11.1.sdk"), architecture), "10.12");
+            XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.MacOSX).SystemInstallationFromPath($"{il2cpp_deps}/mac-toolchain-11_1/MacOSX11.1.sdk"), architecture), "10.12");
     }
 
     CLikeCompilerSettings Customize(CLikeCompilerSettings c)

@@ -62,15 +62,15 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
                 compiler = compiler.WithSanitizerAbortOnFirstError(true);
                 switch (config.CompilationSettings.Configuration)
                 {
-                    case BuildConfiguration.Debug:
+                    case BuildConfiguration.TSan:
                         return compiler.WithSanitizers(Sanitizer.Thread);
-                    case BuildConfiguration.Basic:
+                    case BuildConfiguration.ASan:
                         return compiler
                             .WithSanitizers(Sanitizer.Address)
                             .WithDefines("IL2CPP_SANITIZE_ADDRESS=1");
-                    case BuildConfiguration.Master:
+                    case BuildConfiguration.UBSan:
                         return compiler
-                            .WithSanitizers(Sanitizer.UndefinedBehaviour)
+                            .WithSanitizers(Sanitizer.Undefined)
                             .WithCustomFlags("-fno-sanitize=function",
                                 "-fno-sanitize=vptr",
                                 "-fno-sanitize=float-cast-overflow",
@@ -117,7 +117,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
                 });
         }
 
-        protected override AppPackage ConfigureAppPackage(AppPackage appPackage, BuildLogic.ConversionResultNativeProgram conv)
+        public override AppPackage ConfigureAppPackage(AppPackage appPackage, BuildLogic.ConversionResultNativeProgram conv)
         {
             var testBundleId = Environment.GetEnvironmentVariable("UNITY_IL2CPP_INTEGRATION_TESTS_BUNDLE_ID") ?? "com.unity.IL2CPPTest";
             appPackage.ManifestSettings.Add(ForTestPackageOnMyPlatform,
@@ -132,9 +132,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
         }
 
         public virtual Func<CompilationRequestConfiguration, bool> IsSanitizerEnabled => settings =>
-            settings.CompilationSettings.Configuration == BuildConfiguration.Basic ||
-            settings.CompilationSettings.Configuration == BuildConfiguration.Debug ||
-            settings.CompilationSettings.Configuration == BuildConfiguration.Master;
+            settings.CompilationSettings.Configuration == BuildConfiguration.ASan ||
+            settings.CompilationSettings.Configuration == BuildConfiguration.TSan ||
+            settings.CompilationSettings.Configuration == BuildConfiguration.UBSan;
 
         protected static string SystemRequirementsFor(Version xcodeMinVersion, Version platformSdkMinVersion, Architecture architecture)
         {

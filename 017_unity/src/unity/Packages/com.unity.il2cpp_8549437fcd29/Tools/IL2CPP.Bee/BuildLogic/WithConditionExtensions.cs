@@ -70,6 +70,16 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             Add(self, (CompilationRequestConfiguration c) => condition1(c) && condition2(c), values);
         }
 
+        public static void Add<TValue>(this CollectionWithConditions<TValue, NativeProgramConfiguration> self, Func<CompilationRequestConfiguration, bool> condition, IEnumerable<TValue> values)
+        {
+            self.Add(npc => condition((CompilationRequestConfiguration)npc), values);
+        }
+
+        public static void Add<TValue>(this CollectionWithConditions<TValue, NativeProgramConfiguration> self, Func<CompilationRequestConfiguration, bool> condition1, Func<CompilationRequestConfiguration, bool> condition2, IEnumerable<TValue> values)
+        {
+            Add(self, (CompilationRequestConfiguration c) => condition1(c) && condition2(c), values);
+        }
+
         public static void Add<TValue>(this CollectionWithConditions<TValue, NativeProgramConfiguration> self, Func<CompilationRequestConfiguration, bool> condition, Func<CompilationRequestConfiguration, TValue> valueProducer)
         {
             self.Add(npc => condition((CompilationRequestConfiguration)npc), npc => valueProducer((CompilationRequestConfiguration)npc));
