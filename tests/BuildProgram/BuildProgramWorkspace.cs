@@ -85,7 +85,7 @@ namespace Tests
         public void Dispose() => Directory.Delete(Root, true);
     }
 
-    public record Node(string Annotation, string ActionName, string CommandLine, string[] Inputs, string[] Outputs, string[] TargetDirectories);
+    public record Node(string Annotation, string ActionName, string CommandLine, string[] Inputs, string[] Outputs, string[] TargetDirectories, string WriteTextFilePayload = null);
 
     public record Graph(Node[] Nodes, Dictionary<string, string[]> Aliases)
     {
