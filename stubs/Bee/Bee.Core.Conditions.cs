@@ -10,9 +10,8 @@ namespace Bee.Core
     public class CollectionWithConditions<TValue, TConfig> : IEnumerable
     {
         readonly List<(Func<TConfig, bool> Condition, Func<TConfig, IEnumerable<TValue>> Values)> _entries = new List<(Func<TConfig, bool>, Func<TConfig, IEnumerable<TValue>>)>();
-
-        // the values given as such (not produced from a configuration), whatever their condition
-        readonly List<TValue> _values = new List<TValue>();
+        // the values added as they are, without a producer: known for any configuration
+        readonly List<TValue> _fixedValues = new List<TValue>();
 
         public void Add(params TValue[] values) => Add(_ => true, values);
 
@@ -23,8 +22,8 @@ namespace Bee.Core
         public void Add(Func<TConfig, bool> condition, IEnumerable<TValue> values)
         {
             var list = values.ToArray();
-            _values.AddRange(list);
             _entries.Add((condition, _ => list));
+            _fixedValues.AddRange(list);
         }
 
         public void Add(Func<TConfig, TValue> valueProducer) => Add(_ => true, valueProducer);
@@ -37,12 +36,12 @@ namespace Bee.Core
 
         public IEnumerable<TValue> For(TConfig config) => _entries.Where(e => e.Condition(config)).SelectMany(e => e.Values(config)).ToArray();
 
-        public IEnumerable<TValue> ForAny() => _values.ToArray();
+        public IEnumerable<TValue> ForAny() => _fixedValues.Distinct().ToArray();
 
         public void CopyTo(CollectionWithConditions<TValue, TConfig> other)
         {
             other._entries.AddRange(_entries);
-            other._values.AddRange(_values);
+            other._fixedValues.AddRange(_fixedValues);
         }
 
         IEnumerator IEnumerable.GetEnumerator() => _entries.GetEnumerator();

@@ -4,9 +4,11 @@ namespace Bee.Core
 {
     public abstract record Platform
     {
-        public static Platform Windows { get; } = new WindowsPlatform();
-
         public abstract string Name { get; }
+
+        public static Platform Mac { get; } = new MacOSXPlatform();
+
+        public static Platform Windows { get; } = new WindowsPlatform();
     }
 
     public record MacOSXPlatform : Platform
@@ -41,6 +43,8 @@ namespace Bee.Core
         public string DisplayName => Name;
 
         public bool IsArm64 => this is Arm64Architecture;
+
+        public bool IsX64 => this is x64Architecture;
 
         public override string ToString() => Name;
     }

@@ -50,10 +50,10 @@ namespace Bee.NativeProgramSupport
 
         internal bool Rtti { get; init; }
 
-        // the precompiled header of the source being compiled
-        internal NPath Pch { get; init; }
-
         internal abstract IEnumerable<string> CommandLineFor(NPath source, NPath objectFile);
+
+        // the flags that use a source's precompiled header
+        internal virtual IEnumerable<string> PchFlagsFor(NPath pch) => pch == null ? Array.Empty<string>() : new[] { "-include", pch.InQuotes() };
     }
 
     public static class CLikeCompilerSettingsExtensions

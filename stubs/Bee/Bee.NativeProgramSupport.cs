@@ -131,12 +131,10 @@ namespace Bee.NativeProgramSupport
                 .SelectMany(s => s.DirectoryExists() ? s.Files(CompilableExtensions, recurse: true) : new[] { s })
                 .Where(s => s.HasExtension(CompilableExtensions))
                 .Distinct();
-            var pchs = PerFilePchs.Entries.For(config).ToArray();
             var objects = sources.Select(source =>
             {
                 var objectFile = Backend.Current.ArtifactsPath.Combine(policy.ForObjectFile(source, toolChain.ObjectFileExtension));
-                var pch = pchs.LastOrDefault(p => p.Sources.Contains(source)).Header;
-                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), (compiler with { Pch = pch }).CommandLineFor(source, objectFile).ToArray());
+                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), compiler.CommandLineFor(source, objectFile).Concat(compiler.PchFlagsFor(PerFilePchs.PchFor(config, source))).ToArray());
                 return objectFile;
             }).ToArray();
 
@@ -179,32 +177,44 @@ namespace Bee.NativeProgramSupport
             }
         }
 
-        T Customized<T>(T settings, NativeProgramConfiguration config) =>
-            (T)Customizations
-                .Where(c => c.SettingsType.IsInstanceOfType(settings) && c.Condition(config))
-                .Aggregate((object)settings, (current, c) => c.Customize(config, current));
+        T Customized<T>(T settings, NativeProgramConfiguration config) => new SettingsCustomizations<T>(Customizations).For(settings, config);
     }
 
     public class SettingsCustomizations<TSettings>
     {
-        readonly NativeProgram _program;
+        readonly List<(Type SettingsType, Func<NativeProgramConfiguration, bool> Condition, Func<NativeProgramConfiguration, object, object> Customize)> _customizations;
 
-        internal SettingsCustomizations(NativeProgram program) => _program = program;
+        internal SettingsCustomizations(NativeProgram program) : this(program.Customizations)
+        {
+        }
+
+        internal SettingsCustomizations() => _customizations = new();
+
+        internal SettingsCustomizations(List<(Type, Func<NativeProgramConfiguration, bool>, Func<NativeProgramConfiguration, object, object>)> customizations) => _customizations = customizations;
 
         public SettingsCustomizations<TSettings> Customize => this;
 
         public void Add(Func<TSettings, TSettings> customizer) => Add(_ => true, (_, settings) => customizer(settings));
 
         public void Add(Func<NativeProgramConfiguration, bool> condition, Func<NativeProgramConfiguration, TSettings, TSettings> customizer) =>
-            _program.Customizations.Add((typeof(TSettings), condition, (config, settings) => customizer(config, (TSettings)settings)));
+            _customizations.Add((typeof(TSettings), condition, (config, settings) => customizer(config, (TSettings)settings)));
+
+        // the settings after every customization of their kind whose condition holds, in the order they were added
+        internal TSettings For(TSettings settings, NativeProgramConfiguration config) =>
+            (TSettings)_customizations
+                .Where(c => c.SettingsType.IsInstanceOfType(settings) && c.Condition(config))
+                .Aggregate((object)settings, (current, c) => c.Customize(config, current));
     }
 
-    // precompiled headers, each forced into the sources it is given for
+    // precompiled headers, each for the sources it is given: a source compiles with the last one whose conditions hold
     public class PerFilePchs
     {
-        internal CollectionWithConditions<(NPath Header, NPath[] Sources), NativeProgramConfiguration> Entries { get; } = new CollectionWithConditions<(NPath, NPath[]), NativeProgramConfiguration>();
+        readonly List<(Func<NativeProgramConfiguration, bool> Condition, NPath Pch, NPath[] Sources)> _entries = new List<(Func<NativeProgramConfiguration, bool>, NPath, NPath[])>();
 
-        public void Add(Func<NativeProgramConfiguration, bool> condition, NPath header, params NPath[] sources) => Entries.Add(condition, (header, sources));
+        public void Add<TConfig>(Func<TConfig, bool> condition1, Func<TConfig, bool> condition2, NPath pch, params NPath[] sources) where TConfig : NativeProgramConfiguration =>
+            _entries.Add((c => c is TConfig config && condition1(config) && condition2(config), pch, sources));
+
+        internal NPath PchFor(NativeProgramConfiguration config, NPath source) => _entries.LastOrDefault(e => e.Sources.Contains(source) && e.Condition(config)).Pch;
     }
 
     public class FreezableList<T> : IEnumerable<T>

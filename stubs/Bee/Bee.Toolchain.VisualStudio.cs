@@ -225,11 +225,11 @@ namespace Bee.Toolchain.VisualStudio
                 yield return $"/wd{warning.Warning}";
             if (WarningsAsErrors)
                 yield return "/WX";
-            if (Pch != null)
-                yield return $"/FI{Pch.InQuotes()} /Yu{Pch.InQuotes()}";
             foreach (var flag in CustomFlags)
                 yield return flag;
         }
+
+        internal override IEnumerable<string> PchFlagsFor(NPath pch) => pch == null ? Array.Empty<string>() : new[] { $"/FI{pch.InQuotes()}", $"/Yu{pch.InQuotes()}" };
     }
 
     public record MsvcDynamicLinker : DynamicLinker

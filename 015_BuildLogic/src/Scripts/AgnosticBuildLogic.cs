@@ -34,6 +34,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 case "Linux": return new Linux.LinuxBuildLogic(environmentData);
                 case "WindowsDesktop": return new WindowsDesktop.WindowsDesktopBuildLogic(environmentData);
                 case "UniversalWindows": return new UniversalWindows.UWPBuildLogic(environmentData);
+                case "MacOSX": return new MacOSX.MacOSXBuildLogic(environmentData);
+                case "iOS": return new iOS.iOSBuildLogic(environmentData);
+                case "tvOS": return new iOS.AppleTVBuildLogic(environmentData);
+                case "VisionOS": return new VisionOS.VisionOSBuildLogic(environmentData);
                 default: throw new ArgumentException("Unknown platform: " + platformName);
             }
         }
