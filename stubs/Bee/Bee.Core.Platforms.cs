@@ -44,6 +44,10 @@ namespace Bee.Core
 
         public bool IsX64 => this is x64Architecture;
 
+        public bool IsX86 => this is x86Architecture;
+
+        public bool IsArmv7 => this is ARMv7Architecture;
+
         public override string ToString() => Name;
     }
 

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -55,7 +56,8 @@ namespace Bee.Core
     public enum CachingMode
     {
         Default,
-        MakeNonRepositoryDirectoryContentHaveTimestampBasedDigest
+        MakeNonRepositoryDirectoryContentHaveTimestampBasedDigest,
+        CacheableLocally
     }
 
     public class Backend
@@ -147,6 +149,9 @@ namespace Bee.Core
 
         public static string Pick(string linux, string mac, string windows) =>
             OperatingSystem.IsWindows() ? windows : OperatingSystem.IsMacOS() ? mac : linux;
+
+        public static string Pick(string linux, string macX64, string macArm64, string windows) =>
+            Pick(linux, RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? macArm64 : macX64, windows);
     }
 
     public class CopyTool

@@ -23,6 +23,20 @@ namespace Bee.NativeProgramSupport
         public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy => new[] { (_path, (NPath)_path.FileName) };
     }
 
+    // deployables deployed together
+    public class DeployablesCollection<T> : IDeployable, IEnumerable<T> where T : IDeployable
+    {
+        readonly List<T> _items = new List<T>();
+
+        public void Add(T item) => _items.Add(item);
+
+        public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy => _items.Where(i => i != null).SelectMany(i => i.FilesToDeploy);
+
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
     public record LibraryDependencies
     {
         // the dynamic libraries that have to be deployed beside the program
@@ -36,6 +50,8 @@ namespace Bee.NativeProgramSupport
         public NPath MainBinary { get; init; }
 
         public NPath Path => MainBinary;
+
+        public NPath[] Paths => new[] { Path };
 
         public IDeployable Symbols { get; set; }
 

@@ -12,7 +12,9 @@ namespace Bee.NativeProgramSupport
     {
         None,
         Medium,
-        Speed
+        Speed,
+        Full,
+        Size
     }
 
     public enum CppLanguageVersion
@@ -50,6 +52,9 @@ namespace Bee.NativeProgramSupport
 
         internal bool Rtti { get; init; }
 
+        // the source being compiled
+        internal NPath Source { get; init; }
+
         internal abstract IEnumerable<string> CommandLineFor(NPath source, NPath objectFile);
     }
 
@@ -75,6 +80,10 @@ namespace Bee.NativeProgramSupport
 
         public static T WithCustomFlags<T>(this T settings, params string[] flags) where T : CLikeCompilerSettings =>
             (T)((CLikeCompilerSettings)settings with { CustomFlags = settings.CustomFlags.Concat(flags).ToArray() });
+
+        // a customization of the compiler settings of the given sources only
+        public static void Add<T>(this SettingsCustomizations<T> customizations, Func<NativeProgramConfiguration, bool> condition, Func<T, T> customizer, params NPath[] sources) where T : CLikeCompilerSettings =>
+            customizations.Add(condition, (_, settings) => sources.Contains(settings.Source) ? customizer(settings) : settings);
     }
 
     public abstract record ObjectFileLinker

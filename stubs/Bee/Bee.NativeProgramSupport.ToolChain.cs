@@ -12,6 +12,8 @@ namespace Bee.NativeProgramSupport
 
         public Architecture Architecture { get; }
 
+        public virtual Version Version => null;
+
         public abstract Platform Platform { get; }
 
         public abstract NPath Path { get; }
@@ -32,6 +34,8 @@ namespace Bee.NativeProgramSupport
     public abstract class ToolChain
     {
         protected ToolChain(Sdk sdk) => Sdk = sdk;
+
+        public static ToolChainStore Store { get; } = new ToolChainStore();
 
         public Sdk Sdk { get; }
 
@@ -60,6 +64,11 @@ namespace Bee.NativeProgramSupport
         public abstract DynamicLinker DynamicLinker { get; }
 
         public abstract StaticLinker StaticLinker { get; }
+    }
+
+    // the toolchains that Bee can download; each toolchain's namespace adds its own
+    public class ToolChainStore
+    {
     }
 
     public abstract class NativeProgramFormat

@@ -96,6 +96,8 @@ namespace Bee.NativeProgramSupport
 
         public SettingsCustomizations<DynamicLinker> DynamicLinkerSettings() => new SettingsCustomizations<DynamicLinker>(this);
 
+        public SettingsCustomizations<StaticLinker> StaticLinkerSettings() => new SettingsCustomizations<StaticLinker>(this);
+
         public BuiltNativeProgram SetupSpecificConfiguration(NativeProgramConfiguration config, NativeProgramFormat format, NPath targetDirectory)
         {
             if (_setUp.TryGetValue((config, format, targetDirectory), out var built))
@@ -106,13 +108,13 @@ namespace Bee.NativeProgramSupport
             var libraries = libraryDependencies.Select(l => LibraryFor(l, config)).ToArray();
             var exportingPrograms = libraryDependencies.OfType<NativeProgramAsLibrary>().SelectMany(l => l.Program.WithPublicDependencies(config)).Prepend(this).Distinct().ToArray();
 
-            var compiler = Customized(toolChain.CppCompilerSettings with
+            var compiler = toolChain.CppCompilerSettings with
             {
                 Defines = Defines.For(config).Concat(exportingPrograms.SelectMany(p => p.PublicDefines.For(config))).Distinct().ToArray(),
                 IncludeDirectories = IncludeDirectories.For(config).Concat(exportingPrograms.SelectMany(p => p.PublicIncludeDirectories.For(config))).Distinct().ToArray(),
                 Exceptions = Exceptions.For(config),
                 Rtti = RTTI.For(config)
-            }, config);
+            };
 
             var policy = ArtifactLocationPolicy.Factory(this, config);
             var sources = Sources.For(config)
@@ -122,7 +124,7 @@ namespace Bee.NativeProgramSupport
             var objects = sources.Select(source =>
             {
                 var objectFile = Backend.Current.ArtifactsPath.Combine(policy.ForObjectFile(source, toolChain.ObjectFileExtension));
-                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), compiler.CommandLineFor(source, objectFile).Concat(PerFilePchs.FlagsFor(config, source)).ToArray());
+                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), Customized(compiler with { Source = source }, config).CommandLineFor(source, objectFile).Concat(PerFilePchs.FlagsFor(config, source)).ToArray());
                 return objectFile;
             }).ToArray();
 
@@ -155,7 +157,8 @@ namespace Bee.NativeProgramSupport
             switch (library)
             {
                 case NativeProgramAsLibrary programAsLibrary:
-                    var format = programAsLibrary.BuildMode == NativeProgramLibraryBuildMode.Static ? config.ToolChain.StaticLibraryFormat : config.ToolChain.DynamicLibraryFormat;
+                    // built as a static library where the toolchain makes no dynamic ones
+                    var format = programAsLibrary.BuildMode == NativeProgramLibraryBuildMode.Static || config.ToolChain.DynamicLibraryFormat == null ? config.ToolChain.StaticLibraryFormat : config.ToolChain.DynamicLibraryFormat;
                     return (PrecompiledLibrary)programAsLibrary.Program.SetupSpecificConfiguration(config, format, null);
                 case NPath path:
                     return new StaticLibrary(path);

@@ -36,6 +36,8 @@ namespace Bee.Toolchain.LLVM
             {
                 OptimizationLevel.None => "-O0",
                 OptimizationLevel.Medium => "-O1",
+                OptimizationLevel.Full => "-O3",
+                OptimizationLevel.Size => "-Os",
                 _ => "-O2"
             };
             if (CppLanguageVersion != null && !source.HasExtension("c"))

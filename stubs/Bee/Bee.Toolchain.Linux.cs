@@ -50,26 +50,13 @@ namespace Bee.Toolchain.Linux
         public override NPath BinPath { get; }
     }
 
-    public class LinuxClangToolchain : ToolChain
+    public class LinuxClangToolchain : ElfToolchain
     {
         public LinuxClangToolchain(LinuxClangSdk sdk) : base(sdk)
         {
-            ExecutableFormat = new ExecutableFormat(this, "");
-            DynamicLibraryFormat = new DynamicLibraryFormat(this, "so");
-            StaticLibraryFormat = new StaticLibraryFormat(this, "a");
         }
 
-        public override NativeProgramFormat ExecutableFormat { get; }
-
-        public override NativeProgramFormat DynamicLibraryFormat { get; }
-
-        public override NativeProgramFormat StaticLibraryFormat { get; }
-
         public override CLikeCompilerSettings CppCompilerSettings => new ClangCompilerSettings { ToolChain = this };
-
-        public override DynamicLinker DynamicLinker => new LdDynamicLinker { ToolChain = this };
-
-        public override StaticLinker StaticLinker => new ArStaticLinker { ToolChain = this };
     }
 
     public static class LinuxNativeProgramExtensions

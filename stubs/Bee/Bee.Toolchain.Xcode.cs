@@ -175,7 +175,7 @@ namespace Bee.Toolchain.Xcode
 
         public XcodePlatformSdk PlatformSdk { get; }
 
-        public virtual Version Version => PlatformSdk.Version;
+        public override Version Version => PlatformSdk.Version;
 
         public virtual bool SupportedOnHostPlatform => true;
 

@@ -1,12 +1,15 @@
 // Stand-in for the Bee build system's Bee.Tools, not rebuilt: hashing, quoting and collection helpers.
 using System.Collections.Generic;
 using System.Linq;
+using NiceIO;
 
 namespace Bee.Tools
 {
     public class KnuthHash
     {
         ulong _value = 3074457345618258791ul;
+
+        public static KnuthHash Create() => new KnuthHash();
 
         public void Add(string value)
         {
@@ -15,6 +18,12 @@ namespace Bee.Tools
                 _value += c;
                 _value *= 3074457345618258799ul;
             }
+        }
+
+        public void Add(IEnumerable<NPath> paths)
+        {
+            foreach (var path in paths)
+                Add(path.ToString());
         }
 
         public string GetStringValue(int length) => _value.ToString("x16").Substring(0, length);

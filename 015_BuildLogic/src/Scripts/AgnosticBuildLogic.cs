@@ -36,6 +36,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 case "iOS": return new iOS.iOSBuildLogic(environmentData);
                 case "tvOS": return new iOS.AppleTVBuildLogic(environmentData);
                 case "VisionOS": return new VisionOS.VisionOSBuildLogic(environmentData);
+                case "Android": return new Android.AndroidBuildLogic(environmentData);
+                case "WebGL": return new WebGL.WebGLBuildLogic(environmentData);
+                case "EmbeddedLinux": return new EmbeddedLinux.EmbeddedLinuxBuildLogic(environmentData);
                 default: throw new ArgumentException("Unknown platform: " + platformName);
             }
         }

@@ -32,6 +32,8 @@ namespace Unity.IL2CPP.Api
         public int DebuggerPort;
         public string RelativeDataPath = "Data";
         public bool BuildPackageForTesting;
+        public bool TargetBitcode;
+        public bool EnableArmPacBti;
 
         // flags separated by white space; a quoted part may hold white space
         public static IEnumerable<string> SplitFlags(string flags) => Regex.Matches(flags, "(\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value);

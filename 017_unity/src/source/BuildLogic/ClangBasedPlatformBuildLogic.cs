@@ -14,6 +14,14 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         {
         }
 
+        public override void ConfigureGeneratedCodeProgram(NativeProgram generatedCodeProgram)
+        {
+        }
+
+        public override void ConfigureReusableNativePrograms(ReusableNativePrograms reusableNativePrograms)
+        {
+        }
+
         public override WarningAndPolicy[] WarningPoliciesFor(CompilationRequestConfiguration config)
         {
             return Array.Empty<WarningAndPolicy>();

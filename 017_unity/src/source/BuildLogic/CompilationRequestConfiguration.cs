@@ -7,6 +7,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
     {
         public CompilationSettings CompilationSettings { get; }
         public SettingsForConversionAndCompilation SettingsForConversionAndCompilation { get; }
+        public string PlatformName => ToolChain.Platform.Name;
 
         public CompilationRequestConfiguration(CompilationSettings compilationSettings, ToolChain toolChain, SettingsForConversionAndCompilation settingsForConversionAndCompilation, bool lumpRuntime)
             : base(BeeCodeGens.For(compilationSettings.Configuration), toolChain, lumpRuntime)

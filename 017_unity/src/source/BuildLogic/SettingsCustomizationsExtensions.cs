@@ -1,5 +1,6 @@
 using System;
 using Bee.NativeProgramSupport;
+using NiceIO;
 
 namespace Unity.IL2CPP.Bee.BuildLogic
 {
@@ -30,6 +31,11 @@ namespace Unity.IL2CPP.Bee.BuildLogic
         public static void Add<TSettings>(this SettingsCustomizations<TSettings> self, Func<CompilationRequestConfiguration, bool> condition1, Func<CompilationRequestConfiguration, bool> condition2, Func<CompilationRequestConfiguration, TSettings, TSettings> customizer)
         {
             self.Add(c => condition1(c) && condition2(c), customizer);
+        }
+
+        public static void Add<TSettings>(this SettingsCustomizations<TSettings> self, Func<CompilationRequestConfiguration, bool> condition, Func<TSettings, TSettings> customizer, params NPath[] sources) where TSettings : CLikeCompilerSettings
+        {
+            CLikeCompilerSettingsExtensions.Add(self, npc => condition((CompilationRequestConfiguration)npc), customizer, sources);
         }
     }
 }
