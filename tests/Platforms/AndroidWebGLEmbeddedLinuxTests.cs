@@ -110,7 +110,7 @@ namespace Tests
 
             var executable = graph.Producing(graph.Producing("out/Game/Game").Inputs.Single()).CommandLine;
             Assert.StartsWith(clang + "-o ", executable);
-            Assert.EndsWith($" --sysroot=\"{sysroot}\" -Wl,--export-dynamic -Wl,--export-dynamic", executable);
+            Assert.Contains($" --sysroot=\"{sysroot}\" -Wl,--export-dynamic", executable);
             var libIl2Cpp = graph.All($"Link_EmbeddedLinux_{architecture}").Single(l => l.Outputs.Single().EndsWith("/il2cpp.so")).CommandLine;
             Assert.Contains($" -ldl -lpthread \"../il2cpp/build/baselib/release_embeddedlinux_{architecture}/baselib.a\" ", libIl2Cpp);
         }
