@@ -28,13 +28,14 @@ namespace Bee.NativeProgramSupport
         public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy => new[] { (_path, _relativeDeployPath) };
     }
 
-    public class DeployablesCollection<T> : IEnumerable<T> where T : IDeployable
+    // deployables deployed together
+    public class DeployablesCollection<T> : IDeployable, IEnumerable<T> where T : IDeployable
     {
         readonly List<T> _items = new List<T>();
 
         public void Add(T item) => _items.Add(item);
 
-        public void Add(IEnumerable<T> items) => _items.AddRange(items);
+        public IEnumerable<(NPath File, NPath Destination)> FilesToDeploy => _items.Where(i => i != null).SelectMany(i => i.FilesToDeploy);
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
 
@@ -54,6 +55,8 @@ namespace Bee.NativeProgramSupport
         public NPath MainBinary { get; init; }
 
         public NPath Path => MainBinary;
+
+        public NPath[] Paths => new[] { Path };
 
         public IDeployable Symbols { get; set; }
 

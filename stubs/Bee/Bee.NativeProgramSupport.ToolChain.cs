@@ -35,6 +35,8 @@ namespace Bee.NativeProgramSupport
     {
         protected ToolChain(Sdk sdk) => Sdk = sdk;
 
+        public static ToolChainStore Store { get; } = new ToolChainStore();
+
         public Sdk Sdk { get; }
 
         public virtual Platform Platform => Sdk.Platform;
@@ -62,6 +64,11 @@ namespace Bee.NativeProgramSupport
         public abstract DynamicLinker DynamicLinker { get; }
 
         public abstract StaticLinker StaticLinker { get; }
+    }
+
+    // the toolchains that Bee can download; each toolchain's namespace adds its own
+    public class ToolChainStore
+    {
     }
 
     public abstract class NativeProgramFormat

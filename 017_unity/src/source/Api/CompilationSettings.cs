@@ -34,6 +34,8 @@ namespace Unity.IL2CPP.Api
         public bool BuildPackageForTesting;
         public string OutputFileExtension;
         public bool DontLinkCrt;
+        public bool TargetBitcode;
+        public bool EnableArmPacBti;
 
         // flags separated by white space; a quoted part may hold white space
         public static IEnumerable<string> SplitFlags(string flags) => Regex.Matches(flags, "(\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value);
