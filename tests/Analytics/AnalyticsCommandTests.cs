@@ -6,7 +6,7 @@ using System.Text.Json;
 using Analytics;
 using Xunit;
 
-namespace Tests.Analytics
+namespace Tests
 {
     // Runs Analytics.Command's Main on a copy of data/analytics/SampleProject.
     public class AnalyticsCommandTests : IDisposable
@@ -66,7 +66,7 @@ namespace Tests.Analytics
         [Theory]
         [InlineData]
         [InlineData("--help")]
-        public void Help_lists_the_options_but_the_hidden_ones(params string[] args)
+        public void Help_ListsTheOptionsButTheHiddenOnes(params string[] args)
         {
             var (exitCode, output) = Run(args);
 
@@ -82,13 +82,13 @@ namespace Tests.Analytics
         [InlineData("Missing required option : --project-directory\n", "--output-path=o", "--build-event-id=1")]
         [InlineData("Missing required option : --output-path\n", "--project-directory=p", "--build-event-id=1")]
         [InlineData("Missing required option : --build-event-id\n", "--project-directory=p", "--output-path=o")]
-        public void Unknown_arguments_and_missing_options_are_named(string expected, params string[] args)
+        public void UnknownArgumentsAndMissingOptions_AreNamed(string expected, params string[] args)
         {
             Assert.Equal((1, expected), Run(args));
         }
 
         [Fact]
-        public void Run_writes_timing_il2cpp_and_linker_tables()
+        public void Run_WritesTimingIl2CppAndLinkerTables()
         {
             Assert.Equal(0, Run(ArgsWith()).exitCode);
 
@@ -110,7 +110,7 @@ namespace Tests.Analytics
         [Theory]
         [InlineData("AlreTro,Il2Cpp,EditorTimedSections", "playerBuildTimingData", "AlreTro.exe,il2cpp.exe")]
         [InlineData("PlayerBuildTiming", "alreTroData,il2cppData", null)]
-        public void Disabled_data_sources_are_left_out(string disabled, string tables, string summary)
+        public void DisabledDataSources_AreLeftOut(string disabled, string tables, string summary)
         {
             Assert.Equal(0, Run(ArgsWith($"--disabled-data-source={disabled}")).exitCode);
 
@@ -123,7 +123,7 @@ namespace Tests.Analytics
         }
 
         [Fact]
-        public void A_tool_that_did_not_run_is_marked_and_one_not_in_the_graph_is_left_out()
+        public void ToolState_ToolThatDidNotRunIsMarkedAndOneNotInTheGraphIsLeftOut()
         {
             Edit("Library/Bee/buildreport.json", "{\"name\":\"il2cpp.exe\"", "{\"name\":\"il2cpp.exe (skipped)\"");
             Edit("Library/Bee/Player.dag.json", "{\"Annotation\":\"AlreTro ", "{\"Annotation\":\"Copy ");
@@ -139,7 +139,7 @@ namespace Tests.Analytics
         [InlineData("Library/Bee/artifacts/il2cppOutput/data/analytics.json", null, "Could not find analytics.json in any of the following directories")]
         [InlineData("Library/Bee/Player.dag.json", "\"Library/Bee/artifacts/UnityLinkerOutput\"]", "Node AlreTro did not have any TargetDirectories values")]
         [InlineData("analytics.json", null, "Expected a file path, but")]
-        public void Missing_data_and_a_directory_as_output_fail_the_run(string file, string targetDirectory, string message)
+        public void MissingDataAndADirectoryAsOutput_FailTheRun(string file, string targetDirectory, string message)
         {
             var path = Path.Combine(_project, file);
             if (targetDirectory != null)
@@ -156,7 +156,7 @@ namespace Tests.Analytics
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void Profiler_report_writes_the_phases_as_chrome_trace(bool report)
+        public void ProfilerReport_WritesThePhasesAsChromeTrace(bool report)
         {
             var profile = Path.Combine(_project, "profile.json");
 
