@@ -1,7 +1,7 @@
 // Stand-in for the Bee build system's native programs (Bee.NativeProgramSupport), not rebuilt. Setting a program
 // up for a configuration evaluates for that configuration what the build code registered (sources, defines,
 // include directories, libraries, compiler and linker settings, in the order they were added) and records one
-// compile action per source and one link action. No compiler or linker is run.
+// compile action per source (or per lump, in a configuration that lumps) and one link action. No compiler or linker is run.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -23,7 +23,10 @@ namespace Bee.NativeProgramSupport
         {
             CodeGen = codeGen;
             ToolChain = toolChain;
+            Lump = lump;
         }
+
+        public bool Lump { get; }
 
         public CodeGen CodeGen { get; private set; }
 
@@ -132,12 +135,24 @@ namespace Bee.NativeProgramSupport
             var sources = Sources.For(config)
                 .SelectMany(s => s.DirectoryExists() ? s.Files(CompilableExtensions, recurse: true) : new[] { s })
                 .Where(s => s.HasExtension(CompilableExtensions))
-                .Distinct();
-            var objects = sources.Select(source =>
+                .Distinct()
+                .ToArray();
+            // in a configuration that lumps, the sources not under a non-lumpable file or folder compile in one lump a folder and extension
+            var nonLumpable = NonLumpableFiles.For(config).ToArray();
+            var lumped = sources.Where(s => config.Lump && !nonLumpable.Any(n => s == n || s.ToString().StartsWith(n + "/"))).ToArray();
+            var compiles = sources.Except(lumped).Select(s => (Source: s, Inputs: new[] { s }))
+                .Concat(lumped.GroupBy(s => s.Parent).SelectMany(folder => folder.GroupBy(s => s.Extension).Select((group, bucket) =>
+                {
+                    var lump = Backend.Current.ArtifactsPath.Combine(policy.ForGeneratedLumpCppFilePath(folder.Key, group.Key, bucket));
+                    Backend.Current.AddWriteTextAction(lump, string.Concat(group.Select(s => $"#include {s.MakeAbsolute().InQuotes()}\n")));
+                    return (Source: lump, Inputs: group.Prepend(lump).ToArray());
+                })));
+            var objects = compiles.Select(compile =>
             {
+                var source = compile.Source;
                 var objectFile = Backend.Current.ArtifactsPath.Combine(policy.ForObjectFile(source, toolChain.ObjectFileExtension));
                 var customized = Customized(compiler with { Source = source }, config);
-                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, new[] { source }, toolChain.Sdk.CppCompilerPath.InQuotes(), customized.CommandLineFor(source, objectFile).Concat(customized.PchFlagsFor(PerFilePchs.PchFor(config, source))).ToArray());
+                Backend.Current.AddAction($"C_{toolChain.ActionName}", new[] { objectFile }, compile.Inputs, toolChain.Sdk.CppCompilerPath.InQuotes(), customized.CommandLineFor(source, objectFile).Concat(customized.PchFlagsFor(PerFilePchs.PchFor(config, source))).ToArray());
                 return objectFile;
             }).ToArray();
 

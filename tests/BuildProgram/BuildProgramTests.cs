@@ -57,8 +57,8 @@ namespace Tests
             var compiles = graph.All("C_Linux_x64");
             Assert.Equal(
                 new[] { "../generated/Game.cpp", "../il2cpp/external/bdwgc/extra/gc.c", "../il2cpp/external/bdwgc/extra/krait_signal_handler.c", "../il2cpp/external/zlib/adler32.c", "../il2cpp/libil2cpp/vm/Runtime.cpp" },
-                compiles.Select(c => c.Inputs.Single()).Order());
-            var generatedCode = compiles.Single(c => c.Inputs.Single() == "../generated/Game.cpp").CommandLine;
+                compiles.Select(c => c.Inputs.Last()).Order());
+            var generatedCode = compiles.Single(c => c.Inputs.Last() == "../generated/Game.cpp").CommandLine;
             Assert.StartsWith("\"../toolchain/bin/clang++\" -c \"../generated/Game.cpp\"", generatedCode);
             Assert.Contains(" -std=c++14 -fexceptions ", generatedCode);
             Assert.Contains(" -D_GNU_SOURCE -DLINUX -D__STDC_FORMAT_MACROS ", generatedCode);
@@ -71,6 +71,27 @@ namespace Tests
             Assert.Contains(" -ldl -lpthread \"../il2cpp/build/baselib/release_linux_x64/baselib.a\" ", libIl2Cpp.CommandLine);
             Assert.Equal(new[] { "../generated/Game.cpp", "out/Game/Game", "out/Game/il2cpp.so", "out/Game/bdwgc.so", "out/Game/zlib.so", "out/Game/Data/Metadata/global-metadata.dat" },
                 graph.Aliases["FinalProgram"]);
+        }
+
+        [Fact]
+        public void ConvertAndCompileThroughNativeProgram_LumpsTheRuntimeSourcesUnlessDisabled()
+        {
+            _workspace.Write("il2cpp/libil2cpp/il2cpp-api.cpp", "");
+            var input = Input("ConvertAndCompileThroughNativeProgram");
+            bool CompiledAlone(Graph graph, string source) => graph.All("C_Linux_x64").Any(c => c.Inputs.SequenceEqual(new[] { source }));
+
+            var lumped = _workspace.Run(input);
+            var lumpCompile = lumped.All("C_Linux_x64").Single(c => c.Inputs.Contains("../il2cpp/libil2cpp/il2cpp-api.cpp"));
+            var lump = lumpCompile.Inputs.First();
+            Assert.Matches(@"^artifacts/\w{4}/\w{12}0\.lump\.cpp$", lump);
+            Assert.Contains($" -c \"{lump}\" ", lumpCompile.CommandLine);
+            Assert.Equal($"#include \"{System.IO.Path.Combine(_workspace.Root, "il2cpp/libil2cpp/il2cpp-api.cpp")}\"\n", lumped.Producing(lump).WriteTextFilePayload);
+            Assert.All(new[] { "../generated/Game.cpp", "../il2cpp/external/zlib/adler32.c", "../il2cpp/external/bdwgc/extra/gc.c" }, s => Assert.True(CompiledAlone(lumped, s), s));
+
+            input["CompilationRequest"]["DisableRuntimeLumping"] = true;
+            var notLumped = _workspace.Run(input);
+            Assert.DoesNotContain(notLumped.Nodes, n => n.Outputs.Any(o => o.EndsWith(".lump.cpp")));
+            Assert.True(CompiledAlone(notLumped, "../il2cpp/libil2cpp/il2cpp-api.cpp"));
         }
 
         [Fact]
@@ -95,7 +116,7 @@ namespace Tests
             var graph = _workspace.Run(Input("OnlyCompileThroughNativeProgram"));
 
             Assert.DoesNotContain(graph.Nodes, n => n.ActionName.StartsWith("IL2CPP"));
-            Assert.Contains(graph.All("C_Linux_x64"), c => c.Inputs.Single() == "../generated/Game.cpp");
+            Assert.Contains(graph.All("C_Linux_x64"), c => c.Inputs.Last() == "../generated/Game.cpp");
             // no data folder given: no metadata in the package
             Assert.Equal(new[] { "out/Game/Game", "out/Game/il2cpp.so", "out/Game/bdwgc.so", "out/Game/zlib.so" }, graph.Aliases["FinalProgram"]);
         }

@@ -45,13 +45,13 @@ namespace Tests
             var graph = _workspace.Run(Input("Android", architecture, "out/Game/libGame.so", "../ndk"));
 
             var compiles = graph.All($"C_Android_{architecture}");
-            var generatedCode = compiles.Single(c => c.Inputs.Single() == "../generated/Game.cpp").CommandLine;
+            var generatedCode = compiles.Single(c => c.Inputs.Last() == "../generated/Game.cpp").CommandLine;
             Assert.StartsWith($"\"../{NdkPrebuilt}/bin/clang++\" --target={target} ", generatedCode);
             Assert.Contains($" -Os -fexceptions -fno-rtti --sysroot=\"../{NdkPrebuilt}/sysroot\" ", generatedCode);
             Assert.EndsWith(" -include \"../il2cpp/libil2cpp/pch/pch-cpp.hpp\"", generatedCode);
             // armv7 builds in arm mode, all but the krait signal handler
-            Assert.Equal(architecture == "armv7", compiles.Single(c => c.Inputs.Single().EndsWith("/krait_signal_handler.c")).CommandLine.Contains(" -mthumb "));
-            Assert.Equal(architecture == "armv7", compiles.Single(c => c.Inputs.Single().EndsWith("/gc.c")).CommandLine.Contains(" -marm "));
+            Assert.Equal(architecture == "armv7", compiles.Single(c => c.Inputs.Last().EndsWith("/krait_signal_handler.c")).CommandLine.Contains(" -mthumb "));
+            Assert.Equal(architecture == "armv7", compiles.Single(c => c.Inputs.Last().EndsWith("/gc.c")).CommandLine.Contains(" -marm "));
 
             var link = graph.All($"Link_Android_{architecture}").Single(l => l.Outputs.Single().EndsWith("/libGame.so"));
             var linked = link.Outputs.Single();
@@ -102,7 +102,7 @@ namespace Tests
             var graph = _workspace.Run(input);
 
             var clang = $"\"{toolChainPath ?? "../il2cpp_deps/llvm-linux-x64"}/bin/clang++\" --target={target} ";
-            var runtime = graph.Nodes.Single(n => n.Inputs.SequenceEqual(new[] { "../il2cpp/libil2cpp/vm/Runtime.cpp" })).CommandLine;
+            var runtime = graph.Nodes.Single(n => n.Inputs.LastOrDefault() == "../il2cpp/libil2cpp/vm/Runtime.cpp").CommandLine;
             Assert.StartsWith(clang + "-funwind-tables -c ", runtime);
             Assert.Contains($" --sysroot=\"{sysroot}\" ", runtime);
             Assert.Contains(" -D_GNU_SOURCE -DLINUX -D__STDC_FORMAT_MACROS -D__linux__ " + define, runtime);

@@ -62,7 +62,7 @@ namespace Tests
         }
 
         static string CompileOfGeneratedCode(Graph graph, string platformAndArchitecture) =>
-            graph.All($"C_{platformAndArchitecture}").Single(c => c.Inputs.Single() == "../generated/Game.cpp").CommandLine;
+            graph.All($"C_{platformAndArchitecture}").Single(c => c.Inputs.Last() == "../generated/Game.cpp").CommandLine;
 
         static string LinkOf(Graph graph, string platformAndArchitecture, string fileName) =>
             graph.All($"Link_{platformAndArchitecture}").Single(l => l.Outputs.Single().EndsWith("/" + fileName)).CommandLine;
@@ -82,7 +82,7 @@ namespace Tests
             Assert.StartsWith($"\"../{IosTvosXcode}/Contents/Developer/Toolchains/XcodeDefault.xctoolchain/usr/bin/clang++\" -target {targetArchitecture}-apple-macos10.12 -c ", generatedCode);
             Assert.Contains(" --sysroot=\"../il2cpp_deps/mac-toolchain-11_1/MacOSX11.1.sdk\" ", generatedCode);
             Assert.EndsWith(" -include \"../il2cpp/libil2cpp/pch/pch-cpp.hpp\"", generatedCode);
-            Assert.Equal(architecture == "x64", graph.All($"C_MacOSX_{architecture}").Any(c => c.Inputs.Single().EndsWith("/utils/mach-support-amd64.c")));
+            Assert.Equal(architecture == "x64", graph.All($"C_MacOSX_{architecture}").Any(c => c.Inputs.Last().EndsWith("/utils/mach-support-amd64.c")));
             Assert.Contains(" -framework Foundation -framework Security -framework CoreFoundation ", LinkOf(graph, $"MacOSX_{architecture}", "il2cpp.dylib"));
             Assert.Contains(" -liconv ", LinkOf(graph, $"MacOSX_{architecture}", "eglib.dylib"));
 
@@ -137,12 +137,12 @@ namespace Tests
 
             var graph = _workspace.Run(input);
 
-            var mainStub = graph.All("C_IOS_arm64").Single(c => c.Inputs.Single() == "../il2cpp/Platforms/IOS/TestEntryPoint/MainStub.mm");
+            var mainStub = graph.All("C_IOS_arm64").Single(c => c.Inputs.Last() == "../il2cpp/Platforms/IOS/TestEntryPoint/MainStub.mm");
             Assert.Contains(" -DIL2CPP_CUSTOM_NATIVE_ENTRYPOINT ", mainStub.CommandLine);
             var executable = graph.Producing(graph.Producing("out/Game.app/Game").Inputs.Single());
             Assert.Contains(mainStub.Outputs.Single(), executable.Inputs);
             Assert.Contains(" -framework UIKit -framework Foundation ", executable.CommandLine);
-            Assert.Contains("<key>CFBundleIdentifier</key>\n    <string>com.unity.IL2CPPTest</string>", graph.Single("WriteText").WriteTextFilePayload);
+            Assert.Contains("<key>CFBundleIdentifier</key>\n    <string>com.unity.IL2CPPTest</string>", graph.Producing("out/Game.app/Info.plist").WriteTextFilePayload);
             Assert.Contains("out/Game.app/Info.plist", graph.Aliases["FinalProgram"]);
         }
 

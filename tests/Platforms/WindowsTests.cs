@@ -55,7 +55,7 @@ namespace Tests
             var graph = _workspace.Run(Input("WindowsDesktop", pinnedToolchain));
 
             var compiler = pinnedToolchain ? PinnedCompiler : Path.Combine(_workspace.Root, UserCompiler);
-            var generatedCode = graph.All("C_Windows_x64").Single(c => c.Inputs.Single() == "../generated/Game.cpp").CommandLine;
+            var generatedCode = graph.All("C_Windows_x64").Single(c => c.Inputs.Last() == "../generated/Game.cpp").CommandLine;
             Assert.StartsWith($"\"{compiler}\" /nologo /c \"../generated/Game.cpp\"", generatedCode);
             Assert.Contains($" /DWINDOWS_SDK_BUILD_VERSION={sdkBuildVersion} /DWIN32 /DNOMINMAX /D_CRT_SECURE_NO_WARNINGS ", generatedCode);
             Assert.Contains(" /wd4102 /wd4800 /wd4056 ", generatedCode);
