@@ -1,7 +1,8 @@
 // Stand-in for the Bee build system's native programs (Bee.NativeProgramSupport), not rebuilt. Setting a program
 // up for a configuration evaluates for that configuration what the build code registered (sources, defines,
 // include directories, libraries, compiler and linker settings, in the order they were added) and records one
-// compile action per source (or per lump, in a configuration that lumps) and one link action. No compiler or linker is run.
+// compile action per source (or per lump, in a configuration that lumps) and one link action. No compiler or
+// linker is run.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +27,7 @@ namespace Bee.NativeProgramSupport
             Lump = lump;
         }
 
-        public bool Lump { get; }
+        internal bool Lump { get; }
 
         public CodeGen CodeGen { get; private set; }
 
