@@ -611,7 +611,22 @@ public class MissingMethodStubber
 				TypeDefinition typeDefinition = oldTypeReference.Resolve();
 				if (((MemberReference)typeDefinition).Module == module)
 				{
-					return typeDefinition;
+					if (oldTypeReference is GenericInstanceType genericInstanceType)
+					{
+						GenericInstanceType newGenericInstanceType = new GenericInstanceType((TypeReference)typeDefinition);
+						foreach (TypeReference genericArgument in genericInstanceType.GenericArguments)
+						{
+							newGenericInstanceType.GenericArguments.Add(ImportTypeReferenceFor(genericArgument, module, context));
+						}
+						return newGenericInstanceType;
+					}
+					return oldTypeReference switch
+					{
+						ArrayType arrayType => new ArrayType(ImportTypeReferenceFor(arrayType.ElementType, module, context), arrayType.Rank), 
+						ByReferenceType byReferenceType => new ByReferenceType(ImportTypeReferenceFor(byReferenceType.ElementType, module, context)), 
+						PointerType pointerType => new PointerType(ImportTypeReferenceFor(pointerType.ElementType, module, context)), 
+						_ => typeDefinition, 
+					};
 				}
 				return module.ImportReference(oldTypeReference, context);
 			}

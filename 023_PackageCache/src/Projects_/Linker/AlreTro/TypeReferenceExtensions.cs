@@ -62,6 +62,9 @@ namespace AlreTro
                     return GetBaseType(optionalModifierType.ElementType);
             }
 
+            if (typeReference.IsGenericParameter)
+                return null;
+
             return TypeResolver.For(typeReference).Resolve(typeReference.Resolve().BaseType);
         }
 
@@ -75,7 +78,7 @@ namespace AlreTro
 
         private static void AddInterfacesRecursive(TypeReference type, HashSet<TypeReference> interfaces)
         {
-            if (type.IsArray)
+            if (type.IsArray || type.IsGenericParameter)
                 return;
             
             var resolver = TypeResolver.For(type);

@@ -360,10 +360,9 @@ namespace AlreTro.MethodGraph
         {
             if(method == null || method.DeclaringType == null) return true;
             var typeDefinition = method.DeclaringType;
-            if (typeDefinition.BaseType != null)
+            for (var baseType = typeDefinition.BaseType?.Resolve(); baseType != null; baseType = baseType.BaseType?.Resolve())
             {
-                var baseType = typeDefinition.BaseType.Resolve();
-                if (baseType?.Methods.FirstOrDefault(m => m.Name == method.Name && AreSameMethodWithNameAndParams(m, method)) != null) return true;
+                if (baseType.Methods.FirstOrDefault(m => m.Name == method.Name && AreSameMethodWithNameAndParams(m, method)) != null) return true;
             }
 
             if (typeDefinition.HasInterfaces)

@@ -43,6 +43,8 @@ namespace AlreTro.MethodGraph
             allAssemblies = context.GetAssemblies();
             resolver = context.Resolver;
             logger = context.Logger;
+            Root = new MethodGraphNode(null);
+            ReadableRoot = new ReadableMethodGraphNode(Root);
         }
 
         public HashSet<FieldDefinition> UsedFields => usedFields;
@@ -59,6 +61,9 @@ namespace AlreTro.MethodGraph
             usedMethods.Clear();
             methodToNode.Clear();
             usedTypes.Clear();
+            processedMethods.Clear();
+            processedMonoBehaviors.Clear();
+            processedScriptableObjects.Clear();
 
             Root = new MethodGraphNode(null);
             ReadableRoot = new ReadableMethodGraphNode(Root);
