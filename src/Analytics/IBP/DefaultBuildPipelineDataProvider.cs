@@ -8,20 +8,20 @@ namespace Analytics.IBP
     public class DefaultBuildPipelineDataProvider : BaseBuildPipelineDataProvider
     {
         private readonly BuildReportData _buildReport;
-        private readonly PlayerDagData _playDag;
+        private readonly PlayerDagData _playerDag;
         private readonly TundraLogData _tundraLog;
 
-        public DefaultBuildPipelineDataProvider(BuildReportData buildReport, PlayerDagData playDag,
+        public DefaultBuildPipelineDataProvider(BuildReportData buildReport, PlayerDagData playerDag,
             TundraLogData tundraLog)
         {
             _buildReport = buildReport;
-            _playDag = playDag;
+            _playerDag = playerDag;
             _tundraLog = tundraLog;
         }
         
         protected override BuildReportData BuildReport => _buildReport;
 
-        protected override PlayerDagData PlayerDag => _playDag;
+        protected override PlayerDagData PlayerDag => _playerDag;
 
         protected override TundraLogData TundraLog => _tundraLog;
     }
