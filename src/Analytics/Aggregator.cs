@@ -34,9 +34,7 @@ namespace Analytics
                 }
             }
 
-            var output = new AnalyticsOutput(tables.ToArray());
-
-            return output;
+            return new AnalyticsOutput(tables.ToArray());
         }
 
         private static void ValidateTables(EditorAnalyticsTable[] tables)
