@@ -5,14 +5,14 @@ using AlreTro.Modification.Stack;
 namespace AlreTro.Modification.Branching
 {
 	[System.Diagnostics.DebuggerDisplay("{BranchInstruction} {DeterminedPath}")]
-	public class BranchEvalutationResult
+	public class BranchEvaluationResult
 	{
 		public readonly MethodBody Body;
 		public readonly LegacyStackEvaluationResult StackEvaluation;
 		public readonly BranchInstruction BranchInstruction;
 		public readonly BranchPath DeterminedPath;
 
-		public BranchEvalutationResult(MethodBody body, BranchInstruction branch, LegacyStackEvaluationResult stackEvaluation, BranchPath determinedPath)
+		public BranchEvaluationResult(MethodBody body, BranchInstruction branch, LegacyStackEvaluationResult stackEvaluation, BranchPath determinedPath)
 		{
 			Body = body;
 			BranchInstruction = branch;
