@@ -286,7 +286,7 @@ namespace AlreTro.MethodGraph
             }
 
             // Serialized fields/properties
-            var methodsNeedTobPreserved = typesReferenced
+            var methodsNeedToBePreserved = typesReferenced
                 .SelectMany(t =>
                 {
                     if (t.IsSerializable)
@@ -301,12 +301,12 @@ namespace AlreTro.MethodGraph
                 .Except(usedMethods)
                 .ToArray();
             
-            if (!methodsNeedTobPreserved.Any())
+            if (!methodsNeedToBePreserved.Any())
             {
                 return needProcess;
             }
 
-            return FillNodeRecursively(methodsNeedTobPreserved,$"RescanFromUsedTypes_{reprocessTypesTimes}") || needProcess;
+            return FillNodeRecursively(methodsNeedToBePreserved,$"RescanFromUsedTypes_{reprocessTypesTimes}") || needProcess;
         }
 
         // do the following: add it as a node if not exist => find initial used methods => find methodRefs from used methods
@@ -377,7 +377,7 @@ namespace AlreTro.MethodGraph
                 return Array.Empty<MethodDefinition>();
             }
 
-            var find = methodToNode[method];
+            var parentNode = methodToNode[method];
             var added = new HashSet<MethodDefinition>();
             foreach (var newMethod in nextLevelMethodDefinition)
             {
@@ -385,7 +385,7 @@ namespace AlreTro.MethodGraph
                 {
                     var node = new MethodGraphNode(newMethod);
                     methodToNode.Add(newMethod, node);
-                    find.Children.Add(node);
+                    parentNode.Children.Add(node);
                     usedMethods.Add(newMethod);
                     added.Add(newMethod);
                 }

@@ -18,13 +18,13 @@ namespace AlreTro.Modification.Stack
 			var forRemove1 = new List<Instruction>();
 			var forRemove2 = new List<Instruction>();
 			forRemove1.Add(ForRemove1(atPoint));
-			Instruction i2 = ForRemove2(atPoint);
-			if (i2 == null)
+			Instruction forRemove2Instruction = ForRemove2(atPoint);
+			if (forRemove2Instruction == null)
 			{
 				return new LegacyStackEvaluationResult(atPoint, CreateStackItems(forRemove1));
 			}
 
-			forRemove2.Add(i2);
+			forRemove2.Add(forRemove2Instruction);
 			Instruction[] targeters = forRemove2[0].TargetedBy().ToArray();
 			if (targeters.Any(b => b.IsConditionalBranch()))
 			{

@@ -118,7 +118,7 @@ namespace AlreTro.Steps.Marking
 	        {
 		        using (ReflectionUsageContext reflectionUsageContext = new ReflectionUsageContext(Context, methodModificationContext?.Inspector, reflectionCall, _recordedInstructions))
 		        {
-			        DetailedStackItem @stackItem = null;
+			        DetailedStackItem stackItem = null;
 
 			        if (anyReflectionCallsAreMarkedForStackAnalysis &&
 			            reflectionCall.HandlingBehavior == ReflectionCallHandlingBehavior.WithStackAnalysis)
@@ -1128,18 +1128,18 @@ namespace AlreTro.Steps.Marking
         {
             var loads = stackItem.Loads.Cast<DetailedStackItem>().ToArray();
             var baseType = DetermineType(reflectionContext.Inspector, loads[0])?.Resolve();
-            var type2 = DetermineType(reflectionContext.Inspector, loads[1])?.Resolve();
+            var candidateType = DetermineType(reflectionContext.Inspector, loads[1])?.Resolve();
 
-            if (baseType == null || type2 == null)
+            if (baseType == null || candidateType == null)
             {
                 return;
             }
 
-            foreach (var interfaceImpl in type2.Interfaces)
+            foreach (var interfaceImpl in candidateType.Interfaces)
             {
                 if (interfaceImpl.InterfaceType.Resolve() == baseType)
                 {
-                    reflectionContext.TraceRecordAndMark(interfaceImpl, () => MarkInterfaceImplementation(interfaceImpl, type2));
+                    reflectionContext.TraceRecordAndMark(interfaceImpl, () => MarkInterfaceImplementation(interfaceImpl, candidateType));
                     break;
                 }
             }
