@@ -18,7 +18,7 @@ namespace AlreTro
         private readonly HashSet<TypeDefinition> serializedTypes = new HashSet<TypeDefinition>();
 
         private readonly List<AssemblyDefinition>
-            copiedAssembliesRequringSaveToRemoveSecurityAttributes = new List<AssemblyDefinition>();
+            copiedAssembliesRequiringSaveToRemoveSecurityAttributes = new List<AssemblyDefinition>();
 
         public UnityAnnotationStore(UnityLinkContext context) : base(context)
         {
@@ -76,7 +76,7 @@ namespace AlreTro
 
         public void AddCopiedAssemblyRequiringSaveToRemoveSecurityAttributes(AssemblyDefinition assembly)
         {
-            copiedAssembliesRequringSaveToRemoveSecurityAttributes.Add(assembly);
+            copiedAssembliesRequiringSaveToRemoveSecurityAttributes.Add(assembly);
         }
 
         public void AddOverridableWindowsRuntimeInterface(TypeDefinition type) => overridableWindowsRuntimeInterfaces.Add(type);
@@ -95,7 +95,7 @@ namespace AlreTro
 
         public ReadOnlyCollection<AssemblyDefinition> GetCopiedAssembliesRequiringSaveToRemoveSecurityAttributes()
         {
-            return copiedAssembliesRequringSaveToRemoveSecurityAttributes.AsReadOnly();
+            return copiedAssembliesRequiringSaveToRemoveSecurityAttributes.AsReadOnly();
         }
 
         public ReadOnlyCollection<InterfaceImplementorInformation> GetImplementors(TypeDefinition @interface)

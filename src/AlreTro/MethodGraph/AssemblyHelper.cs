@@ -63,7 +63,7 @@ namespace AlreTro.MethodGraph
                     if(@override.Module is null) continue;
                     var methodDef = @override.Resolve();
                     if(methodDef is null) continue;
-                    if (ShouldPreservedNativeMethod(methodDef))
+                    if (ShouldPreserveNativeMethod(methodDef))
                         return true;
                     if (AssemblyUtils.IsUnity(methodDef.Module.Assembly))
                     {
@@ -77,7 +77,7 @@ namespace AlreTro.MethodGraph
                 return GetBaseTypes(declaringType)
                     .SelectMany(t => t.Methods)
                     .Any(m => m != null && AreSameMethodWithNameAndParams(m, method) &&
-                              ((m.IsPublic && (m.IsVirtual || m.IsAbstract)) || ShouldPreservedNativeMethod(m)));
+                              ((m.IsPublic && (m.IsVirtual || m.IsAbstract)) || ShouldPreserveNativeMethod(m)));
             }
 
             return false;
@@ -298,12 +298,12 @@ namespace AlreTro.MethodGraph
 
         public static TypeDefinition[] GetNativeHeaderTypes(AssemblyDefinition asm)
         {
-            return asm.Modules.SelectMany(GetTypeDefinitions).Where(t =>  HasNativeHeaderAttribute(t) || ShouldPreservedNativeType(t)).ToArray();
+            return asm.Modules.SelectMany(GetTypeDefinitions).Where(t =>  HasNativeHeaderAttribute(t) || ShouldPreserveNativeType(t)).ToArray();
         }
 
         public static MethodDefinition[] GetNativeRequiredMethods(AssemblyDefinition asm)
         {
-            return asm.Modules.SelectMany(GetTypeDefinitions).SelectMany(t => t.Methods).Where(ShouldPreservedNativeMethod).ToArray();
+            return asm.Modules.SelectMany(GetTypeDefinitions).SelectMany(t => t.Methods).Where(ShouldPreserveNativeMethod).ToArray();
         }
 
         static bool HasNativeHeaderAttribute(TypeDefinition type)
@@ -311,12 +311,12 @@ namespace AlreTro.MethodGraph
             return type.HasCustomAttributes && type.CustomAttributes.Any(a => a.AttributeType.FullName == "UnityEngine.Bindings.NativeHeaderAttribute");
         }
 
-        public static bool ShouldPreservedNativeType(TypeDefinition type)
+        public static bool ShouldPreserveNativeType(TypeDefinition type)
         {
             return HasStructLayoutAttribute(type) || HasNativeTypeAttribute(type) || HasUsedByNativeCodeAttribute(type);
         }
 
-        public static bool ShouldPreservedNativeMethod(MethodDefinition methodDefinition) => HasRuntimeInitializeOnLoadMethodAttribute(methodDefinition) || HasUsedByNativeCodeAttribute(methodDefinition) || HasNativeCallbackAttribute(methodDefinition);
+        public static bool ShouldPreserveNativeMethod(MethodDefinition methodDefinition) => HasRuntimeInitializeOnLoadMethodAttribute(methodDefinition) || HasUsedByNativeCodeAttribute(methodDefinition) || HasNativeCallbackAttribute(methodDefinition);
 
         static bool HasRuntimeInitializeOnLoadMethodAttribute(MethodDefinition methodDefinition) => methodDefinition.HasCustomAttributes && methodDefinition.CustomAttributes.Any(a => a.AttributeType.FullName == "UnityEngine.RuntimeInitializeOnLoadMethodAttribute");
 
@@ -342,8 +342,8 @@ namespace AlreTro.MethodGraph
         {
             return provider.HasCustomAttributes && provider.CustomAttributes.Any(a =>
             {
-                var fullName = a.AttributeType.Name;
-                return fullName is "MonoPInvokeCallbackAttribute" or "UnmanagedFunctionPointerAttribute";
+                var name = a.AttributeType.Name;
+                return name is "MonoPInvokeCallbackAttribute" or "UnmanagedFunctionPointerAttribute";
             });
         }
 

@@ -212,7 +212,7 @@ namespace AlreTro.MethodGraph
             }
             
             var validTypes = nativeHeaderTypes
-                .Where(AssemblyHelper.ShouldPreservedNativeType)
+                .Where(AssemblyHelper.ShouldPreserveNativeType)
                 .ToArray();
 
             var marked = validTypes.SelectMany(t => t.Methods);
