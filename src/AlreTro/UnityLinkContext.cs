@@ -203,8 +203,7 @@ namespace AlreTro
             NPath basePath;
             if (!string.IsNullOrEmpty(userDefinedOutput))
             {
-                var expandedOutput = Environment.ExpandEnvironmentVariables(userDefinedOutput).ToNPath().MakeAbsolute();
-                basePath = expandedOutput;
+                basePath = Environment.ExpandEnvironmentVariables(userDefinedOutput).ToNPath().MakeAbsolute();
             }
             else
             {
