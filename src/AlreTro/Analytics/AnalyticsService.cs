@@ -294,7 +294,7 @@ namespace AlreTro.Analytics
 
             AssignOptionsToDataTable(_data, options);
 
-            using var fs = new FileStream((string)outputPath, FileMode.Create);
+            using var fs = new FileStream(outputPath, FileMode.Create);
             using var jsonWriter = new Utf8JsonWriter(fs, new JsonWriterOptions { Indented = true });
 
             JsonSerializer.Serialize(jsonWriter, output, CreateDefaultOptions());
