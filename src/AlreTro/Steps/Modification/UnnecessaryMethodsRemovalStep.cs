@@ -52,10 +52,10 @@ namespace AlreTro.Steps.Modification
             return PassResult.NoneAvailable;
         }
 
-        protected virtual bool IsBlackListed(MethodDefinition caller, MethodDefinition calle)
+        protected virtual bool IsBlackListed(MethodDefinition caller, MethodDefinition callee)
         {
             // Just ignore these cases for now, could be expanded on later
-            if (caller.Name == ".ctor" && calle.Name == ".ctor")
+            if (caller.Name == ".ctor" && callee.Name == ".ctor")
                 return true;
 
             return false;
