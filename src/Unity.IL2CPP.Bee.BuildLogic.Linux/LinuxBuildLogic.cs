@@ -103,10 +103,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Linux
 
         public override ToolChain PinnedToolchainFor(Architecture architecture, NPath il2cpp_deps)
         {
-            NPath stevedorPackageRoot = $"{il2cpp_deps}/toolchain-llvm-centos";
-            NPath sysrootStevedorPackageRoot = $"{il2cpp_deps}/sysroot-gcc-glibc-x64";
-            var sdk = new LinuxClangStevedoreSdk(architecture, stevedorPackageRoot, new Version(7, 7, 1908), new Version(9, 0, 1), "x86_64-glibc2.17-linux-gnu", "",
-                sysrootStevedorPackageRoot.Combine("usr"), stevedorPackageRoot.Combine("bin"), sysrootStevedorPackageRoot, true);
+            NPath stevedorePackageRoot = $"{il2cpp_deps}/toolchain-llvm-centos";
+            NPath sysrootStevedorePackageRoot = $"{il2cpp_deps}/sysroot-gcc-glibc-x64";
+            var sdk = new LinuxClangStevedoreSdk(architecture, stevedorePackageRoot, new Version(7, 7, 1908), new Version(9, 0, 1), "x86_64-glibc2.17-linux-gnu", "",
+                sysrootStevedorePackageRoot.Combine("usr"), stevedorePackageRoot.Combine("bin"), sysrootStevedorePackageRoot, true);
             return new LinuxClangToolchain(sdk);
         }
 
