@@ -121,14 +121,14 @@ namespace Unity.IL2CPP.Bee.BuildLogic.WindowsDesktop
             if (msvc == null)
             {
                 sb.AppendLine("Unable to detect any compatible Visual Studio installation!");
-                foreach (var pair in systemInstalledMsvcs)
+                foreach (var msvcInstallation in systemInstalledMsvcs)
                 {
-                    if (pair.Version < MsvcMinVersion)
-                        sb.AppendLine($" * Found {pair.HumanDescription} installation which doesn't match the minimum requirement of {MsvcInstallation.HumanDescriptionFromVersion(MsvcMinVersion)}");
-                    else if (!pair.VisualStudioDirectory.DirectoryExists())
-                        sb.AppendLine($" * Found {pair.HumanDescription} installation without C++ tool components");
-                    else if (!pair.IsArchitectureSupported(architecture))
-                        sb.AppendLine($" * Found {pair.HumanDescription} installation without support for architecture {architecture.DisplayName}");
+                    if (msvcInstallation.Version < MsvcMinVersion)
+                        sb.AppendLine($" * Found {msvcInstallation.HumanDescription} installation which doesn't match the minimum requirement of {MsvcInstallation.HumanDescriptionFromVersion(MsvcMinVersion)}");
+                    else if (!msvcInstallation.VisualStudioDirectory.DirectoryExists())
+                        sb.AppendLine($" * Found {msvcInstallation.HumanDescription} installation without C++ tool components");
+                    else if (!msvcInstallation.IsArchitectureSupported(architecture))
+                        sb.AppendLine($" * Found {msvcInstallation.HumanDescription} installation without support for architecture {architecture.DisplayName}");
                 }
                 sb.AppendLine();
             }
