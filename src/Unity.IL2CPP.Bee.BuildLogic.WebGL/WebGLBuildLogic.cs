@@ -13,7 +13,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.WebGL
     public class WebGLBuildLogic : ClangBasedPlatformBuildLogic
     {
         public override Platform Platform => new WebGLPlatform();
-        public EmscriptenSdk m_Sdk { get; }
+        public EmscriptenSdk Sdk { get; }
 
         public WebGLBuildLogic(EnvironmentData data) : this(data, null)
         {
@@ -21,7 +21,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.WebGL
 
         public WebGLBuildLogic(EnvironmentData data, EmscriptenSdk sdk) : base(data)
         {
-            m_Sdk = sdk;
+            Sdk = sdk;
         }
 
         protected override PrecompiledLibrary[] GetBaseLibLibrariesForBaselibDirPath(NPath baseLibDir,
@@ -44,8 +44,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic.WebGL
         public override ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath,
             NPath sysRootPath = null, bool targetIsSimulator = false)
         {
-            if (m_Sdk != null)
-                return new EmscriptenToolchain(m_Sdk);
+            if (Sdk != null)
+                return new EmscriptenToolchain(Sdk);
 
             switch (architecture)
             {
