@@ -142,8 +142,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
 
             var candidates = toolchainLocator.SystemInstalledSdks.OrderByDescending(s => s).Prepend(toolchain).Where(s => s != null).Prepend(toolchainLocator.UserDefault).Where(s => s != null).Distinct().ToArray();
 
-            var availableAndUsableToolchains = candidates.FirstOrDefault(s => s.CanBuild);
-            if (availableAndUsableToolchains == null)
+            var availableAndUsableToolchain = candidates.FirstOrDefault(s => s.CanBuild);
+            if (availableAndUsableToolchain == null)
             {
                 var builder = new System.Text.StringBuilder(SystemRequirements);
                 builder.AppendLine($"Unable to detect any compatible Android NDK installation!");
@@ -159,10 +159,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
 
                 throw new ToolchainNotFoundException(builder.ToString());
             }
-            System.Console.WriteLine($"Using Android NDK version {availableAndUsableToolchains.Version} " +
+            System.Console.WriteLine($"Using Android NDK version {availableAndUsableToolchain.Version} " +
                 $"(Recommended version: {NdkSupportedVersion})");
-            System.Console.WriteLine($" found at path \"{availableAndUsableToolchains.Path}\"");
-            return new AndroidNdkToolchain(availableAndUsableToolchains);
+            System.Console.WriteLine($" found at path \"{availableAndUsableToolchain.Path}\"");
+            return new AndroidNdkToolchain(availableAndUsableToolchain);
         }
 
         public override ToolChain PinnedToolchainFor(Architecture architecture, NPath il2cpp_deps)
