@@ -139,14 +139,14 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
 
                 using (TinyProfiler.Section("AppPackage.Setup"))
                 {
-                    var format2 = compilationRequest.Settings.BuildPackageForTesting
+                    var appPackageFormat = compilationRequest.Settings.BuildPackageForTesting
                         ? toolChain.AppPackageFormat
                         : new FolderWithExecutableAppPackageFormat();
 
                     //create the BuiltAppPackage object based on the app package description, which allows us to ask for all
                     //the files that the app package will consist of.
                     BuiltAppPackage builtAppPackage = appPackage.Setup(outputpath.Parent.Parent,
-                        new Il2CppAppPackageConfiguration(compilationRequestConfiguration, format2)
+                        new Il2CppAppPackageConfiguration(compilationRequestConfiguration, appPackageFormat)
                     );
 
                     //make the FinalProgram alias mean the app package.
