@@ -120,9 +120,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
             var debugBinary = CopyTool.Instance().Setup(objCopyOutputBaseDirectory + "/" + builtNativeProgram.Path.FileNameWithoutExtension + (isSharedLibrary ? ".dbg.so" : ".dbg"), builtNativeProgram.Path);
             var strippedBinary = ObjCopy.Setup(config.ToolChain, debugBinary, objCopyOutputBaseDirectory + "/stripped/" + builtNativeProgram.Path.FileName, config.CodeGen == CodeGen.Debug ? StripOptions.StripDebugSymbols : StripOptions.StripAll);
             var symbols = ObjCopySetupWithRemoveSection(config.ToolChain, debugBinary, objCopyOutputBaseDirectory + "/" + builtNativeProgram.Path.FileNameWithoutExtension + (isSharedLibrary ? ".sym.so" : ".sym"), StripOptions.ExtractOnly, ".debug_*");
-            var mainBinary = builtNativeProgram with { MainBinary = ObjCopySetupWithAddDebugLink(config.ToolChain, strippedBinary, objCopyOutputBaseDirectory + "/" + builtNativeProgram.Path.FileName, symbols) };
-            mainBinary.Symbols = new DeployablesCollection<IDeployable> { builtNativeProgram.Symbols, new DeployableFile(debugBinary), new DeployableFile(symbols) };
-            builtNativeProgram = mainBinary;
+            var strippedProgram = builtNativeProgram with { MainBinary = ObjCopySetupWithAddDebugLink(config.ToolChain, strippedBinary, objCopyOutputBaseDirectory + "/" + builtNativeProgram.Path.FileName, symbols) };
+            strippedProgram.Symbols = new DeployablesCollection<IDeployable> { builtNativeProgram.Symbols, new DeployableFile(debugBinary), new DeployableFile(symbols) };
+            builtNativeProgram = strippedProgram;
 
             builtNativeProgram = base.PostProcessBuiltNativeProgram(builtNativeProgram, conv, config);
 
