@@ -124,9 +124,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
             strippedProgram.Symbols = new DeployablesCollection<IDeployable> { builtNativeProgram.Symbols, new DeployableFile(debugBinary), new DeployableFile(symbols) };
             builtNativeProgram = strippedProgram;
 
-            builtNativeProgram = base.PostProcessBuiltNativeProgram(builtNativeProgram, conv, config);
-
-            return builtNativeProgram;
+            return base.PostProcessBuiltNativeProgram(builtNativeProgram, conv, config);
         }
 
         private static readonly Version NdkSupportedVersion = new Version(23, 1);

@@ -99,13 +99,11 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
 			NPath dbgsym = ObjCopySetupWithRemoveSection(config.ToolChain, debugFile, objCopyDir + "/" + builtNativeProgram.Path.FileNameWithoutExtension + (isDynamicLib ? ".sym.so" : ".sym"),
 				StripOptions.OnlyKeepDebug, ".debug_*");
 
-			var result = builtNativeProgram with
+			return builtNativeProgram with
 			{
 				MainBinary = ObjCopySetupWithAddDebugLink(config.ToolChain, stripped, objCopyDir + "/" + builtNativeProgram.Path.FileName, dbgsym),
 				Symbols = new DeployablesCollection<IDeployable>() { builtNativeProgram.Symbols, new DeployableFile(debugFile), new DeployableFile(dbgsym), }
 			};
-
-			return result;
 		}
 
 		public override ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath, NPath sysRootPath)
