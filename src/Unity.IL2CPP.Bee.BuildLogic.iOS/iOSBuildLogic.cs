@@ -41,7 +41,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
             }
 
             reusableNativePrograms.MonoRuntimeDebugger.Sources.Add(ForMyPlatform,
-                npc => ((NativeProgramConfiguration)npc).ToolChain.Architecture.IsX64,
+                npc => npc.ToolChain.Architecture.IsX64,
                 new NPath[]
                 {
                     MonoSourcesDirectory.Combine("utils/mach-support-amd64.c")
@@ -87,12 +87,12 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
 
             program.CompilerSettingsForClang()
                 .Add(
-                    c => ForMyPlatform(c) && ((NativeProgramConfiguration)c).CodeGen == CodeGen.Debug,
+                    c => ForMyPlatform(c) && c.CodeGen == CodeGen.Debug,
                     c => c.WithEmbedBitcode(true));
 
             program.CompilerSettingsForClang()
                 .Add(
-                    c => ForMyPlatform(c) && ((NativeProgramConfiguration)c).CodeGen != CodeGen.Debug,
+                    c => ForMyPlatform(c) && c.CodeGen != CodeGen.Debug,
                     c => c.WithCustomFlags("-fembed-bitcode-marker"));
 
             program.CompilerSettingsForClang()
