@@ -138,8 +138,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
 
         protected static string SystemRequirementsFor(Version xcodeMinVersion, Version platformSdkMinVersion, Architecture architecture)
         {
-            var requirementsString =
-                "IL2CPP C++ code builder is unable to build C++ code. In order to build C++ code for Mac, you must have Xcode installed.\n" +
+            return "IL2CPP C++ code builder is unable to build C++ code. In order to build C++ code for Mac, you must have Xcode installed.\n" +
                 $"Building for {(architecture.IsArm64 ? "Apple Silicon" : architecture.DisplayName)} requires Xcode {xcodeMinVersion} and Mac {platformSdkMinVersion} SDK.\n" +
                 "\n" +
                 "Xcode needs to be installed in the /Applications directory and have a name matching Xcode*.app. Or be selected using xcode-select.\n" +
@@ -151,8 +150,6 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
                 "Specific Xcode versions can be downloaded here:\n" +
                 "https://developer.apple.com/download/more/\n" +
                 "\n";
-
-            return requirementsString;
         }
 
         public override ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath, NPath sysRootPath, bool targetIsSimulator = false)
