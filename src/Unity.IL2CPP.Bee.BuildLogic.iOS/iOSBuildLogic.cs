@@ -208,9 +208,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
 
         public override ToolChain PinnedToolchainFor(Architecture architecture, NPath il2cpp_deps)
         {
-            var target_sdk = XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.iPhoneOS).SystemInstallationFromPath($"{il2cpp_deps}/ios-tvos-toolchain/Xcode.app/Contents/Developer/Platforms/iPhoneOS.platform/Developer/SDKs/iPhoneOS14.2.sdk");
-            var sdk_platform = XcodeInstallationLocator.SystemInstallationFromPath($"{il2cpp_deps}/ios-tvos-toolchain/Xcode.app");
-            return new IOSToolchain(new IOSSdk(sdk_platform, target_sdk, architecture), "10.1");
+            var platformSdk = XcodePlatformSdk.LocatorFor(XcodePlatformSdk.Identifier.iPhoneOS).SystemInstallationFromPath($"{il2cpp_deps}/ios-tvos-toolchain/Xcode.app/Contents/Developer/Platforms/iPhoneOS.platform/Developer/SDKs/iPhoneOS14.2.sdk");
+            var xcodeInstallation = XcodeInstallationLocator.SystemInstallationFromPath($"{il2cpp_deps}/ios-tvos-toolchain/Xcode.app");
+            return new IOSToolchain(new IOSSdk(xcodeInstallation, platformSdk, architecture), "10.1");
         }
 
         protected override NPath SymbolFileForUsymFrom(BuiltNativeProgram builtNativeProgram)
