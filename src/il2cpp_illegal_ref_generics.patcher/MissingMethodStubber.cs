@@ -80,7 +80,7 @@ public class MissingMethodStubber
 	{
 		foreach (AssemblyDefinition assembly in assemblies)
 		{
-			if (((AssemblyNameReference)assembly.Name).Name == assemblyName)
+			if (assembly.Name.Name == assemblyName)
 			{
 				return assembly;
 			}
@@ -90,7 +90,7 @@ public class MissingMethodStubber
 
 	private bool TypeNameMatches(TypeDefinition type, string typeName)
 	{
-		return ((MemberReference)type).FullName.Contains(typeName);
+		return type.FullName.Contains(typeName);
 	}
 
 	private bool TypesMatches(TypeDefinition type, TypeReference typeName)
@@ -142,13 +142,13 @@ public class MissingMethodStubber
 	{
 		foreach (MethodDefinition method in type.Methods)
 		{
-			if (!(((MemberReference)method).Name != methodName) && ((MethodReference)method).Parameters.Count == parameterTypes.Length)
+			if (!(method.Name != methodName) && method.Parameters.Count == parameterTypes.Length)
 			{
 				int i = 0;
 				bool matches = true;
-				foreach (ParameterDefinition parameter in ((MethodReference)method).Parameters)
+				foreach (ParameterDefinition parameter in method.Parameters)
 				{
-					if (((MemberReference)((ParameterReference)parameter).ParameterType).Name != parameterTypes[i++])
+					if (parameter.ParameterType.Name != parameterTypes[i++])
 					{
 						matches = false;
 						break;
@@ -172,7 +172,7 @@ public class MissingMethodStubber
 	{
 		if (type.Scope.MetadataScopeType == MetadataScopeType.AssemblyNameReference)
 		{
-			AssemblyNameReference assemblyNameReference = (AssemblyNameReference)(object)type.Scope;
+			AssemblyNameReference assemblyNameReference = (AssemblyNameReference)type.Scope;
 			AssemblyDefinition assembly = GetAssembly(assemblyNameReference.Name, assemblies);
 			if (assembly == null)
 			{
@@ -180,7 +180,7 @@ public class MissingMethodStubber
 			}
 			return assembly.MainModule;
 		}
-		return ((MemberReference)type).Module;
+		return type.Module;
 	}
 
 	private TypeDefinition CreateType(TypeReference type)
@@ -196,14 +196,14 @@ public class MissingMethodStubber
 		if (!type.IsValueType)
 		{
 			typeAttributes |= TypeAttributes.Class;
-			TypeDefinition objectType = ((MemberReference)type).ResolveCoreLibrary().MainModule.GetType("System.Object");
-			newType = new TypeDefinition(type.Namespace, ((MemberReference)type).Name, typeAttributes, typeModule.ImportReference((TypeReference)objectType));
+			TypeDefinition objectType = type.ResolveCoreLibrary().MainModule.GetType("System.Object");
+			newType = new TypeDefinition(type.Namespace, type.Name, typeAttributes, typeModule.ImportReference(objectType));
 		}
 		else
 		{
 			typeAttributes |= TypeAttributes.SequentialLayout | TypeAttributes.Sealed;
 			TypeDefinition valueType = GetTypeByName("mscorlib", "System.ValueType");
-			newType = new TypeDefinition(type.Namespace, ((MemberReference)type).Name, typeAttributes, typeModule.ImportReference((TypeReference)valueType))
+			newType = new TypeDefinition(type.Namespace, type.Name, typeAttributes, typeModule.ImportReference(valueType))
 			{
 				PackingSize = 0,
 				ClassSize = 1
@@ -211,23 +211,23 @@ public class MissingMethodStubber
 		}
 		foreach (GenericParameter genericParameter in type.GenericParameters)
 		{
-			((TypeReference)newType).GenericParameters.Add(genericParameter);
+			newType.GenericParameters.Add(genericParameter);
 		}
-		if (((MemberReference)type).DeclaringType != null)
+		if (type.DeclaringType != null)
 		{
-			TypeDefinition declaringType = ((MemberReference)type).DeclaringType.Resolve();
+			TypeDefinition declaringType = type.DeclaringType.Resolve();
 			if (declaringType == null)
 			{
-				declaringType = CreateType(((MemberReference)type).DeclaringType);
+				declaringType = CreateType(type.DeclaringType);
 			}
 			newType.IsNestedPublic = true;
 			declaringType.NestedTypes.Add(newType);
-			_createdTypesSet.Add((TypeReference)newType, newType);
+			_createdTypesSet.Add(newType, newType);
 		}
 		else
 		{
 			typeModule.Types.Add(newType);
-			_createdTypesSet.Add((TypeReference)newType, newType);
+			_createdTypesSet.Add(newType, newType);
 		}
 		return newType;
 	}
@@ -245,21 +245,21 @@ public class MissingMethodStubber
 			{
 				continue;
 			}
-			ModuleDefinition moduleDefinition = GetTypeModule(((MemberReference)missingMethod).DeclaringType);
-			TypeDefinition type = GetType(moduleDefinition, ((MemberReference)missingMethod).DeclaringType, TypesMatches);
+			ModuleDefinition moduleDefinition = GetTypeModule(missingMethod.DeclaringType);
+			TypeDefinition type = GetType(moduleDefinition, missingMethod.DeclaringType, TypesMatches);
 			if (type == null)
 			{
-				TypeDefinition typeDefinition = ((MemberReference)missingMethod).DeclaringType.Resolve();
+				TypeDefinition typeDefinition = missingMethod.DeclaringType.Resolve();
 				if (typeDefinition == null)
 				{
-					throw new ResolutionException((MemberReference)(object)((MemberReference)missingMethod).DeclaringType);
+					throw new ResolutionException(missingMethod.DeclaringType);
 				}
 				moduleDefinition = GetTypeModule(typeDefinition);
 				type = GetType(moduleDefinition, typeDefinition, TypesMatches);
 			}
 			if (type == null)
 			{
-				throw new ResolutionException((MemberReference)(object)((MemberReference)missingMethod).DeclaringType);
+				throw new ResolutionException(missingMethod.DeclaringType);
 			}
 			MethodDefinition method = SetupNewMethod(type, missingMethod, moduleDefinition);
 			if (type.IsInterface)
@@ -272,11 +272,11 @@ public class MissingMethodStubber
 			}
 			else if (type.IsAbstract && !type.IsSealed)
 			{
-				if (!((MemberReference)missingMethod).IsDefinition)
+				if (!missingMethod.IsDefinition)
 				{
 					method.Attributes |= MethodAttributes.Virtual;
 				}
-				if (!((MemberReference)missingMethod).IsDefinition || !missingMethod.Resolve().IsAbstract)
+				if (!missingMethod.IsDefinition || !missingMethod.Resolve().IsAbstract)
 				{
 					AddThrowStubToMethod(method, missingMethod, moduleDefinition, exceptionTypeName, exceptionMessageFunc);
 				}
@@ -291,14 +291,14 @@ public class MissingMethodStubber
 			TypeReference propertyType = null;
 			if (prop.Get != null)
 			{
-				propertyType = ((MethodReference)prop.Get).ReturnType;
+				propertyType = prop.Get.ReturnType;
 			}
 			else if (prop.Set != null)
 			{
-				propertyType = ((MethodReference)prop.Set).Parameters[0].ParameterType;
+				propertyType = prop.Set.Parameters[0].ParameterType;
 			}
 			PropertyAttributes attributes = PropertyAttributes.None;
-			System.Collections.Generic.IEnumerable<PropertyDefinition> source = prop.DeclaringType.Properties.Where((PropertyDefinition p) => ((MemberReference)p).Name == prop.Name);
+			System.Collections.Generic.IEnumerable<PropertyDefinition> source = prop.DeclaringType.Properties.Where((PropertyDefinition p) => p.Name == prop.Name);
 			PropertyDefinition propertyDefinition = ((source.Count() == 1) ? source.First() : null);
 			if (propertyDefinition == null)
 			{
@@ -326,16 +326,16 @@ public class MissingMethodStubber
 
 	private bool IsCustomAttributeConstructor(MethodReference method)
 	{
-		if (((MemberReference)method).DeclaringType != null && ((MemberReference)method).DeclaringType.IsAttribute())
+		if (method.DeclaringType != null && method.DeclaringType.IsAttribute())
 		{
-			return ((MemberReference)method).Name == ".ctor";
+			return method.Name == ".ctor";
 		}
 		return false;
 	}
 
 	private bool IsPInvokeMethod(MethodReference method)
 	{
-		if (((MemberReference)method).IsDefinition && method.Resolve().IsPInvokeImpl)
+		if (method.IsDefinition && method.Resolve().IsPInvokeImpl)
 		{
 			return true;
 		}
@@ -346,7 +346,7 @@ public class MissingMethodStubber
 	{
 		MethodAttributes methodAttributes = MethodAttributes.Public;
 		MethodDefinition resolvedMethod = methodToClone.Resolve();
-		if (((MemberReference)methodToClone).IsDefinition && !ignoreMethodToCloneAttributes)
+		if (methodToClone.IsDefinition && !ignoreMethodToCloneAttributes)
 		{
 			methodAttributes = resolvedMethod.Attributes;
 		}
@@ -361,29 +361,29 @@ public class MissingMethodStubber
 		bool isAddMethod = false;
 		bool isRemoveMethod = false;
 		string methodName = MethodNameWithoutExplicitInterfaceName(methodToClone);
-		if (((MemberReference)methodToClone).Name == ".ctor")
+		if (methodToClone.Name == ".ctor")
 		{
 			methodAttributes |= MethodAttributes.SpecialName | MethodAttributes.RTSpecialName;
 		}
-		else if (((MemberReference)methodToClone).Name.StartsWith("get_"))
+		else if (methodToClone.Name.StartsWith("get_"))
 		{
 			methodAttributes |= MethodAttributes.SpecialName;
-			propertyName = ((MemberReference)methodToClone).Name.Substring(4);
+			propertyName = methodToClone.Name.Substring(4);
 			isGetter = true;
 		}
-		else if (((MemberReference)methodToClone).Name.StartsWith("set_"))
+		else if (methodToClone.Name.StartsWith("set_"))
 		{
 			methodAttributes |= MethodAttributes.SpecialName;
-			propertyName = ((MemberReference)methodToClone).Name.Substring(4);
+			propertyName = methodToClone.Name.Substring(4);
 		}
 		else if (methodName.StartsWith("add_"))
 		{
 			methodAttributes &= ~MethodAttributes.Static;
 			methodAttributes |= MethodAttributes.HideBySig | MethodAttributes.SpecialName;
 			eventName = AddEventNameFor(methodToClone);
-			if (((MemberReference)methodToClone).DeclaringType.Resolve().IsInterface)
+			if (methodToClone.DeclaringType.Resolve().IsInterface)
 			{
-				eventNameForExplicitInterfaceImplementation = ((MemberReference)((MemberReference)methodToClone).DeclaringType).FullName + "." + eventName;
+				eventNameForExplicitInterfaceImplementation = methodToClone.DeclaringType.FullName + "." + eventName;
 			}
 			isAddMethod = true;
 		}
@@ -392,36 +392,36 @@ public class MissingMethodStubber
 			methodAttributes &= ~MethodAttributes.Static;
 			methodAttributes |= MethodAttributes.HideBySig | MethodAttributes.SpecialName;
 			eventName = RemoveEventNameFor(methodToClone);
-			if (((MemberReference)methodToClone).DeclaringType.Resolve().IsInterface)
+			if (methodToClone.DeclaringType.Resolve().IsInterface)
 			{
-				eventNameForExplicitInterfaceImplementation = ((MemberReference)((MemberReference)methodToClone).DeclaringType).FullName + "." + eventName;
+				eventNameForExplicitInterfaceImplementation = methodToClone.DeclaringType.FullName + "." + eventName;
 			}
 			isRemoveMethod = true;
 		}
-		MethodDefinition newMethod = (((MemberReference)methodToClone).IsDefinition && !ignoreMethodToCloneAttributes) ? resolvedMethod : CreateNewMethodDefinition(methodToClone, type, module, methodAttributes);
+		MethodDefinition newMethod = (methodToClone.IsDefinition && !ignoreMethodToCloneAttributes) ? resolvedMethod : CreateNewMethodDefinition(methodToClone, type, module, methodAttributes);
 		if (isAddMethod)
 		{
-			if (!type.Events.Any((EventDefinition e) => ((MemberReference)e).Name == eventName))
+			if (!type.Events.Any((EventDefinition e) => e.Name == eventName))
 			{
 				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, methodToClone.ReturnType));
 			}
-			EventDefinition addEvent = type.Events.SingleOrDefault((EventDefinition e) => ((MemberReference)e).Name == eventNameForExplicitInterfaceImplementation);
+			EventDefinition addEvent = type.Events.SingleOrDefault((EventDefinition e) => e.Name == eventNameForExplicitInterfaceImplementation);
 			if (addEvent == null)
 			{
-				addEvent = type.Events.Single((EventDefinition e) => ((MemberReference)e).Name == eventName);
+				addEvent = type.Events.Single((EventDefinition e) => e.Name == eventName);
 			}
 			addEvent.AddMethod = newMethod;
 		}
 		if (isRemoveMethod)
 		{
-			if (!type.Events.Any((EventDefinition e) => ((MemberReference)e).Name == eventName))
+			if (!type.Events.Any((EventDefinition e) => e.Name == eventName))
 			{
 				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, methodToClone.ReturnType));
 			}
-			EventDefinition removeEvent = type.Events.SingleOrDefault((EventDefinition e) => ((MemberReference)e).Name == eventNameForExplicitInterfaceImplementation);
+			EventDefinition removeEvent = type.Events.SingleOrDefault((EventDefinition e) => e.Name == eventNameForExplicitInterfaceImplementation);
 			if (removeEvent == null)
 			{
-				removeEvent = type.Events.Single((EventDefinition e) => ((MemberReference)e).Name == eventName);
+				removeEvent = type.Events.Single((EventDefinition e) => e.Name == eventName);
 			}
 			removeEvent.RemoveMethod = newMethod;
 		}
@@ -452,18 +452,18 @@ public class MissingMethodStubber
 
 	private MethodDefinition CreateNewMethodDefinition(MethodReference methodToClone, TypeDefinition typeToStub, ModuleDefinition module, MethodAttributes attrs)
 	{
-		MethodDefinition methodDefinition = new MethodDefinition(((MemberReference)methodToClone).Name, attrs, methodToClone.ReturnType);
+		MethodDefinition methodDefinition = new MethodDefinition(methodToClone.Name, attrs, methodToClone.ReturnType);
 		foreach (GenericParameter genericParameter in methodToClone.GenericParameters)
 		{
-			((MethodReference)methodDefinition).GenericParameters.Add(new GenericParameter((IGenericParameterProvider)methodDefinition));
+			methodDefinition.GenericParameters.Add(new GenericParameter(methodDefinition));
 		}
 		typeToStub.Methods.Add(methodDefinition);
 		foreach (ParameterDefinition parameter in methodToClone.Parameters)
 		{
-			((MethodReference)methodDefinition).Parameters.Add(new ParameterDefinition(((ParameterReference)parameter).Name, parameter.Attributes, ImportTypeReferenceFor(((ParameterReference)parameter).ParameterType, module, (IGenericParameterProvider)(object)methodDefinition)));
+			methodDefinition.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, ImportTypeReferenceFor(parameter.ParameterType, module, methodDefinition)));
 		}
-		TypeReference returnType = ImportTypeReferenceFor(methodToClone.ReturnType, module, (IGenericParameterProvider)(object)methodDefinition);
-		((MethodReference)methodDefinition).ReturnType = returnType;
+		TypeReference returnType = ImportTypeReferenceFor(methodToClone.ReturnType, module, methodDefinition);
+		methodDefinition.ReturnType = returnType;
 		return methodDefinition;
 	}
 
@@ -482,7 +482,7 @@ public class MissingMethodStubber
 
 	public static bool IsInterfaceImplementation(MethodReference interfaceMethod, MethodReference candidate)
 	{
-		if (interfaceMethod.Name != candidate.Name && ((MemberReference)interfaceMethod.DeclaringType).FullName.Replace('/', '.') + "." + interfaceMethod.Name != candidate.Name)
+		if (interfaceMethod.Name != candidate.Name && interfaceMethod.DeclaringType.FullName.Replace('/', '.') + "." + interfaceMethod.Name != candidate.Name)
 		{
 			return false;
 		}
@@ -496,8 +496,8 @@ public class MissingMethodStubber
 		{
 			if (candidateType.Interfaces.Any((InterfaceImplementation itf) => TypeReferenceEqualityComparer.AreEqual(itf.InterfaceType, newInterfaceMethod.DeclaringType, TypeComparisonMode.Exact)) && candidateType.Methods.FirstOrDefault((MethodDefinition m) => IsInterfaceImplementation(newInterfaceMethod, m)) == null)
 			{
-				MethodDefinition newDef = SetupNewMethod(candidateType, newInterfaceMethod, ((MemberReference)candidateType).Module, ignoreMethodToCloneAttributes: true);
-				AddThrowStubToMethod(newDef, newInterfaceMethod, ((MemberReference)candidateType).Module, exceptionTypeName, exceptionMessageFunc);
+				MethodDefinition newDef = SetupNewMethod(candidateType, newInterfaceMethod, candidateType.Module, ignoreMethodToCloneAttributes: true);
+				AddThrowStubToMethod(newDef, newInterfaceMethod, candidateType.Module, exceptionTypeName, exceptionMessageFunc);
 				newDef.Attributes = newDef.Attributes | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot;
 			}
 		}
@@ -529,7 +529,7 @@ public class MissingMethodStubber
 		}
 		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[1] { "String" });
 		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Ldstr, exceptionMessageFunc(methodToClone)));
-		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference((MethodReference)(object)method)));
+		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
 		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Throw));
 	}
 
@@ -541,7 +541,7 @@ public class MissingMethodStubber
 			_throwStubMethod[module] = value;
 		}
 		ILProcessor iLProcessor = newDef.Body.GetILProcessor();
-		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Call, (MethodReference)(object)value));
+		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Call, value));
 		EmitReturnStatement(newDef, iLProcessor);
 	}
 
@@ -553,16 +553,16 @@ public class MissingMethodStubber
 
 	private static void EmitReturnStatement(MethodDefinition newDef, ILProcessor processor)
 	{
-		if (((MethodReference)newDef).ReturnType.MetadataType != MetadataType.Void)
+		if (newDef.ReturnType.MetadataType != MetadataType.Void)
 		{
-			if (CecilExtensions.IsValueType(((MethodReference)newDef).ReturnType) || ((MethodReference)newDef).ReturnType.IsGenericParameter)
+			if (CecilExtensions.IsValueType(newDef.ReturnType) || newDef.ReturnType.IsGenericParameter)
 			{
-				newDef.Body.Variables.Add(new VariableDefinition(((MethodReference)newDef).ReturnType));
+				newDef.Body.Variables.Add(new VariableDefinition(newDef.ReturnType));
 				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldloca_S, newDef.Body.Variables[0]));
-				newDef.Body.Instructions.Add(processor.Create(OpCodes.Initobj, ((MethodReference)newDef).ReturnType));
+				newDef.Body.Instructions.Add(processor.Create(OpCodes.Initobj, newDef.ReturnType));
 				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldloc_0));
 			}
-			else if (((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Array || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.ByReference || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Object || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Pointer || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.String || ((MethodReference)newDef).ReturnType.MetadataType == MetadataType.Class)
+			else if (newDef.ReturnType.MetadataType == MetadataType.Array || newDef.ReturnType.MetadataType == MetadataType.ByReference || newDef.ReturnType.MetadataType == MetadataType.Object || newDef.ReturnType.MetadataType == MetadataType.Pointer || newDef.ReturnType.MetadataType == MetadataType.String || newDef.ReturnType.MetadataType == MetadataType.Class)
 			{
 				newDef.Body.Instructions.Add(processor.Create(OpCodes.Ldnull));
 			}
@@ -577,7 +577,7 @@ public class MissingMethodStubber
 	private MethodDefinition EmitThrowStubMethod(ModuleDefinition module, string exceptionTypeName)
 	{
 		TypeDefinition objectType = GetTypeByName("mscorlib", "System.Object");
-		TypeDefinition typeDefinition = new TypeDefinition("Unity", "ThrowStub", TypeAttributes.Sealed, module.ImportReference((TypeReference)objectType));
+		TypeDefinition typeDefinition = new TypeDefinition("Unity", "ThrowStub", TypeAttributes.Sealed, module.ImportReference(objectType));
 		MethodDefinition methodDefinition = new MethodDefinition("ThrowNotSupportedException", MethodAttributes.Public | MethodAttributes.Static, GetTypeByName("mscorlib", "System.Void"));
 		ILProcessor iLProcessor = methodDefinition.Body.GetILProcessor();
 		TypeDefinition exceptionType = GetTypeByName("mscorlib", exceptionTypeName);
@@ -586,7 +586,7 @@ public class MissingMethodStubber
 			throw new Exception("Unable to resolve " + exceptionTypeName + " in mscorlib.dll");
 		}
 		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[0]);
-		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference((MethodReference)(object)method)));
+		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
 		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Throw));
 		typeDefinition.Methods.Add(methodDefinition);
 		module.Types.Add(typeDefinition);
@@ -609,11 +609,11 @@ public class MissingMethodStubber
 			if (!oldTypeReference.GetElementType().IsGenericParameter)
 			{
 				TypeDefinition typeDefinition = oldTypeReference.Resolve();
-				if (((MemberReference)typeDefinition).Module == module)
+				if (typeDefinition.Module == module)
 				{
 					if (oldTypeReference is GenericInstanceType genericInstanceType)
 					{
-						GenericInstanceType newGenericInstanceType = new GenericInstanceType((TypeReference)typeDefinition);
+						GenericInstanceType newGenericInstanceType = new GenericInstanceType(typeDefinition);
 						foreach (TypeReference genericArgument in genericInstanceType.GenericArguments)
 						{
 							newGenericInstanceType.GenericArguments.Add(ImportTypeReferenceFor(genericArgument, module, context));
@@ -635,7 +635,7 @@ public class MissingMethodStubber
 		if (!oldTypeReference.IsGenericParameter)
 		{
 			TypeDefinition resolvedType = oldTypeReference.Resolve();
-			if (((MemberReference)resolvedType).Module == module)
+			if (resolvedType.Module == module)
 			{
 				return resolvedType;
 			}
@@ -646,11 +646,11 @@ public class MissingMethodStubber
 
 	private static string MethodNameWithoutExplicitInterfaceName(MethodReference method)
 	{
-		if (((MemberReference)method).IsDefinition && method.Resolve().HasOverrides)
+		if (method.IsDefinition && method.Resolve().HasOverrides)
 		{
-			return ((MemberReference)method).Name.Substring(((MemberReference)method).Name.LastIndexOf(".") + 1);
+			return method.Name.Substring(method.Name.LastIndexOf(".") + 1);
 		}
-		return ((MemberReference)method).Name;
+		return method.Name;
 	}
 
 	private static string AddEventNameFor(MethodReference method)
@@ -665,7 +665,7 @@ public class MissingMethodStubber
 
 	private static string EventNameFor(MethodReference method, int eventPrefixLength)
 	{
-		if (((MemberReference)method).IsDefinition)
+		if (method.IsDefinition)
 		{
 			MethodDefinition methodDefinition = method.Resolve();
 			if (methodDefinition.HasOverrides)
@@ -673,13 +673,13 @@ public class MissingMethodStubber
 				string name = MethodNameWithoutExplicitInterfaceName(method);
 				foreach (MethodReference @override in methodDefinition.Overrides)
 				{
-					if (((MemberReference)@override).Name == name)
+					if (@override.Name == name)
 					{
-						return ((MemberReference)((MemberReference)@override).DeclaringType).FullName + "." + name.Substring(eventPrefixLength);
+						return @override.DeclaringType.FullName + "." + name.Substring(eventPrefixLength);
 					}
 				}
 			}
 		}
-		return ((MemberReference)method).Name.Substring(eventPrefixLength);
+		return method.Name.Substring(eventPrefixLength);
 	}
 }
