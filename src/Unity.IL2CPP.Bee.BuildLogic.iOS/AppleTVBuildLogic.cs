@@ -18,11 +18,11 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
 
         public override ToolChain UserAvailableToolchainFor(Architecture architecture, NPath toolChainPath, NPath sysRootPath, bool targetIsSimulator = false)
         {
-            var minOsVersion = new Version(9, 4);
-            var maxOsVersion = new Version(10, 12);
+            var xcodeMinVersion = new Version(9, 4);
+            var platformSdkMinVersion = new Version(10, 12);
 
             if (toolChainPath != null && sysRootPath != null)
-                return new AppleTvToolchain(new AppleTVSdkWithCustomToolchainPath(architecture, toolChainPath, sysRootPath), maxOsVersion.ToString(2), StdLib.libcxx);
+                return new AppleTvToolchain(new AppleTVSdkWithCustomToolchainPath(architecture, toolChainPath, sysRootPath), platformSdkMinVersion.ToString(2), StdLib.libcxx);
 
             if (!AppleTvSdk.LocatorArm64.Dummy.SupportedOnHostPlatform)
                 throw new ToolchainNotFoundException("C++ code builder is unable to build C++ code. tvOS builds are not supported on this platform.");
@@ -33,8 +33,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic.iOS
 
             XcodePlatformSdk platformSdk;
             XcodeInstallation installation;
-            GetCompatibleXcodeInstallation(architecture, minOsVersion, maxOsVersion, platformIdentifier, out platformSdk, out installation);
-            return new AppleTvToolchain(new AppleTvSdk(installation, platformSdk, architecture), maxOsVersion.ToString(2), StdLib.libcxx);
+            GetCompatibleXcodeInstallation(architecture, xcodeMinVersion, platformSdkMinVersion, platformIdentifier, out platformSdk, out installation);
+            return new AppleTvToolchain(new AppleTvSdk(installation, platformSdk, architecture), platformSdkMinVersion.ToString(2), StdLib.libcxx);
         }
     }
 }
