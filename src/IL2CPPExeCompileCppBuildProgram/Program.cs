@@ -37,7 +37,7 @@ namespace Unity.IL2CPP.Bee.IL2CPPExeCompileCppBuildProgram
                 var conversionRequest = inputData.ConversionRequest;
 
                 var platformBuildLogic = string.IsNullOrEmpty(compilationRequest.Platform) || inputData.Mode == Data.Mode.ConvertAndCompileThroughOldBuildcode
-                    ? (PlatformBuildLogic)new PlatformAgnosticBuildLogic(inputData.EnvironmentData)
+                    ? new PlatformAgnosticBuildLogic(inputData.EnvironmentData)
                     : PlatformBuildLogic.GetPlatformBuildLogic(compilationRequest.Platform, inputData.EnvironmentData);
 
                 var buildLogic = new BuildLogic.BuildLogic(inputData.EnvironmentData, platformBuildLogic);
