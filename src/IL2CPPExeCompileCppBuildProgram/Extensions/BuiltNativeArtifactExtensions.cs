@@ -9,15 +9,13 @@ public static class BuiltNativeProgramExtensions
     {
         var nativeProgramWithoutDependency = (T)((BuiltNativeProgram)builtNativeProgram with {});
 
-        var nativeProgram = (BuiltNativeProgram)nativeProgramWithoutDependency;
         var newDeployables = builtNativeProgram.LibraryDependencies with {};
-        var newDeployablesWithoutBaselib = newDeployables;
         var filteredDeployables = new FreezableList<PrecompiledLibrary>();
         filteredDeployables.Add(builtNativeProgram.LibraryDependencies.Deployables
             .Where(l => !shouldRemoveFunc(l))
             .Select(l => l.WithoutLibraryDependency(shouldRemoveFunc)));
-        newDeployablesWithoutBaselib.Deployables = filteredDeployables;
-        nativeProgram.LibraryDependencies = newDeployables;
+        newDeployables.Deployables = filteredDeployables;
+        nativeProgramWithoutDependency.LibraryDependencies = newDeployables;
 
         return nativeProgramWithoutDependency;
     }
