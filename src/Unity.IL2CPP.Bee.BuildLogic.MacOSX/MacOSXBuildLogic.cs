@@ -89,17 +89,17 @@ public class MacOSXBuildLogic : ClangBasedPlatformBuildLogic
 
     protected override NPath SymbolFileForUsymFrom(BuiltNativeProgram builtNativeProgram)
     {
-        var dsymFile = builtNativeProgram.Path;
-        var dSYMDir = dsymFile.ChangeExtension(".dSYM");
-        var symbolFile = dSYMDir.Combine("Contents/Resources/DWARF/" + dsymFile.FileName);
+        var executablePath = builtNativeProgram.Path;
+        var dSYMDir = executablePath.ChangeExtension(".dSYM");
+        var symbolFile = dSYMDir.Combine("Contents/Resources/DWARF/" + executablePath.FileName);
 
         Backend.Current.AddAction("DsymUtil",
             new[] {symbolFile},
-            new[] {dsymFile},
+            new[] {executablePath},
             "dsymutil",
             new[]
             {
-                dsymFile.InQuotes(SlashMode.Forward),
+                executablePath.InQuotes(SlashMode.Forward),
                 "-o", dSYMDir.InQuotes(SlashMode.Forward)
             });
         return symbolFile;
