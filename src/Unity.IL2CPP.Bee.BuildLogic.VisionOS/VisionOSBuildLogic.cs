@@ -51,9 +51,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic.VisionOS
         }
 
         private static VisionOSSdk LookupSdk(XcodePlatformSdk.Identifier identifier,
-            global::Bee.Core.Architecture architecture, Version XcodeVersion, Version visionosSDKVersion)
+            global::Bee.Core.Architecture architecture, Version xcodeMinVersion, Version platformSdkMinVersion)
         {
-            GetCompatibleXcodeInstallation(architecture, XcodeVersion, visionosSDKVersion, identifier, out var sdk, out var xcode);
+            GetCompatibleXcodeInstallation(architecture, xcodeMinVersion, platformSdkMinVersion, identifier, out var sdk, out var xcode);
             return new VisionOSSdk(xcode, sdk, architecture);
         }
 
@@ -74,8 +74,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic.VisionOS
 
         public override global::Bee.NativeProgramSupport.ToolChain UserAvailableToolchainFor(global::Bee.Core.Architecture architecture, NPath toolChainPath, NPath sysRootPath, bool targetIsSimulator = false)
         {
-            var XcodeMajorVersion = new Version(15, 0);
-            var VisionOSMajorVersion = new Version(1, 0);
+            var xcodeMinVersion = new Version(15, 0);
+            var platformSdkMinVersion = new Version(1, 0);
 
             if (toolChainPath != null && sysRootPath != null)
                 return new VisionOSToolchain(new VisionOSSdkWithCustomToolchainPath(architecture, toolChainPath, sysRootPath), "1.0");
@@ -83,7 +83,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.VisionOS
             if (!VisionOSSdk.LocatorArm64.Dummy.SupportedOnHostPlatform)
                 throw new ToolchainNotFoundException("C++ code builder is unable to build C++ code. VisionOS builds are not supported on this platform.");
             
-            return new VisionOSToolchain(LookupSdk(targetIsSimulator ? XcodePlatformSdk.Identifier.VisionOSSimulator : XcodePlatformSdk.Identifier.VisionOSDevice, architecture, XcodeMajorVersion, VisionOSMajorVersion), "1.0");
+            return new VisionOSToolchain(LookupSdk(targetIsSimulator ? XcodePlatformSdk.Identifier.VisionOSSimulator : XcodePlatformSdk.Identifier.VisionOSDevice, architecture, xcodeMinVersion, platformSdkMinVersion), "1.0");
         }
 
         public override WarningAndPolicy[] WarningPoliciesFor(CompilationRequestConfiguration config)
