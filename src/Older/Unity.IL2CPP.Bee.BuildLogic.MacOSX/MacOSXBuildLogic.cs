@@ -133,9 +133,9 @@ namespace Unity.IL2CPP.Bee.BuildLogic.MacOSX
             if (xcode == null)
             {
                 failureReport.AppendLine("Unable to detect any compatible Xcode installation!");
-                foreach (var i in xcodeInstallations)
+                foreach (var installation in xcodeInstallations)
                 {
-                    failureReport.AppendLine($" * Found Xcode {i.Version} installation which doesn't match the minimum requirement of {xcodeMinVersion}");
+                    failureReport.AppendLine($" * Found Xcode {installation.Version} installation which doesn't match the minimum requirement of {xcodeMinVersion}");
                 }
 
                 failureReport.AppendLine();
