@@ -22,12 +22,12 @@ namespace Unity.IL2CPP.Bee.BuildLogic
 
                     switch (pathAttribute.Kind)
                     {
-                        case PathKind.File:
+                        case PathKind.InputFile:
                             foreach (var path in ExtractPathsFromValue(value, field))
                                 yield return path;
                             break;
 
-                        case PathKind.Directory:
+                        case PathKind.DirectoryWithInputFiles:
                             foreach (var dir in ExtractPathsFromValue(value, field))
                             {
                                 foreach (var path in dir.Files(false))
@@ -57,10 +57,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             }
         }
 
-        public static (NPath[] OutputFiles, NPath[] ExtraFiles) ExtractTargetsFromAttributesIn(params object[] optionsGraphRoots)
+        public static (NPath[] OutputFiles, NPath[] OutputDirectories) ExtractTargetsFromAttributesIn(params object[] optionsGraphRoots)
         {
             var outputFiles = new List<NPath>();
-            var extraFiles = new List<NPath>();
+            var outputDirectories = new List<NPath>();
             foreach (var optionsGraphRoot in optionsGraphRoots)
             {
                 foreach (var (field, memberDeclaringType, value, parentObject) in OptionObjectsGraph.GetValuesFromGraph(optionsGraphRoot))
@@ -74,8 +74,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                         case PathKind.OutputFile:
                             outputFiles.Add(ExtractPathsFromValue(value, field));
                             break;
-                        case PathKind.ExtraOutputFile:
-                            extraFiles.Add(ExtractPathsFromValue(value, field));
+                        case PathKind.OutputDirectory:
+                            outputDirectories.Add(ExtractPathsFromValue(value, field));
                             break;
                         default:
                             break;
@@ -83,7 +83,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 }
             }
 
-            return (outputFiles.ToArray(), extraFiles.ToArray());
+            return (outputFiles.ToArray(), outputDirectories.ToArray());
         }
     }
 }
