@@ -95,8 +95,8 @@ public class MissingMethodStubber
 
 	private bool TypesMatches(TypeDefinition type, TypeReference typeName)
 	{
-		TypeReference b = (typeName.IsGenericInstance ? typeName.GetElementType() : typeName);
-		return TypeReferenceEqualityComparer.AreEqual(type, b, TypeComparisonMode.SignatureOnlyLoose);
+		TypeReference elementType = (typeName.IsGenericInstance ? typeName.GetElementType() : typeName);
+		return TypeReferenceEqualityComparer.AreEqual(type, elementType, TypeComparisonMode.SignatureOnlyLoose);
 	}
 
 	private TypeDefinition GetType<T>(TypeDefinition parentType, T typeName, Func<TypeDefinition, T, bool> match)
@@ -298,8 +298,8 @@ public class MissingMethodStubber
 				propertyType = prop.Set.Parameters[0].ParameterType;
 			}
 			PropertyAttributes attributes = PropertyAttributes.None;
-			System.Collections.Generic.IEnumerable<PropertyDefinition> source = prop.DeclaringType.Properties.Where((PropertyDefinition p) => p.Name == prop.Name);
-			PropertyDefinition propertyDefinition = ((source.Count() == 1) ? source.First() : null);
+			System.Collections.Generic.IEnumerable<PropertyDefinition> propertiesWithName = prop.DeclaringType.Properties.Where((PropertyDefinition p) => p.Name == prop.Name);
+			PropertyDefinition propertyDefinition = ((propertiesWithName.Count() == 1) ? propertiesWithName.First() : null);
 			if (propertyDefinition == null)
 			{
 				propertyDefinition = new PropertyDefinition(prop.Name, attributes, propertyType);
@@ -521,28 +521,28 @@ public class MissingMethodStubber
 
 	private void EmitMethodSpecificThrowIntoMethod(MethodDefinition newDef, MethodReference methodToClone, ModuleDefinition module, string exceptionTypeName, MissingMethodExceptionMessageFor exceptionMessageFunc)
 	{
-		ILProcessor iLProcessor = newDef.Body.GetILProcessor();
+		ILProcessor ilProcessor = newDef.Body.GetILProcessor();
 		TypeDefinition exceptionType = GetTypeByName("mscorlib", exceptionTypeName);
 		if (exceptionType == null)
 		{
 			throw new Exception("Unable to resolve " + exceptionTypeName + " in mscorlib.dll");
 		}
 		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[1] { "String" });
-		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Ldstr, exceptionMessageFunc(methodToClone)));
-		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
-		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Throw));
+		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Ldstr, exceptionMessageFunc(methodToClone)));
+		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
+		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Throw));
 	}
 
 	private void CallSingleModuleSpecificThrowMethod(MethodDefinition newDef, ModuleDefinition module, string exceptionTypeName)
 	{
-		if (!_throwStubMethod.TryGetValue(module, out var value))
+		if (!_throwStubMethod.TryGetValue(module, out var throwStubMethod))
 		{
-			value = EmitThrowStubMethod(module, exceptionTypeName);
-			_throwStubMethod[module] = value;
+			throwStubMethod = EmitThrowStubMethod(module, exceptionTypeName);
+			_throwStubMethod[module] = throwStubMethod;
 		}
-		ILProcessor iLProcessor = newDef.Body.GetILProcessor();
-		newDef.Body.Instructions.Add(iLProcessor.Create(OpCodes.Call, value));
-		EmitReturnStatement(newDef, iLProcessor);
+		ILProcessor ilProcessor = newDef.Body.GetILProcessor();
+		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Call, throwStubMethod));
+		EmitReturnStatement(newDef, ilProcessor);
 	}
 
 	private static void EmitReturnStatementOnly(MethodDefinition newDef)
@@ -579,15 +579,15 @@ public class MissingMethodStubber
 		TypeDefinition objectType = GetTypeByName("mscorlib", "System.Object");
 		TypeDefinition typeDefinition = new TypeDefinition("Unity", "ThrowStub", TypeAttributes.Sealed, module.ImportReference(objectType));
 		MethodDefinition methodDefinition = new MethodDefinition("ThrowNotSupportedException", MethodAttributes.Public | MethodAttributes.Static, GetTypeByName("mscorlib", "System.Void"));
-		ILProcessor iLProcessor = methodDefinition.Body.GetILProcessor();
+		ILProcessor ilProcessor = methodDefinition.Body.GetILProcessor();
 		TypeDefinition exceptionType = GetTypeByName("mscorlib", exceptionTypeName);
 		if (exceptionType == null)
 		{
 			throw new Exception("Unable to resolve " + exceptionTypeName + " in mscorlib.dll");
 		}
 		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[0]);
-		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
-		methodDefinition.Body.Instructions.Add(iLProcessor.Create(OpCodes.Throw));
+		methodDefinition.Body.Instructions.Add(ilProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
+		methodDefinition.Body.Instructions.Add(ilProcessor.Create(OpCodes.Throw));
 		typeDefinition.Methods.Add(methodDefinition);
 		module.Types.Add(typeDefinition);
 		return methodDefinition;
