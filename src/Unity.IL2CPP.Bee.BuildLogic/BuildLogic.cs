@@ -194,11 +194,11 @@ namespace Unity.IL2CPP.Bee.BuildLogic
 
             var arguments = ToCommandLine(commandLineArguments).Concat(additionalArgs ?? Array.Empty<string>());
             var inputs = InputFilesFrom(commandLineArguments.ConversionRequest, commandLineArguments.SettingsForConversionAndCompilation, null);
-            var (inputToStoreInCache, targetsToStoreInCache) = ObjectsAsAPI.ExtractTargetsFromAttributesIn(new object[] {commandLineArguments.ConversionRequest, commandLineArguments.SettingsForConversionAndCompilation});
+            var (targetFiles, targetDirectories) = ObjectsAsAPI.ExtractTargetsFromAttributesIn(new object[] {commandLineArguments.ConversionRequest, commandLineArguments.SettingsForConversionAndCompilation});
 
             Backend.Current.AddAction(
                 "IL2CPP_CodeGen",
-                inputToStoreInCache,
+                targetFiles,
                 inputs.ToArray(),
                 EnvironmentData.Il2CppInvocationString,
                 arguments.ToArray(),
@@ -210,7 +210,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 false,
                 null,
                 null,
-                targetsToStoreInCache,
+                targetDirectories,
                 null,
                 null,
                 null,
@@ -274,13 +274,13 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 inputFiles = inputFiles.Append(GetInputFilesFromFlags(compilationRequest.Settings.LinkerFlagsFile.ToNPath().ReadAllText()));
 
 
-            var (inputToStoreInCache, targetsToStoreInCache) = ObjectsAsAPI.ExtractTargetsFromAttributesIn(new object[] {conversionRequest, settingsForConversionAndCompilation, compilationRequest});
+            var (targetFiles, targetDirectories) = ObjectsAsAPI.ExtractTargetsFromAttributesIn(new object[] {conversionRequest, settingsForConversionAndCompilation, compilationRequest});
 
-            targetsToStoreInCache = targetsToStoreInCache.Append(compilationRequest.Outputpath.ToNPath().Parent).ToArray();
+            targetDirectories = targetDirectories.Append(compilationRequest.Outputpath.ToNPath().Parent).ToArray();
 
             Backend.Current.AddAction(
                 "IL2CPP_CodeGenAndCompile",
-                inputToStoreInCache,
+                targetFiles,
                 inputFiles.ToArray(),
                 EnvironmentData.Il2CppInvocationString,
                 argumentsToIl2Cpp.ToArray(),
@@ -292,7 +292,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 false,
                 null,
                 null,
-                targetsToStoreInCache,
+                targetDirectories,
                 null,
                 null,
                 null,
@@ -301,7 +301,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 settingsForConversionAndCompilation.ProfilerReport ? settingsForConversionAndCompilation.ProfilerOutputFile : null,
                 " ");
 
-            return inputToStoreInCache.FirstOrDefault() ?? targetsToStoreInCache.First();
+            return targetFiles.FirstOrDefault() ?? targetDirectories.First();
         }
 
         IEnumerable<string> LinkerArgsFor(LinkRequest linker, string[] additionalArgsCmdLine = null)
@@ -338,10 +338,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                     linkRequest.ProfilerOutputFile = ProfilerOutputFileFor(linkRequest.Out, "alretro");
             }
 
-            var (dependenciesToStoreInCache, targetsToStoreInCache)  = ObjectsAsAPI.ExtractTargetsFromAttributesIn(new object[] {linkRequest});
+            var (targetFiles, targetDirectories)  = ObjectsAsAPI.ExtractTargetsFromAttributesIn(new object[] {linkRequest});
             Backend.Current.AddAction(
                 "AlreTro",
-                dependenciesToStoreInCache,
+                targetFiles,
                 linkInputs.ToArray(),
                 EnvironmentData.LinkerInvocationString,
                 argumentsToAlreTro.ToArray(),
@@ -353,7 +353,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
                 false,
                 null,
                 null,
-                targetsToStoreInCache,
+                targetDirectories,
                 null,
                 null,
                 null,
