@@ -32,7 +32,7 @@ public class MissingMethodStubber
 		{
 			_name = name;
 			_declaringType = declaringType;
-			Get = (Set = null);
+			Get = Set = null;
 		}
 
 		public static string GetKey(TypeReference type, string name)
@@ -142,7 +142,7 @@ public class MissingMethodStubber
 	{
 		foreach (MethodDefinition method in type.Methods)
 		{
-			if (!(method.Name != methodName) && method.Parameters.Count == parameterTypes.Length)
+			if (method.Name == methodName && method.Parameters.Count == parameterTypes.Length)
 			{
 				int i = 0;
 				bool matches = true;
@@ -298,7 +298,7 @@ public class MissingMethodStubber
 				propertyType = prop.Set.Parameters[0].ParameterType;
 			}
 			PropertyAttributes attributes = PropertyAttributes.None;
-			System.Collections.Generic.IEnumerable<PropertyDefinition> propertiesWithName = prop.DeclaringType.Properties.Where((PropertyDefinition p) => p.Name == prop.Name);
+			IEnumerable<PropertyDefinition> propertiesWithName = prop.DeclaringType.Properties.Where((PropertyDefinition p) => p.Name == prop.Name);
 			PropertyDefinition propertyDefinition = ((propertiesWithName.Count() == 1) ? propertiesWithName.First() : null);
 			if (propertyDefinition == null)
 			{
@@ -491,7 +491,7 @@ public class MissingMethodStubber
 
 	private void GenerateInterfaceImplementations(MethodDefinition newInterfaceMethod, string exceptionTypeName, MissingMethodExceptionMessageFor exceptionMessageFunc)
 	{
-		System.Collections.Generic.IEnumerable<TypeDefinition> allTypes = _assemblies.SelectMany((AssemblyDefinition asm) => asm.MainModule.AllDefinedTypes());
+		IEnumerable<TypeDefinition> allTypes = _assemblies.SelectMany((AssemblyDefinition asm) => asm.MainModule.AllDefinedTypes());
 		foreach (TypeDefinition candidateType in allTypes)
 		{
 			if (candidateType.Interfaces.Any((InterfaceImplementation itf) => TypeReferenceEqualityComparer.AreEqual(itf.InterfaceType, newInterfaceMethod.DeclaringType, TypeComparisonMode.Exact)) && candidateType.Methods.FirstOrDefault((MethodDefinition m) => IsInterfaceImplementation(newInterfaceMethod, m)) == null)
@@ -527,7 +527,7 @@ public class MissingMethodStubber
 		{
 			throw new Exception("Unable to resolve " + exceptionTypeName + " in mscorlib.dll");
 		}
-		MethodDefinition method = GetMethod(exceptionType, ".ctor", new string[1] { "String" });
+		MethodDefinition method = GetMethod(exceptionType, ".ctor", new[] { "String" });
 		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Ldstr, exceptionMessageFunc(methodToClone)));
 		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Newobj, module.ImportReference(method)));
 		newDef.Body.Instructions.Add(ilProcessor.Create(OpCodes.Throw));
