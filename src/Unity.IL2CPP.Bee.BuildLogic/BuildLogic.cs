@@ -157,8 +157,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             program.PublicDefines.Add("GC_NOT_DLL");
 
             program.CompilerSettings().Add(
-                (Func<CompilationRequestConfiguration, bool>)(s => s.CompilationSettings.TreatWarningsAsErrors),
-                (Func<CLikeCompilerSettings, CLikeCompilerSettings>)(c => c.WithWarningsAsErrors(true))
+                s => s.CompilationSettings.TreatWarningsAsErrors,
+                c => c.WithWarningsAsErrors(true)
             );
             return program;
         }
@@ -416,7 +416,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             var program = new NativeProgram("il2cpp");
 
             program.Exceptions.Add(true);
-            program.RTTI.Add((Func<NativeProgramConfiguration, bool>)(configuration => configuration.ToolChain.EnablingExceptionsRequiresRTTI));
+            program.RTTI.Add(configuration => configuration.ToolChain.EnablingExceptionsRequiresRTTI);
 
             program.PublicLibraries.Add(IfTinyProfile, xxHash);
             program.Libraries.Add(boehmGc);
@@ -457,8 +457,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             program.SupportLeafInputCaching.Add(true);
 
             program.CompilerSettings().Add(
-                (Func<CompilationRequestConfiguration, bool>)(s => s.CompilationSettings.TreatWarningsAsErrors),
-                (Func<CLikeCompilerSettings, CLikeCompilerSettings>)(c => c.WithWarningsAsErrors(true))
+                s => s.CompilationSettings.TreatWarningsAsErrors,
+                c => c.WithWarningsAsErrors(true)
             );
             return program;
         }
@@ -505,8 +505,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             program.SupportLeafInputCaching.Add(true);
 
             program.CompilerSettings().Add(
-                (Func<CompilationRequestConfiguration, bool>)(s => s.CompilationSettings.TreatWarningsAsErrors),
-                (Func<CLikeCompilerSettings, CLikeCompilerSettings>)(c => c.WithWarningsAsErrors(true))
+                s => s.CompilationSettings.TreatWarningsAsErrors,
+                c => c.WithWarningsAsErrors(true)
             );
             return program;
         }
@@ -544,8 +544,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             generatedCodeProgram.SupportLeafInputCaching.Add(false);
 
             generatedCodeProgram.CompilerSettings().Add(
-                (Func<CompilationRequestConfiguration, bool>)(s => s.CompilationSettings.TreatWarningsAsErrors),
-                (Func<CLikeCompilerSettings, CLikeCompilerSettings>)(c => c.WithWarningsAsErrors(true))
+                s => s.CompilationSettings.TreatWarningsAsErrors,
+                c => c.WithWarningsAsErrors(true)
             );
             ApplySettingsValidForAllPrograms(generatedCodeProgram);
 
