@@ -64,14 +64,14 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             foreach(var nativeProgram in new[] {ReusableNativePrograms.BoehmGC, ReusableNativePrograms.BigLibIL2CPP, ReusableNativePrograms.TinyLibIL2CPP})
             {
                 nativeProgram.PublicDefines.Add(
-                    compilationRequest => ((CompilationRequestConfiguration)compilationRequest).SettingsForConversionAndCompilation.WriteBarrierValidation ,
+                    compilationRequest => compilationRequest.SettingsForConversionAndCompilation.WriteBarrierValidation ,
                     "IL2CPP_ENABLE_STRICT_WRITE_BARRIERS=1",
                     "IL2CPP_ENABLE_WRITE_BARRIER_VALIDATION=1"
 
                 );
 
                 nativeProgram.PublicDefines.Add(
-                    npc => ((CompilationRequestConfiguration)npc).CompilationSettings.IncrementalGCTimeSlice != 0 || ((CompilationRequestConfiguration)npc).SettingsForConversionAndCompilation.WriteBarrierValidation,
+                    npc => npc.CompilationSettings.IncrementalGCTimeSlice != 0 || npc.SettingsForConversionAndCompilation.WriteBarrierValidation,
                     "IL2CPP_ENABLE_WRITE_BARRIERS=1");
 
                 nativeProgram.PublicDefines.Add(
