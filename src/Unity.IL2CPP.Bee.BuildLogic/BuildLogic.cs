@@ -579,7 +579,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             appPackage.DataFiles.Add((Il2CppAppPackageConfiguration config) =>
             {
                 var metadataFiles = conversionResult.MetadataFiles with {};
-                metadataFiles.DestinationSubDirectory = (NPath)config.CompilationRequestConfiguration.CompilationSettings.RelativeDataPath;
+                metadataFiles.DestinationSubDirectory = config.CompilationRequestConfiguration.CompilationSettings.RelativeDataPath;
                 return metadataFiles;
             });
             return appPackage;
