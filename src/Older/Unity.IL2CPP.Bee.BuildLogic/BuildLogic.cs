@@ -15,19 +15,19 @@ namespace Unity.IL2CPP.Bee.BuildLogic
 {
     public sealed class BuildLogic
     {
-        private NPath Il2CppDistributionDirectory => (NPath)EnvironmentData.Il2CppDistributionDirectory;
+        private NPath Il2CppDistributionDirectory => EnvironmentData.Il2CppDistributionDirectory;
         private EnvironmentData EnvironmentData { get; }
         private PlatformBuildLogic[] PlatformBuildLogics { get; }
         private ReusableNativePrograms ReusableNativePrograms { get; }
 
-        private NPath DirectoryHoldingLinkerAndIL2CPP => (NPath) EnvironmentData.DirectoryHoldingLinkerAndIL2CPP;
+        private NPath DirectoryHoldingLinkerAndIL2CPP => EnvironmentData.DirectoryHoldingLinkerAndIL2CPP;
         
         private static readonly string[] C_CPP = new string[]{"c", "cpp"};
         private static readonly string[] M_MM = new string[]{"m", "mm"};
         
-        private NPath BigLibIl2CppDirectory => (NPath)$"{Il2CppDistributionDirectory}/{EnvironmentData.BigLibIl2CppDirectory}";
-        private NPath TinyLibIl2CppDirectory => (NPath)$"{Il2CppDistributionDirectory}/{EnvironmentData.TinyLibIl2CppDirectory}";
-        private NPath BdwgcDirectory => (NPath)$"{Il2CppDistributionDirectory}/{EnvironmentData.BdwgcDirectory}";
+        private NPath BigLibIl2CppDirectory => $"{Il2CppDistributionDirectory}/{EnvironmentData.BigLibIl2CppDirectory}";
+        private NPath TinyLibIl2CppDirectory => $"{Il2CppDistributionDirectory}/{EnvironmentData.TinyLibIl2CppDirectory}";
+        private NPath BdwgcDirectory => $"{Il2CppDistributionDirectory}/{EnvironmentData.BdwgcDirectory}";
 
         public static bool ShouldBuildBaselibAsADynamicLibrary(Platform platform) =>
             platform is WindowsPlatform or UniversalWindowsPlatform or XboxOnePlatform or WindowsGamesPlatform;
@@ -61,7 +61,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             ReusableNativePrograms.TinyLibIL2CPP = CreateTinyIl2CppNativeProgram(ReusableNativePrograms.BoehmGC.AsStaticLibrary(), ReusableNativePrograms.XXHash.AsStaticLibrary());
             ReusableNativePrograms.BigLibIL2CPP = CreateBigIl2CppNativeProgram(ReusableNativePrograms.BoehmGC.AsStaticLibrary(), ReusableNativePrograms.XXHash.AsStaticLibrary(), ReusableNativePrograms.ZLib.AsStaticLibrary(), ReusableNativePrograms.MonoRuntimeDebugger.AsStaticLibrary());
             
-            foreach (var nativeProgram in new[]{ReusableNativePrograms.BoehmGC, (NativeProgram)ReusableNativePrograms.BigLibIL2CPP, (NativeProgram)ReusableNativePrograms.TinyLibIL2CPP})
+            foreach (var nativeProgram in new[]{ReusableNativePrograms.BoehmGC, ReusableNativePrograms.BigLibIL2CPP, ReusableNativePrograms.TinyLibIL2CPP})
             {
                 nativeProgram.PublicDefines.Add(
                     compilationRequest => compilationRequest.SettingsForConversionAndCompilation.WriteBarrierValidation, new[]
