@@ -6,11 +6,11 @@ namespace AlreTro.Api
 {
     public sealed class LinkRequest
     {
-        [IsPath(PathKind.Directory)]
+        [IsPath(PathKind.DirectoryWithInputFiles)]
         [HelpDetails("Add a directory where the linker will look for assemblies")]
         [OptionAlias("d")]
         public List<string> SearchDirectory;
-        [IsPath(PathKind.Directory)]
+        [IsPath(PathKind.DirectoryWithInputFiles)]
         [HelpDetails("Add a directory where the linker will look for descriptor files")]
         [OptionAlias("f")]
         public List<string> DescriptorDirectory;
@@ -26,19 +26,19 @@ namespace AlreTro.Api
         public string[] CustomStep;
         [HelpDetails("Populates context data set with user specified key-value pair")]
         public string[] CustomData;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Link from an XML descriptor")]
         [OptionAlias("x")]
         public List<string> IncludeLinkXml;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Link from a list of assemblies")]
         [OptionAlias("a")]
         public string[] IncludeAssembly;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Link public and family members from a list of assemblies")]
         [OptionAlias("r")]
         public string[] IncludePublicAssembly;
-        [IsPath(PathKind.Directory)]
+        [IsPath(PathKind.DirectoryWithInputFiles)]
         [HelpDetails("Assemblies in the directory will be processed for roots")]
         public string[] IncludeDirectory;
         [HelpDetails("Link from an mono-api-info descriptor")]
@@ -80,7 +80,7 @@ namespace AlreTro.Api
         public bool EnableReport;
         [HelpDetails("Enables the reduced tracing feature.  This will result in less verbose tracing output")]
         public bool ReducedTracing;
-        [IsPath(PathKind.Output)]
+        [IsPath(PathKind.OutputFile)]
         [HelpDetails("Specify the dependencies file path, if unset the default path is used: <output directory>/linker-dependencies.xml.gz")]
         public string DependenciesFile;
         [HideFromHelp]
@@ -106,7 +106,7 @@ namespace AlreTro.Api
         public bool KeepDepAttributes;
         [HelpDetails("Enables performance profiling  A profile.json file will be generated in the output directory")]
         public bool ProfilerReport;
-        [IsPath(PathKind.Output)]
+        [IsPath(PathKind.OutputFile)]
         [HelpDetails("The location where to write the profiler output")]
         public string ProfilerOutputFile;
 
@@ -129,10 +129,10 @@ namespace AlreTro.Api
         [HelpDetails("Skips reading embedded attributes. Defaults to false")]
         public bool IgnoreLinkAttributes;
 
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Configuration file with field or methods substitution rules")]
         public List<string> IncludeSubstitution;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Supplementary custom attribute definitions for attributes controlling the linker behavior.")]
         public List<string> IncludeLinkAttributes;
         [HelpDetails("Remove XML link attributes resources for linked assemblies")]
@@ -197,14 +197,14 @@ namespace AlreTro.Api
         public bool DisableRequiredByNativeForFieldsAndProperties;
         [HelpDetails("Enables special engine stripping behaviors")]
         public List<EngineStrippingFlags> EngineStrippingFlag;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Path to the modules.asset file.  Required if engine module stripping is enabled")]
         public string EngineModulesAssetFile;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Path to the file containing data from the editor.  Required if engine module stripping is enabled")]
         public string EditorDataFile;
         public bool IncludeUnityEngine;
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Assemblies to process for roots, applying unity specific root resolution logic")]
         public string[] IncludeUnityRootAssembly;
         [Analytics("The strategy used for determining the roots")]
@@ -239,11 +239,11 @@ namespace AlreTro.Api
         [HideFromHelp]
         public bool Verbose;
 
-        [IsPath(PathKind.File)]
+        [IsPath(PathKind.InputFile)]
         [HelpDetails("Configuration file with field or methods substitution rules")]
         public List<string> Substitutions;
 
-        [IsPath(PathKind.Output)]
+        [IsPath(PathKind.OutputFile)]
         [HelpDetails("Output a JSON file with all modules and entry points of the P/Invokes found")]
         public string OutputPinvokes;
 

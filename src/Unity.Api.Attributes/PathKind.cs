@@ -20,10 +20,6 @@ namespace Unity.Api.Attributes
         OutputFile,
         OutputDirectory,
         NeitherInputNorOutput,
-        ExplicitlyHandledInBuildCode,
-        File = InputFile,
-        Directory = DirectoryWithInputFiles,
-        Output = OutputFile,
-        ExtraOutputFile = OutputDirectory
+        ExplicitlyHandledInBuildCode
     }
 }
