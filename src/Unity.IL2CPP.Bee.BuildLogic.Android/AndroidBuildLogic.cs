@@ -138,7 +138,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
                 toolchain = toolchainLocator.UseSpecific(toolChainPath);
             }
 
-            var candidates = toolchainLocator.SystemInstalledSdks.OrderByDescending(s => s).Prepend(toolchain).Where(s => s != null).Prepend(toolchainLocator.UserDefault).Where(s => s != null).Distinct().ToArray();
+            var candidates = toolchainLocator.SystemInstalledSdks.OrderByDescending(s => s).Prepend(toolchainLocator.UserDefault).Where(s => s != null).Prepend(toolchain).Where(s => s != null).Distinct().ToArray();
 
             var availableAndUsableToolchain = candidates.FirstOrDefault(s => s.CanBuild);
             if (availableAndUsableToolchain == null)

@@ -73,6 +73,24 @@ namespace Tests
                 graph.Aliases["FinalProgram"]);
         }
 
+        [Fact]
+        public void Android_UsesTheRequestedNdkBeforeTheUserDefault()
+        {
+            _workspace.Write("user-ndk/source.properties", "Pkg.Revision = 25.2.9519653");
+            _workspace.Write($"user-{NdkPrebuilt}/bin/clang++", "");
+            Environment.SetEnvironmentVariable("ANDROID_NDK_ROOT", System.IO.Path.Combine(_workspace.Root, "user-ndk"));
+            try
+            {
+                var graph = _workspace.Run(Input("Android", "arm64", "out/Game/libGame.so", "../ndk"));
+
+                Assert.All(graph.All("C_Android_arm64"), c => Assert.StartsWith($"\"../{NdkPrebuilt}/bin/clang++\" ", c.CommandLine));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ANDROID_NDK_ROOT", null);
+            }
+        }
+
         [Theory]
         [InlineData("out/Game/Game.html", "Game.html")]
         [InlineData("out/Game/Game", "Game.js")]

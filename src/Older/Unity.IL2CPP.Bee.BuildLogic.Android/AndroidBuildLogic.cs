@@ -116,7 +116,7 @@ namespace Unity.IL2CPP.Bee.BuildLogic.Android
 				requested = ndkLocator.UseSpecific(toolChainPath);
 			}
 
-			var detectedSdks = ndkLocator.SystemInstalledSdks.OrderByDescending(s => s).Prepend(requested).Where(s => s != null).Prepend(ndkLocator.UserDefault).Where(s => s != null).Distinct().ToArray();
+			var detectedSdks = ndkLocator.SystemInstalledSdks.OrderByDescending(s => s).Prepend(ndkLocator.UserDefault).Where(s => s != null).Prepend(requested).Where(s => s != null).Distinct().ToArray();
 
 			var detectedSdk = detectedSdks.FirstOrDefault(s => s.CanBuild && s.Version.Major == NdkSupportedVersion.Major && s.Version.Minor == NdkSupportedVersion.Minor);
 
