@@ -119,7 +119,7 @@ namespace AlreTro.MethodGraph
             var curTypeList = allTypes;
             do
             {
-                var newTypeList = curTypeList.SelectMany(GetTypeDefinitions).ToList();
+                var newTypeList = curTypeList.SelectMany(t => t.NestedTypes).ToList();
                 allTypes.AddRange(newTypeList);
                 curTypeList = newTypeList;
             } while (curTypeList.Count > 0);

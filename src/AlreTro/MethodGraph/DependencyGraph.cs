@@ -34,7 +34,7 @@ namespace AlreTro.MethodGraph
         private MethodGraphNode Root { get; set; }
         private ReadableMethodGraphNode ReadableRoot { get; set; }
         
-        private static int reprocessTypesTimes;
+        private int reprocessTypesTimes;
 
         public DependencyGraph(UnityLinkContext context)
         {
@@ -64,6 +64,7 @@ namespace AlreTro.MethodGraph
             processedMethods.Clear();
             processedMonoBehaviors.Clear();
             processedScriptableObjects.Clear();
+            reprocessTypesTimes = 0;
 
             Root = new MethodGraphNode(null);
             ReadableRoot = new ReadableMethodGraphNode(Root);

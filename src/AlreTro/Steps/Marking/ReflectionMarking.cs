@@ -1292,10 +1292,10 @@ namespace AlreTro.Steps.Marking
         static bool GetBindingFlagsFromLoad(DetailedStackItem bindingFlagsLoad, out BindingFlags bindingFlags)
         {
             bindingFlags = BindingFlags.Default;
-            if (!DetermineValue<sbyte>(bindingFlagsLoad, best => best.Item.Operand is sbyte, out var sbyteValue))
+            if (!bindingFlagsLoad.HasInstruction || !bindingFlagsLoad.Inspections.BestKnownStackItem.Item.TryGetOperandAsInt(out var value))
                 return false;
 
-            bindingFlags = (BindingFlags)sbyteValue;
+            bindingFlags = (BindingFlags)value;
 
             return true;
         }
