@@ -295,7 +295,7 @@ public class MissingMethodStubber
 			}
 			else if (prop.Set != null)
 			{
-				propertyType = prop.Set.Parameters[0].ParameterType;
+				propertyType = prop.Set.Parameters.Last().ParameterType;
 			}
 			PropertyAttributes attributes = PropertyAttributes.None;
 			IEnumerable<PropertyDefinition> propertiesWithName = prop.DeclaringType.Properties.Where((PropertyDefinition p) => p.Name == prop.Name);
@@ -403,7 +403,7 @@ public class MissingMethodStubber
 		{
 			if (!type.Events.Any((EventDefinition e) => e.Name == eventName))
 			{
-				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, methodToClone.ReturnType));
+				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, newMethod.Parameters[0].ParameterType));
 			}
 			EventDefinition addEvent = type.Events.SingleOrDefault((EventDefinition e) => e.Name == eventNameForExplicitInterfaceImplementation);
 			if (addEvent == null)
@@ -416,7 +416,7 @@ public class MissingMethodStubber
 		{
 			if (!type.Events.Any((EventDefinition e) => e.Name == eventName))
 			{
-				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, methodToClone.ReturnType));
+				type.Events.Add(new EventDefinition(eventName, EventAttributes.None, newMethod.Parameters[0].ParameterType));
 			}
 			EventDefinition removeEvent = type.Events.SingleOrDefault((EventDefinition e) => e.Name == eventNameForExplicitInterfaceImplementation);
 			if (removeEvent == null)
